@@ -27,3 +27,56 @@ namespace DallaTo.Services.Games
         }
     }
 }
+
+namespace DallaTo.Services.Games
+{
+    /// <summary>Perfil de un juego: prioridad y tweaks que se aplican mientras corre.</summary>
+    public class GameProfileConfig
+    {
+        public string GameId { get; set; }
+        public string Name { get; set; }
+        public string ExeName { get; set; }
+        public string Path { get; set; }
+        /// <summary>Prioridad del proceso (high, abovenormal, normal...).</summary>
+        public string Priority { get; set; }
+        public List<string> TweakIds { get; set; } = new List<string>();
+        public string Notes { get; set; }
+        public bool Enabled { get; set; } = true;
+        public string LastPlayed { get; set; }
+        public int TotalMinutes { get; set; }
+    }
+
+    /// <summary>Una partida terminada, para el historial.</summary>
+    public class GameSession
+    {
+        public string GameName { get; set; }
+        public string StartedAt { get; set; }
+        public string EndedAt { get; set; }
+        public int Minutes { get; set; }
+    }
+
+    /// <summary>Juego encontrado en una biblioteca (Steam, Epic, Battle.net).</summary>
+    public class DetectedGame
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string ExeName { get; set; }
+        public string Path { get; set; }
+        public string Source { get; set; }
+        public string Extra { get; set; }
+    }
+
+    public class DetectedLibrary
+    {
+        public string Name { get; set; }
+        public string Kind { get; set; }
+        public string Path { get; set; }
+        public int Count { get; set; }
+    }
+
+    public class LibraryScanResult
+    {
+        public List<DetectedGame> Games { get; set; } = new List<DetectedGame>();
+        public List<DetectedLibrary> Libraries { get; set; } = new List<DetectedLibrary>();
+    }
+}
