@@ -54,6 +54,19 @@ namespace DallaTo
         /// <summary>Cada clave con la que el codigo navega, en el orden de la barra lateral.</summary>
         private void RegisterPages()
         {
+            // tweaks (#3)
+
+            // gpu (#6)
+
+            // system tools (#5)
+
+            // diagnostics (#4)
+
+            // games (#7)
+
+            // game mode (#8)
+
+            // personal (#9)
         }
 
         private void Register(string key, string label, string icon, string group, Func<PageBase> create, Action<string> takeArgument = null)
