@@ -6,11 +6,13 @@ namespace DallaTo.Tests
 {
     /// <summary>
     /// Points the app's data folder (LocalApplicationData, i.e. $XDG_DATA_HOME under Mono) and
-    /// Mono's registry at a temporary folder before any test touches them, so a run leaves nothing behind.
+    /// Mono's registry (HKLM here, HKCU through HOME in test.runsettings) at a temporary folder
+    /// before any test touches them, and deletes it at the end, so a run leaves nothing behind.
     /// </summary>
     public sealed class TestEnv : IDisposable
     {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "dallato-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly string Base = Path.Combine(Path.GetTempPath(), "dallato-tests");
+        public static readonly string Root = Path.Combine(Base, "run-" + System.Diagnostics.Process.GetCurrentProcess().Id);
 
         static TestEnv()
         {
@@ -22,7 +24,16 @@ namespace DallaTo.Tests
 
         public TestEnv() { }
 
-        public void Dispose() { }
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(Root, true);
+                // HOME (test.runsettings) is shared by runs that overlap; the last one out removes it.
+                if (Directory.GetDirectories(Base, "run-*").Length == 0) Directory.Delete(Base, true);
+            }
+            catch { }
+        }
     }
 
     [CollectionDefinition("app")]
