@@ -57,6 +57,7 @@ namespace DallaTo
             // tweaks (#3)
 
             // gpu (#6)
+            Register("gpu", "Grafica (GPU)", "monitor-cog", "Optimizar", () => new DallaTo.Views.Tweaks.GpuPage());
 
             // system tools (#5)
 

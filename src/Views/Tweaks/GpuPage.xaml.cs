@@ -506,7 +506,7 @@ namespace DallaTo.Views.Tweaks
             // showing IsApplied (bound OneWay) until the engine reports the real state. Without
             // it, a cancelled confirmation or a failed apply would leave the box showing the wrong
             // state.
-            cb.IsChecked = vm.IsApplied; // anula el click al toque: el binding manda
+            cb.SetCurrentValue(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, vm.IsApplied); // anula el click al toque: el binding manda
 
             // The direction is decided from the state before the click, not from cb.IsChecked,
             // which the line above has already reset.
