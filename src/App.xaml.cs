@@ -47,6 +47,9 @@ namespace DallaTo
                 AppState.Instance.PruneBackups(30);
                 DallaTo.Core.I18n.Init(AppState.Instance.Settings.Language);
                 DallaTo.Core.ThemeService.Init();
+                // El fondo (degradado/glow) y la voz de bienvenida guardados tambien se aplican al iniciar.
+                DallaTo.Services.Custom.AppearanceService.EnsureApplied();
+                if (AppState.Instance.Settings.WelcomeVoice) DallaTo.Services.Custom.AppearanceService.SpeakWelcome(AppState.Instance.Settings.UserName);
 
                 // Preload catalog.
                 _ = Catalog.Instance;

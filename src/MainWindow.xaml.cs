@@ -67,6 +67,11 @@ namespace DallaTo
             // game mode (#8)
 
             // personal (#9)
+            Register("assistant", "Asistente", "bot", "Personal", () => new DallaTo.Views.Custom.AssistantPage());
+            Register("customize", "Personalizar", "palette", "Personal", () => new DallaTo.Views.Custom.CustomizePage());
+            Register("profile", "Perfil", "user", "Personal", () => new DallaTo.Views.Custom.ProfilePage());
+            Register("about", "Acerca de", "info", "Personal", () => new DallaTo.Views.Custom.AboutPage());
+            _aliases["settings"] = "customize";
         }
 
         private void Register(string key, string label, string icon, string group, Func<PageBase> create, Action<string> takeArgument = null)
