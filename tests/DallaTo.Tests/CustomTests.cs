@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using DallaTo.Core;
+using DallaTo.Services.Custom;
+using Xunit;
+
+namespace DallaTo.Tests
+{
+    [Collection("app")]
+    public class CustomTests
+    {
+        [Fact]
+        public void ExportedCodeAndFileImportBackWithSettingsAndTweaks()
+        {
+            var s = AppState.Instance.Settings;
+            s.Theme = "midnight"; s.Accent = "#22D3EE"; s.Background = "glow"; s.UserName = "Dalla";
+            AppState.Instance.MarkApplied(new TweakDef { Id = "custom-export", Name = "Prueba", Category = "Red" }, null);
+            try
+            {
+                ProfileConfig config, fromFile;
+                string error;
+                Assert.True(ProfileService.TryParse(ProfileService.ToCode(ProfileService.GetConfig()), out config, out error), error);
+                Assert.True(ProfileService.TryParse(ProfileService.ToJson(ProfileService.GetConfig()), out fromFile, out error), error);
+
+                foreach (var c in new[] { config, fromFile })
+                {
+                    Assert.Equal(new object[] { "midnight", "#22D3EE", "glow", "Dalla" }, new object[] { c.Theme, c.Accent, c.Background, c.UserName });
+                    Assert.Contains("custom-export", c.Tweaks);
+                }
+            }
+            finally { AppState.Instance.MarkReverted("custom-export"); }
+        }
+
+        [Fact]
+        public void BadCodesAreRefusedWithAReason()
+        {
+            string code = ProfileService.ToCode(new ProfileConfig());
+            string prefix = code.Substring(0, code.IndexOf(':') + 1);
+            ProfileConfig config;
+            string error;
+
+            Assert.False(ProfileService.TryParse("   ", out config, out error));
+            Assert.Contains("vacio", error);
+            Assert.False(ProfileService.TryParse(prefix + "no-es-base64!!", out config, out error));
+            Assert.StartsWith("Configuracion invalida", error);
+            Assert.False(ProfileService.TryParse("hola, esto no es una configuracion", out config, out error));
+            Assert.False(ProfileService.TryParse(prefix + Convert.ToBase64String(Encoding.UTF8.GetBytes("texto suelto")), out config, out error));
+            Assert.Null(config);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ImportCountsTweaksMissingFromTheCatalogOnce()
+        {
+            var report = await ProfileService.ImportAsync(new ProfileConfig { Tweaks = new List<string> { "no-existe-xyz", " NO-EXISTE-XYZ", "" } }, null);
+            var empty = await ProfileService.ImportAsync(new ProfileConfig { Tweaks = new List<string> { " " } }, null);
+
+            Assert.Equal(1, report.Missing);
+            Assert.Equal(0, report.Applied + report.Failed);
+            Assert.Equal(new[] { "no-existe-xyz" }, report.MissingIds);
+            Assert.NotNull(empty.Error);
+        }
+
+        [Fact]
+        public void AssistantAnswersWithPagesAndActions()
+        {
+            Func<string, string[]> keys = q => AssistantEngine.Respond(q).Actions.Select(a => a.PageKey ?? a.Kind).ToArray();
+
+            Assert.Equal(new[] { "restorepoint", "backups", "tweaks" }, keys("Quiero crear un PUNTO DE RESTAURACIÓN"));
+            Assert.Equal(new[] { "customize", "profile" }, keys("cambiar el tema"));
+            Assert.Equal(new[] { "settings", "about" }, keys("idioma"));
+            Assert.Contains("restorepoint", keys(""));
+            Assert.Empty(keys("gracias, hola"));
+            Assert.Equal(new[] { "tweaks", "diagnose", "settings" }, keys("zzqx wvvy"));
+            var fps = AssistantEngine.Respond("mas fps");
+            Assert.Contains("optimizeall", fps.Actions.Select(a => a.PageKey));
+            Assert.All(fps.Tweaks, t => Assert.True(t.Risk != "riesgoso" && !AppState.Instance.IsApplied(t.Id)));
+        }
+
+        [Fact]
+        public void TrackCountsEachUseAndSavesIt()
+        {
+            CustomPrefsService.Reset();
+            CustomPrefsService.Track("theme");
+            CustomPrefsService.Track("theme");
+            CustomPrefsService.Track("assistant");
+            CustomPrefsService.Track("otra-cosa");
+
+            CustomPrefsService.Load();
+
+            var p = CustomPrefsService.Current;
+            Assert.Equal(new[] { 2, 0, 1 }, new[] { p.ThemeChanges, p.AccentChanges, p.AssistantUses });
+            Assert.True(ProfileService.GetSnapshot().Achievements.Single(a => a.Id == "theme").Unlocked);
+            CustomPrefsService.Reset();
+        }
+
+        [Fact]
+        public void AppearanceSettingsSurviveAReloadAndABlankNameTakesTheAccount()
+        {
+            var state = AppState.Instance;
+            var s = state.Settings;
+            s.Accent = "#FB923C"; s.Background = "gradient"; s.Animations = false; s.WelcomeVoice = true; s.UserName = "";
+            state.SaveSettings();
+
+            state.Load();
+
+            Assert.Equal(new object[] { "#FB923C", "gradient", false, true, Environment.UserName },
+                new object[] { state.Settings.Accent, state.Settings.Background, state.Settings.Animations, state.Settings.WelcomeVoice, state.Settings.UserName });
+            state.Settings.Animations = true; state.Settings.WelcomeVoice = false;
+            state.SaveSettings();
+        }
+    }
+}
