@@ -90,17 +90,22 @@ namespace DallaTo
                 if (entry.Group != group)
                 {
                     group = entry.Group;
-                    NavPanel.Children.Add(new TextBlock
+                    var header = new TextBlock
                     {
                         Text = group.ToUpperInvariant(), FontSize = 10.5, FontWeight = FontWeights.SemiBold,
-                        Foreground = Ui.ThemeBrush("TextMutedBrush", Colors.Gray), Margin = new Thickness(10, 14, 0, 6)
-                    });
+                        Margin = new Thickness(10, 14, 0, 6)
+                    };
+                    header.SetResourceReference(TextBlock.ForegroundProperty, "TextMutedBrush");
+                    NavPanel.Children.Add(header);
                 }
                 var row = new StackPanel { Orientation = Orientation.Horizontal };
                 var geometry = IconHelper.Get(entry.Icon);
                 if (geometry != null)
-                    row.Children.Add(new Path { Data = geometry, Stretch = Stretch.Uniform, Width = 16, Height = 16, Margin = new Thickness(0, 0, 10, 0),
-                        Stroke = Ui.ThemeBrush("TextSecondaryBrush", Colors.Silver), StrokeThickness = 1.8 });
+                {
+                    var icon = new Path { Data = geometry, Stretch = Stretch.Uniform, Width = 16, Height = 16, Margin = new Thickness(0, 0, 10, 0), StrokeThickness = 1.8 };
+                    icon.SetResourceReference(Shape.StrokeProperty, "TextSecondaryBrush");
+                    row.Children.Add(icon);
+                }
                 row.Children.Add(new TextBlock { Text = entry.Label, VerticalAlignment = VerticalAlignment.Center });
                 string key = kv.Key;
                 var b = new Button
@@ -133,7 +138,12 @@ namespace DallaTo
                 if (_current != null && _current.Instance != null) _current.Instance.OnNavigatedFrom();
                 if (entry.Instance == null) entry.Instance = entry.Create();
                 foreach (var e in _pages.Values)
-                    if (e.Button != null) e.Button.Background = e == entry ? Ui.ThemeBrush("AccentSoftBrush", Colors.Transparent) : Brushes.Transparent;
+                {
+                    if (e.Button == null) continue;
+                    // A resource reference, so a new accent also reaches the highlighted button.
+                    if (e == entry) e.Button.SetResourceReference(BackgroundProperty, "AccentSoftBrush");
+                    else e.Button.Background = Brushes.Transparent;
+                }
                 _current = entry;
                 PageHost.Content = entry.Instance;
                 entry.Instance.OnNavigatedTo();
