@@ -55,6 +55,11 @@ namespace DallaTo
         private void RegisterPages()
         {
             // tweaks (#3)
+            Views.Tweaks.TweaksPage tweaks = null;
+            Register("optimizeall", "Optimizar todo", "zap", "Optimizar", () => new Views.Tweaks.OptimizeAllPage());
+            Register("tweaks", "Optimizaciones", "sliders-horizontal", "Optimizar", () => tweaks ?? (tweaks = new Views.Tweaks.TweaksPage()),
+                q => (tweaks ?? (tweaks = new Views.Tweaks.TweaksPage())).ApplyExternalSearch(q));
+            Register("backups", "Backups y deshacer", "rotate-ccw", "Optimizar", () => new Views.Tweaks.BackupPage());
 
             // gpu (#6)
             Register("gpu", "Grafica (GPU)", "monitor-cog", "Optimizar", () => new DallaTo.Views.Tweaks.GpuPage());

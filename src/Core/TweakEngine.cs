@@ -344,7 +344,7 @@ namespace DallaTo.Core
             desc = desc.Replace("'", "''");
             // Setting the creation frequency to 0 lets a restore point be made even when another
             // was created shortly before. Errors from Checkpoint-Computer are written to the
-            // output instead of thrown, so callers must inspect Output and not just Ok.
+            // output instead of thrown, so an "ERROR:" line turns Ok off below.
             var r = await PowerShellRunner.RunScriptAsync(
                 "$ErrorActionPreference='Stop';" +
                 "$freq='HKLM:\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\SystemRestore';" +
@@ -352,6 +352,7 @@ namespace DallaTo.Core
                 "Set-ItemProperty -Path $freq -Name 'SystemRestorePointCreationFrequency' -Type DWord -Value 0 -Force;" +
                 "try { Checkpoint-Computer -Description '" + desc + "' -RestorePointType MODIFY_SETTINGS -ErrorAction Stop; 'OK' } catch { 'ERROR: ' + $_.Exception.Message }",
                 300000, ct).ConfigureAwait(false);
+            if (r.Ok && r.Output.Contains("ERROR: ")) r.Ok = false;
             Log.Info("Punto de restauracion: " + r.Output);
             return r;
         }

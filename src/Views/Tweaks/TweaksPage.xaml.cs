@@ -326,8 +326,9 @@ namespace DallaTo.Views.Tweaks
             // The requested direction is read from the model, not from cb.IsChecked, because the
             // click has already inverted the checkbox.
             bool requestedApply = !item.IsApplied;
-            // Revert visual state: we drive it from model flags only.
-            cb.IsChecked = item.IsApplied;
+            // Revert visual state: we drive it from model flags only. SetCurrentValue keeps the
+            // IsApplied binding, which a plain assignment would replace.
+            cb.SetCurrentValue(CheckBox.IsCheckedProperty, item.IsApplied);
             await RunTweakAsync(item, requestedApply);
         }
 

@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using DallaTo.Core;
+using Xunit;
+
+namespace DallaTo.Tests
+{
+    [Collection("app")]
+    public class TweakEngineTests
+    {
+        private const string Key = @"HKCU\Software\DallaToTests\Engine";
+
+        private static TweakOp Set(string path, string name, string kind, string value)
+        {
+            return new TweakOp { T = "regSet", Path = path, Name = name, Kind = kind, Value = value };
+        }
+
+        [Fact]
+        public async Task ApplyWritesAndBacksUpThenRevertPutsTheOldValuesBack()
+        {
+            RegistryUtil.SetValue(Key, "Old", "dword", "5");
+            var tweak = new TweakDef
+            {
+                Id = "test-apply", Name = "Prueba", Category = "Windows",
+                Apply = new List<TweakOp> { Set(Key, "Old", "dword", "1"), Set(Key, "New", "string", "x") }
+            };
+
+            var applied = await TweakEngine.ApplyAsync(tweak);
+
+            Assert.True(applied.Ok, applied.Message);
+            Assert.Equal(1, RegistryUtil.ReadValue(Key, "Old"));
+            Assert.Equal("x", RegistryUtil.ReadValue(Key, "New"));
+            var backup = AppState.Instance.LoadBackup(AppState.Instance.GetApplied("test-apply").BackupId);
+            Assert.Equal("5", backup.Values.Find(v => v.Name == "Old").Value);
+            Assert.False(backup.Values.Find(v => v.Name == "New").Existed);
+
+            var reverted = await TweakEngine.RevertAsync(tweak);
+
+            Assert.True(reverted.Ok);
+            Assert.Equal(5, RegistryUtil.ReadValue(Key, "Old"));
+            Assert.Null(RegistryUtil.ReadValue(Key, "New"));
+            Assert.False(AppState.Instance.IsApplied("test-apply"));
+        }
+
+        [Fact]
+        public async Task AFailingOpStopsTheApplyAndLeavesTheTweakUnapplied()
+        {
+            var tweak = new TweakDef
+            {
+                Id = "test-fail", Name = "Falla",
+                Apply = new List<TweakOp> { Set(Key, "First", "dword", "1"), Set(@"HKXX\Nada", "X", "dword", "1"), Set(Key, "Third", "dword", "1") }
+            };
+
+            var result = await TweakEngine.ApplyAsync(tweak);
+
+            Assert.False(result.Ok);
+            Assert.Equal(1, RegistryUtil.ReadValue(Key, "First"));
+            Assert.Null(RegistryUtil.ReadValue(Key, "Third"));
+            Assert.False(AppState.Instance.IsApplied("test-fail"));
+            RegistryUtil.DeleteValue(Key, "First");
+        }
+
+        [Fact]
+        public async Task RevertAllRevertsCatalogTweaksAndDropsUnknownIds()
+        {
+            var gameMode = Catalog.Instance.Get("game-mode-on");
+            var op = gameMode.Apply[0];
+            object before = RegistryUtil.ReadValue(op.Path, op.Name);
+            Assert.True((await TweakEngine.ApplyAsync(gameMode)).Ok);
+            AppState.Instance.MarkApplied(new TweakDef { Id = "test-not-in-catalog" }, null);
+
+            int done = await TweakEngine.RevertAllAsync();
+
+            Assert.Equal(1, done);
+            Assert.Equal(0, AppState.Instance.AppliedCount);
+            Assert.Equal(before, RegistryUtil.ReadValue(op.Path, op.Name));
+        }
+    }
+}
