@@ -63,6 +63,7 @@ namespace DallaTo
             // diagnostics (#4)
 
             // games (#7)
+            // Register("games", "Juegos", "gamepad-2", "Juegos", () => new DallaTo.Views.Games.GamesPage());  // on once GameModeService compiles (#8)
 
             // game mode (#8)
 

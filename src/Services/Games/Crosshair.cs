@@ -9,6 +9,13 @@ using DallaTo.Core;
 
 namespace DallaTo.Services.Games
 {
+    // Los 24 disenos de mira, en el orden de GamesData.CrosshairPresets.
+    public enum CrosshairShape
+    {
+        Dot, Cross, CrossThick, CrossThin, CrossLong, CrossClassic, TShape, TInverted, Chevron, Circle, CircleDot, DoubleRing,
+        Diamond, XShape, XThick, Square, Corners, Triangle, Arrow, CrossDot, RingCross, HLines, VLines, Sniper
+    }
+
     public class CrosshairConfig
     {
         public string PresetKey { get; set; } = "cruz";

@@ -516,6 +516,18 @@ namespace DallaTo.Services.Games
         }
     }
 
+    // Un ajuste de pantalla: brillo (-1..1, 0 sin cambio), contraste y gamma (1 sin cambio) y un tinte opcional.
+    public class FilterPreset
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public double Gamma { get; set; }
+        public double Brightness { get; set; }
+        public double Contrast { get; set; }
+        public string Tint { get; set; }
+        public double TintOpacity { get; set; }
+    }
+
     // Ventana de overlay para el tinte del filtro de pantalla: transparente, topmost, click-through.
     public class TintOverlayWindow : Window
     {

@@ -318,7 +318,7 @@ namespace DallaTo.Views.Games
             return grid;
         }
 
-        public static StackPanel SectionHeader(string title, string subtitle)
+        public static StackPanel SectionHeader(string title, string subtitle = null)
         {
             var s = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
             s.Children.Add(Text(title, "H3"));

@@ -72,10 +72,10 @@ namespace DallaTo.Views.Games
             columnB.Children.Add(GamesUi.LabelRow("Esquina", _cornerCombo, 118));
             // The slider works in percent and the config in a fraction. For example, 120 on the
             // slider stores Scale = 1.2. The range is 60..180 % in steps of 5.
-            columnB.Children.Add(GamesUi.SliderRow("Escala", 60, 180, _config.Scale * 100, 5, v => _config.Scale = v / 100.0, out _scaleSlider, "%"));
+            columnB.Children.Add(GamesUi.SliderRow("Escala", 60, 180, _config.Scale * 100, 5, v => { _config.Scale = v / 100.0; ScheduleApply(); }, out _scaleSlider, "%"));
             // Same percent-to-fraction mapping: a slider value of 20..100 gives an Opacity of
             // 0.2..1.0.
-            columnB.Children.Add(GamesUi.SliderRow("Opacidad", 20, 100, _config.Opacity * 100, 5, v => _config.Opacity = v / 100.0, out _opacitySlider, "%"));
+            columnB.Children.Add(GamesUi.SliderRow("Opacidad", 20, 100, _config.Opacity * 100, 5, v => { _config.Opacity = v / 100.0; ScheduleApply(); }, out _opacitySlider, "%"));
             var mouseCheck = new CheckBox { Content = "Mostrar botones del mouse", IsChecked = _config.ShowMouse, Margin = new Thickness(0, 8, 0, 4) };
             mouseCheck.Checked += (s, e) => { _config.ShowMouse = true; ScheduleApply(); };
             mouseCheck.Unchecked += (s, e) => { _config.ShowMouse = false; ScheduleApply(); };

@@ -106,9 +106,9 @@ namespace DallaTo.Views.Games
                 ScheduleApply();
             }, 180);
             rightPanel.Children.Add(GamesUi.LabelRow("Esquina", _cornerCombo, 118));
-            rightPanel.Children.Add(GamesUi.SliderRow("Desplaz. X", -600, 600, _config.OffsetX, 5, value => _config.OffsetX = (int)value, out _offsetXSlider, " px"));
-            rightPanel.Children.Add(GamesUi.SliderRow("Desplaz. Y", -600, 600, _config.OffsetY, 5, value => _config.OffsetY = (int)value, out _offsetYSlider, " px"));
-            rightPanel.Children.Add(GamesUi.SliderRow("Opacidad", 20, 100, _config.Opacity * 100, 5, value => _config.Opacity = value / 100, out _opacitySlider, "%"));
+            rightPanel.Children.Add(GamesUi.SliderRow("Desplaz. X", -600, 600, _config.OffsetX, 5, value => { _config.OffsetX = (int)value; ScheduleApply(); }, out _offsetXSlider, " px"));
+            rightPanel.Children.Add(GamesUi.SliderRow("Desplaz. Y", -600, 600, _config.OffsetY, 5, value => { _config.OffsetY = (int)value; ScheduleApply(); }, out _offsetYSlider, " px"));
+            rightPanel.Children.Add(GamesUi.SliderRow("Opacidad", 20, 100, _config.Opacity * 100, 5, value => { _config.Opacity = value / 100; ScheduleApply(); }, out _opacitySlider, "%"));
 
             rightPanel.Children.Add(GamesUi.Divider(12, 12));
             rightPanel.Children.Add(GamesUi.SectionHeader("Metricas", "Elegi que datos mostrar."));
