@@ -167,7 +167,7 @@ namespace DallaTo.Services.Games
                 var values = ReadValues(File.ReadAllLines(state.FilePath), def.Quoted);
                 foreach (var template in def.Changes)
                 {
-                    var c = new GameConfigChange { Id = template.Id, Label = template.Label, Optional = template.Optional };
+                    var c = new GameConfigChange { Id = template.Id, Label = template.Label };
                     foreach (var kv in template.Keys) c.Keys[kv.Key] = kv.Value;
                     // Solo se ofrece si todas sus claves ya estan en el archivo.
                     c.Ready = c.Keys.Keys.All(values.ContainsKey);
