@@ -50,6 +50,7 @@ namespace DallaTo
 
                 // Preload catalog.
                 _ = Catalog.Instance;
+                DallaTo.Services.Games.GameModeService.Instance.Start();
 
                 Log.Info("Version: " + typeof(App).Assembly.GetName().Version);
             }

@@ -65,6 +65,7 @@ namespace DallaTo
             // games (#7)
 
             // game mode (#8)
+            Register("gamemode", "Modo Juego", "gamepad-2", "Juegos", () => new DallaTo.Views.Games.GameModePage());
 
             // personal (#9)
         }
