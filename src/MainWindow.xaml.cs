@@ -72,6 +72,7 @@ namespace DallaTo
             // Register("games", "Juegos", "gamepad-2", "Juegos", () => new DallaTo.Views.Games.GamesPage());  // on once GameModeService compiles (#8)
 
             // game mode (#8)
+            Register("gamemode", "Modo Juego", "gamepad-2", "Juegos", () => new DallaTo.Views.Games.GameModePage());
 
             // personal (#9)
             Register("assistant", "Asistente", "bot", "Personal", () => new DallaTo.Views.Custom.AssistantPage());
