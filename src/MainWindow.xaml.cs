@@ -69,7 +69,7 @@ namespace DallaTo
             // diagnostics (#4)
 
             // games (#7)
-            // Register("games", "Juegos", "gamepad-2", "Juegos", () => new DallaTo.Views.Games.GamesPage());  // on once GameModeService compiles (#8)
+            Register("games", "Juegos", "crosshair", "Juegos", () => new DallaTo.Views.Games.GamesPage());
 
             // game mode (#8)
             Register("gamemode", "Modo Juego", "gamepad-2", "Juegos", () => new DallaTo.Views.Games.GameModePage());
