@@ -61,6 +61,8 @@ namespace DallaTo
             // system tools (#5)
 
             // diagnostics (#4)
+            Register("diagnose", "Sistema", "stethoscope", "Diagnostico", () => new Views.Diagnostics.SystemPage());
+            Register("tests", "Pruebas", "flask-conical", "Diagnostico", () => new Views.Diagnostics.TestsPage(), Views.Diagnostics.TestsPage.OpenOnNextNavigate);
 
             // games (#7)
 

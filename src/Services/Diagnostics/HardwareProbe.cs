@@ -119,12 +119,7 @@ namespace DallaTo.Services.Diagnostics
                         var pnp = Convert.ToString(obj["PNPDeviceID"]);
                         string vendor = (name + " " + pnp).ToLowerInvariant();
 
-                        long score = 0;
-                        // Vendor ranking is nvidia 3, amd/radeon 2, intel 1, other 0. The adapter
-                        // with the highest score wins.
-                        if (vendor.Contains("nvidia")) score = 3;
-                        else if (vendor.Contains("amd") || vendor.Contains("radeon")) score = 2;
-                        else if (vendor.Contains("intel")) score = 1;
+                        long score = GpuScore(vendor);
 
                         // Only a strictly lower score is skipped. On a tie the later adapter
                         // overwrites the earlier one, so the last of the top-scored adapters ends
@@ -136,7 +131,7 @@ namespace DallaTo.Services.Diagnostics
 
                         bestScore = score;
                         extra.GpuDriverVersion = Convert.ToString(obj["DriverVersion"]);
-                        extra.GpuVendor = score == 3 ? "nvidia" : score == 2 ? "amd" : score == 1 ? "intel" : "none";
+                        extra.GpuVendor = GpuVendorName(score);
 
                         var driverDate = Convert.ToString(obj["DriverDate"]);
                         if (!string.IsNullOrEmpty(driverDate))
@@ -152,6 +147,23 @@ namespace DallaTo.Services.Diagnostics
             {
                 Log.Warn("GpuDriver: " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Vendor ranking is nvidia 3, amd/radeon 2, intel 1, other 0. The adapter with the
+        /// highest score wins. SystemInfoService picks its GPU with the same ranking.
+        /// </summary>
+        internal static long GpuScore(string vendor)
+        {
+            if (vendor.Contains("nvidia")) return 3;
+            if (vendor.Contains("amd") || vendor.Contains("radeon")) return 2;
+            if (vendor.Contains("intel")) return 1;
+            return 0;
+        }
+
+        internal static string GpuVendorName(long score)
+        {
+            return score == 3 ? "nvidia" : score == 2 ? "amd" : score == 1 ? "intel" : "none";
         }
 
         private static void Disks(HardwareExtra extra)
@@ -575,13 +587,13 @@ namespace DallaTo.Services.Diagnostics
         /// A null or unconvertible value gives 0. A missing Size therefore shows as 0 GB, and a
         /// missing MediaType falls to "Desconocido".
         /// </summary>
-        private static int ToInt(object value)
+        internal static int ToInt(object value)
         {
             try { return value == null ? 0 : Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture); }
             catch { return 0; }
         }
 
-        private static long ToLong(object value)
+        internal static long ToLong(object value)
         {
             try { return value == null ? 0 : Convert.ToInt64(value, System.Globalization.CultureInfo.InvariantCulture); }
             catch { return 0; }
