@@ -48,10 +48,27 @@ namespace DallaTo.Services.SystemTools
             return new FixRunResult { Ok = true, Summary = summary, Detail = detail, ElapsedMs = elapsedMs };
         }
 
-        public static FixRunResult Fail(string summary, string detail, int elapsedMs)
+        public static FixRunResult Fail(string summary, string detail = null, int elapsedMs = 0)
         {
             return new FixRunResult { Ok = false, Summary = summary, Detail = detail, ElapsedMs = elapsedMs };
         }
+    }
+
+    /// <summary>Un arreglo guiado: su script corre tras el preludio comun de FixService.</summary>
+    public class FixDef
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string Category { get; set; }
+        public string Icon { get; set; }
+        /// <summary>"seguro" salvo que el arreglo diga otra cosa; solo los demas piden confirmacion.</summary>
+        public string Risk { get; set; }
+        public string Script { get; set; }
+        public int TimeoutMs { get; set; }
+        public bool LongRunning { get; set; }
+        public bool RequiresRestart { get; set; }
+        public FixDef() { Risk = "seguro"; }
     }
 
     /// <summary>
@@ -299,7 +316,7 @@ namespace DallaTo.Services.SystemTools
         /// <summary>
         /// Started stays false on a failure built here.
         /// </summary>
-        public static ProgramActionResult Fail(string message, string detail)
+        public static ProgramActionResult Fail(string message, string detail = null)
         {
             return new ProgramActionResult { Ok = false, Message = message, Detail = detail };
         }
@@ -417,6 +434,19 @@ namespace DallaTo.Services.SystemTools
     }
 
     // ================= Startup manager ====================================
+
+    /// <summary>Un elemento tal como lo emite el script de listado (ConvertTo-Json).</summary>
+    public class StartupItemDto
+    {
+        public string Name { get; set; }
+        public string Command { get; set; }
+        public string Source { get; set; }
+        public string Location { get; set; }
+        public string ValueName { get; set; }
+        public string Kind { get; set; }
+        public bool Enabled { get; set; }
+        public bool Running { get; set; }
+    }
 
     public class StartupItemVm : VmBase
     {
