@@ -59,6 +59,10 @@ namespace DallaTo
             // gpu (#6)
 
             // system tools (#5)
+            Register("startup", "Inicio y apps", "power", "Sistema", () => new DallaTo.Views.SysTools.StartupPage());
+            Register("programs", "Programas", "download", "Sistema", () => new DallaTo.Views.SysTools.ProgramsPage());
+            Register("fixes", "Arreglos", "wrench", "Sistema", () => new DallaTo.Views.SysTools.FixesPage());
+            Register("cleaner", "Limpieza y reparar", "sparkles", "Sistema", () => new DallaTo.Views.SysTools.CleanerPage());
 
             // diagnostics (#4)
 

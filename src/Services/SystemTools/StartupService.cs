@@ -228,7 +228,7 @@ $items | ConvertTo-Json -Compress
                 if (!WriteApprovalValue(keyPath, item.Dto.ValueName, enabled))
                     return Fail("Windows no permitió cambiar el estado de " + item.Name + ".");
                 Log.Info("Inicio " + (enabled ? "activado: " : "desactivado: ") + item.Name);
-                return new ProcessResult { ExitCode = 0, StdOut = "OK" };
+                return new ProcessResult { ExitCode = 0, Ok = true, StdOut = "OK" };
             }
             catch (Exception ex)
             {
@@ -251,7 +251,7 @@ $items | ConvertTo-Json -Compress
                     if (!RegistryUtil.DeleteValue(item.Dto.Location, item.Dto.ValueName))
                         return Fail("No se pudo quitar el valor del registro (¿permisos?).");
                     Log.Info("Elemento de inicio eliminado: " + item.Name + " (" + item.Dto.Location + ")");
-                    return new ProcessResult { ExitCode = 0, StdOut = "OK" };
+                    return new ProcessResult { ExitCode = 0, Ok = true, StdOut = "OK" };
                 }
 
                 if (item.Kind == "startup-folder")
@@ -264,7 +264,7 @@ $items | ConvertTo-Json -Compress
                         File.Delete(path);
                         Log.Info("Acceso directo de inicio eliminado: " + path);
                     }
-                    return new ProcessResult { ExitCode = 0, StdOut = "OK" };
+                    return new ProcessResult { ExitCode = 0, Ok = true, StdOut = "OK" };
                 }
 
                 if (item.Kind == "task")
@@ -474,6 +474,7 @@ $items | ConvertTo-Json -Compress
                     return new ProcessResult
                     {
                         ExitCode = 0,
+                        Ok = true,
                         StdOut = "Se inició el desinstalador de " + program.Name + ". Seguí los pasos en pantalla y después actualizá la lista."
                     };
                 }
