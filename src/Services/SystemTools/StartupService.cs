@@ -153,9 +153,16 @@ $items | ConvertTo-Json -Compress
                 return result;
             }
 
+            return ParseStartupJson(run.StdOut);
+        }
+
+        /// <summary>Convierte la salida JSON del script de listado en elementos de inicio.</summary>
+        public static List<StartupItemVm> ParseStartupJson(string output)
+        {
+            List<StartupItemVm> result = new List<StartupItemVm>();
             // Empty output means the script found no items, because ConvertTo-Json writes nothing
             // for an empty list. This is not treated as an error.
-            string json = (run.StdOut ?? "").Trim();
+            string json = (output ?? "").Trim();
             if (json.Length == 0) return result;
 
             List<StartupItemDto> dtos;
