@@ -134,8 +134,9 @@ namespace DallaTo.Core
         public int ExitCode { get; set; }
         public string StdOut { get; set; } = "";
         public string StdErr { get; set; } = "";
-        public bool Ok { get; set; }
         public bool TimedOut { get; set; }
+        /// <summary>Termino a tiempo con codigo 0.</summary>
+        public bool Ok { get { return ExitCode == 0 && !TimedOut; } }
         /// <summary>Salida y errores juntos, sin espacios sobrantes.</summary>
         public string Output
         {

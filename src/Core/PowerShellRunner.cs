@@ -72,7 +72,7 @@ namespace DallaTo.Core
                 catch (Exception ex)
                 {
                     Log.Warn("No se pudo iniciar " + file + ": " + ex.Message);
-                    return new ProcessResult { ExitCode = -1, Ok = false, StdErr = "No se pudo iniciar " + file + ": " + ex.Message };
+                    return new ProcessResult { ExitCode = -1, StdErr = "No se pudo iniciar " + file + ": " + ex.Message };
                 }
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
@@ -86,11 +86,11 @@ namespace DallaTo.Core
                     if (first == cancelled) throw new OperationCanceledException(ct);
                     Log.Warn("Tiempo agotado: " + file);
                     lock (stderr) stderr.AppendLine("Tiempo de espera agotado (" + timeoutMs + " ms).");
-                    return new ProcessResult { ExitCode = -1, Ok = false, TimedOut = true, StdOut = stdout.ToString(), StdErr = stderr.ToString() };
+                    return new ProcessResult { ExitCode = -1, TimedOut = true, StdOut = stdout.ToString(), StdErr = stderr.ToString() };
                 }
                 proc.WaitForExit(); // vacia la salida redirigida
                 int code = proc.ExitCode;
-                return new ProcessResult { ExitCode = code, Ok = code == 0, StdOut = stdout.ToString(), StdErr = stderr.ToString() };
+                return new ProcessResult { ExitCode = code, StdOut = stdout.ToString(), StdErr = stderr.ToString() };
             }
         }
 

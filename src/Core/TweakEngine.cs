@@ -352,7 +352,7 @@ namespace DallaTo.Core
                 "Set-ItemProperty -Path $freq -Name 'SystemRestorePointCreationFrequency' -Type DWord -Value 0 -Force;" +
                 "try { Checkpoint-Computer -Description '" + desc + "' -RestorePointType MODIFY_SETTINGS -ErrorAction Stop; 'OK' } catch { 'ERROR: ' + $_.Exception.Message }",
                 300000, ct).ConfigureAwait(false);
-            if (r.Ok && r.Output.Contains("ERROR: ")) r.Ok = false;
+            if (r.Ok && r.Output.Contains("ERROR: ")) r.ExitCode = 1;
             Log.Info("Punto de restauracion: " + r.Output);
             return r;
         }
