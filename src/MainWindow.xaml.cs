@@ -20,7 +20,7 @@ namespace DallaTo
         {
             public string Label, Icon, Group;
             public Func<PageBase> Create;
-            public Action<string> TakeArgument;
+            public Action<PageBase, string> TakeArgument;
             public PageBase Instance;
             public Button Button;
         }
@@ -55,10 +55,9 @@ namespace DallaTo
         private void RegisterPages()
         {
             // tweaks (#3)
-            Views.Tweaks.TweaksPage tweaks = null;
             Register("optimizeall", "Optimizar todo", "zap", "Optimizar", () => new Views.Tweaks.OptimizeAllPage());
-            Register("tweaks", "Optimizaciones", "sliders-horizontal", "Optimizar", () => tweaks ?? (tweaks = new Views.Tweaks.TweaksPage()),
-                q => (tweaks ?? (tweaks = new Views.Tweaks.TweaksPage())).ApplyExternalSearch(q));
+            Register("tweaks", "Optimizaciones", "sliders-horizontal", "Optimizar", () => new Views.Tweaks.TweaksPage(),
+                (page, query) => ((Views.Tweaks.TweaksPage)page).ApplyExternalSearch(query));
             Register("backups", "Backups y deshacer", "rotate-ccw", "Optimizar", () => new Views.Tweaks.BackupPage());
 
             // gpu (#6)
@@ -72,7 +71,8 @@ namespace DallaTo
 
             // diagnostics (#4)
             Register("diagnose", "Sistema", "stethoscope", "Diagnostico", () => new Views.Diagnostics.SystemPage());
-            Register("tests", "Pruebas", "flask-conical", "Diagnostico", () => new Views.Diagnostics.TestsPage(), Views.Diagnostics.TestsPage.OpenOnNextNavigate);
+            Register("tests", "Pruebas", "flask-conical", "Diagnostico", () => new Views.Diagnostics.TestsPage(),
+                (page, testId) => Views.Diagnostics.TestsPage.OpenOnNextNavigate(testId));
 
             // games (#7)
             Register("games", "Juegos", "crosshair", "Juegos", () => new DallaTo.Views.Games.GamesPage());
@@ -88,7 +88,7 @@ namespace DallaTo
             _aliases["settings"] = "customize";
         }
 
-        private void Register(string key, string label, string icon, string group, Func<PageBase> create, Action<string> takeArgument = null)
+        private void Register(string key, string label, string icon, string group, Func<PageBase> create, Action<PageBase, string> takeArgument = null)
         {
             _pages[key] = new PageEntry { Label = label, Icon = icon, Group = group, Create = create, TakeArgument = takeArgument };
         }
@@ -147,9 +147,9 @@ namespace DallaTo
             }
             try
             {
-                if (argument != null && entry.TakeArgument != null) entry.TakeArgument(argument);
                 if (_current != null && _current.Instance != null) _current.Instance.OnNavigatedFrom();
                 if (entry.Instance == null) entry.Instance = entry.Create();
+                if (argument != null && entry.TakeArgument != null) entry.TakeArgument(entry.Instance, argument);
                 foreach (var e in _pages.Values)
                 {
                     if (e.Button == null) continue;
