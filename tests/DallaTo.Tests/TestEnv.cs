@@ -11,7 +11,8 @@ namespace DallaTo.Tests
     /// </summary>
     public sealed class TestEnv : IDisposable
     {
-        private static readonly string Base = Path.Combine(Path.GetTempPath(), "dallato-tests");
+        /// <summary>The folder test.runsettings puts HOME and TMPDIR in.</summary>
+        private static readonly string Base = Path.GetDirectoryName(Environment.GetEnvironmentVariable("HOME").TrimEnd('/'));
         public static readonly string Root = Path.Combine(Base, "run-" + System.Diagnostics.Process.GetCurrentProcess().Id);
 
         static TestEnv()
@@ -29,7 +30,8 @@ namespace DallaTo.Tests
             try
             {
                 Directory.Delete(Root, true);
-                // HOME (test.runsettings) is shared by runs that overlap; the last one out removes it.
+                // HOME and TMPDIR (test.runsettings) are shared by runs that overlap; the last one
+                // out removes them.
                 if (Directory.GetDirectories(Base, "run-*").Length == 0) Directory.Delete(Base, true);
             }
             catch { }
