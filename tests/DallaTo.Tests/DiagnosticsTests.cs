@@ -55,6 +55,27 @@ namespace DallaTo.Tests
         }
 
         [Fact]
+        public void SystemReadingKeepsGoingWhenWmiAndTheScreenCannotBeRead()
+        {
+            // Bajo Mono no hay WMI ni user32: cada consulta falla sola y la ficha sale igual.
+            var snap = SystemInfoService.CollectAsync().Result;
+
+            Assert.Same(snap, SystemInfoService.Current);
+            Assert.Equal(Environment.MachineName, snap.PcName);
+            Assert.False(SystemInfoService.TryGetRefreshRate(null, out int hz));
+        }
+
+        [Fact]
+        public void MicrophoneThatCannotOpenReportsWhyInsteadOfThrowing()
+        {
+            using (var mic = new MicLevelService())
+            {
+                Assert.False(mic.Start());
+                Assert.False(string.IsNullOrEmpty(mic.ErrorMessage));
+            }
+        }
+
+        [Fact]
         public void PingToLoopbackAnswersWithNoLoss()
         {
             var result = PingTestService.ProbeAsync(new PingServer { Id = "local", Name = "Local", Region = "Equipo", Host = "127.0.0.1" }, 3).Result;

@@ -98,7 +98,7 @@ public class TestsPage : PageBase, IComponentConnector
 	{
 		string value = ParseArgument("--test") ?? Environment.GetEnvironmentVariable("OBROREN_TEST") ?? _pendingTest;
 		_pendingTest = null;
-		_autoStart = ParseArgument("--auto") != null || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBROREN_TEST_AUTO"));
+		_autoStart = Array.Exists(Environment.GetCommandLineArgs(), (string a) => string.Equals(a, "--auto", StringComparison.OrdinalIgnoreCase)) || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBROREN_TEST_AUTO"));
 		if (!_loaded)
 		{
 			BuildHub();
