@@ -69,17 +69,17 @@ namespace DallaTo.Core
             if (Interlocked.Exchange(ref _sampling, 1) == 1) return;
             try
             {
-                if (_cpu == null) _cpu = TryCounter("Processor", "% Processor Time", "_Total");
-                if (_disk == null) _disk = TryCounter("PhysicalDisk", "% Disk Time", "_Total");
-                // Las instancias de "GPU Engine" nacen y mueren con los procesos: se releen cada 10 s.
-                if (_ticks++ % 10 == 0) RefreshGpuCounters();
-
                 var s = new LiveStats
                 {
                     Cpu = Clamp(Next(_cpu)),
                     DiskPercent = Clamp(Next(_disk)),
                     Gpu = Clamp(_gpu.Sum(c => Next(c)))
                 };
+                // Los contadores nuevos se leen desde la muestra siguiente: dos lecturas seguidas dan 0.
+                if (_cpu == null) _cpu = TryCounter("Processor", "% Processor Time", "_Total");
+                if (_disk == null) _disk = TryCounter("PhysicalDisk", "% Disk Time", "_Total");
+                // Las instancias de "GPU Engine" nacen y mueren con los procesos: se releen cada 10 s.
+                if (_ticks++ % 10 == 0) RefreshGpuCounters();
                 var mem = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf(typeof(MEMORYSTATUSEX)) };
                 if (GlobalMemoryStatusEx(ref mem) && mem.ullTotalPhys > 0)
                 {

@@ -43,17 +43,42 @@ namespace DallaTo.Tests
         }
 
         [Fact]
+        public async Task RevertRestoresEachValueKindItBackedUp()
+        {
+            RegistryUtil.SetValue(Key, "Q", "qword", "0x100000000");
+            RegistryUtil.SetValue(Key, "E", "expandstring", "%TEMP%\\x");
+            RegistryUtil.SetValue(Key, "M", "multistring", "a\nb");
+            RegistryUtil.SetValue(Key, "B", "binary", "01 ff");
+            var tweak = new TweakDef
+            {
+                Id = "test-kinds", Name = "Tipos",
+                Apply = new List<TweakOp> { Set(Key, "Q", "string", "1"), Set(Key, "E", "string", "1"), Set(Key, "M", "string", "1"), Set(Key, "B", "string", "1") }
+            };
+
+            Assert.True((await TweakEngine.ApplyAsync(tweak)).Ok);
+            Assert.True((await TweakEngine.RevertAsync(tweak)).Ok);
+
+            Assert.Equal(0x100000000L, RegistryUtil.ReadValue(Key, "Q"));
+            var e = RegistryUtil.Snapshot(Key, "E");
+            Assert.Equal("ExpandString %TEMP%\\x", e.Kind + " " + e.Value);
+            Assert.Equal(new[] { "a", "b" }, RegistryUtil.ReadValue(Key, "M"));
+            Assert.Equal(new byte[] { 1, 255 }, RegistryUtil.ReadValue(Key, "B"));
+            foreach (var name in new[] { "Q", "E", "M", "B" }) RegistryUtil.DeleteValue(Key, name);
+        }
+
+        [Fact]
         public async Task AFailingOpStopsTheApplyAndLeavesTheTweakUnapplied()
         {
             var tweak = new TweakDef
             {
                 Id = "test-fail", Name = "Falla",
-                Apply = new List<TweakOp> { Set(Key, "First", "dword", "1"), Set(@"HKXX\Nada", "X", "dword", "1"), Set(Key, "Third", "dword", "1") }
+                Apply = new List<TweakOp> { Set(Key, "First", "dword", "1"), new TweakOp { T = "cmd", File = "no-existe.exe" }, Set(Key, "Third", "dword", "1") }
             };
 
             var result = await TweakEngine.ApplyAsync(tweak);
 
             Assert.False(result.Ok);
+            Assert.Contains("no-existe.exe", result.Detail);
             Assert.Equal(1, RegistryUtil.ReadValue(Key, "First"));
             Assert.Null(RegistryUtil.ReadValue(Key, "Third"));
             Assert.False(AppState.Instance.IsApplied("test-fail"));
