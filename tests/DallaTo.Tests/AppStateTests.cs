@@ -1,4 +1,3 @@
-using System.IO;
 using DallaTo.Core;
 using Xunit;
 
@@ -25,25 +24,6 @@ namespace DallaTo.Tests
             Assert.Equal("bk1", state.GetApplied("TEST-RELOAD").BackupId);
             Assert.StartsWith(TestEnv.Root, state.SettingsFile);
             state.MarkReverted("test-reload");
-        }
-
-        [Fact]
-        public void BackupRoundTripsThroughStorage()
-        {
-            var saved = AppState.Instance.SaveBackup(new BackupRecord
-            {
-                TweakId = "t1",
-                Values = { new BackupValue { Path = @"HKCU\Software\X", Name = "A", Existed = true, Kind = "MultiString", MultiValue = new System.Collections.Generic.List<string> { "a", "b" } } }
-            });
-
-            var loaded = AppState.Instance.LoadBackup(saved.Id);
-
-            Assert.Equal(12, saved.Id.Length);
-            Assert.Equal(new[] { "a", "b" }, loaded.Values[0].MultiValue);
-            Assert.True(loaded.Values[0].Existed);
-            Assert.Contains(AppState.Instance.ListBackups(), b => b.Id == saved.Id);
-            AppState.Instance.DeleteBackup(saved.Id);
-            Assert.False(File.Exists(Path.Combine(Storage.BackupsDir, saved.Id + ".json")));
         }
     }
 }

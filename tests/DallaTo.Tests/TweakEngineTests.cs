@@ -33,6 +33,7 @@ namespace DallaTo.Tests
             var backup = AppState.Instance.LoadBackup(AppState.Instance.GetApplied("test-apply").BackupId);
             Assert.Equal("5", backup.Values.Find(v => v.Name == "Old").Value);
             Assert.False(backup.Values.Find(v => v.Name == "New").Existed);
+            Assert.Contains(AppState.Instance.ListBackups(), b => b.Id == backup.Id);
 
             var reverted = await TweakEngine.RevertAsync(tweak);
 
