@@ -51,9 +51,6 @@ namespace DallaTo.Services.SystemTools
             new CleanCategoryDef { Id = "error-reports", Name = "Reportes de errores", Icon = "file-text",
                 Description = "Reportes y volcados de fallos viejos.",
                 Paths = { @"%ProgramData%\Microsoft\Windows\WER\ReportArchive", @"%ProgramData%\Microsoft\Windows\WER\ReportQueue", @"%LOCALAPPDATA%\CrashDumps" } },
-            new CleanCategoryDef { Id = "shader-cache", Name = "Caché de sombreadores", Icon = "gamepad-2", NeedsClosed = "Juegos",
-                Description = "Sombreadores compilados de DirectX y del driver; se regeneran al jugar.",
-                Paths = { @"%LOCALAPPDATA%\D3DSCache", @"%LOCALAPPDATA%\NVIDIA\DXCache", @"%LOCALAPPDATA%\AMD\DxCache" } },
             new CleanCategoryDef { Id = "recycle-bin", Name = "Papelera de reciclaje", Icon = "trash-2", Filter = "$*",
                 Description = "Lo que borraste; no se puede recuperar después.", Paths = RecycleBinPaths() }
         };
@@ -99,25 +96,26 @@ namespace DallaTo.Services.SystemTools
         }
 
         /// <summary>
-        /// Vacía las categorías pedidas. Lo que no se puede borrar (en uso, sin permiso) o una
-        /// carpeta que falta queda en Detail; el resultado falla solo si no se liberó nada.
+        /// Vacía las categorías pedidas. Lo que no se puede borrar (en uso, sin permiso) y las
+        /// carpetas que faltan quedan en Detail; el resultado falla solo si no se pudo borrar nada.
         /// </summary>
         public static Task<CleanResult> CleanAsync(List<string> ids, IProgress<string> progress)
         {
             return Task.Run(() =>
             {
                 var problems = new List<string>();
+                var missing = new List<string>();
                 var after = new Dictionary<string, long>();
                 long freed = 0;
                 foreach (CleanCategoryDef c in Categories.Where(x => ids != null && ids.Contains(x.Id)))
                 {
                     if (progress != null) progress.Report("Limpiando " + c.Name + "...");
-                    freed += Walk(c, true, problems);
+                    freed += Walk(c, true, problems, missing);
                     after[c.Id] = Walk(c, false, null);
                 }
 
-                string detail = string.Join(Environment.NewLine, problems);
-                if (problems.Count > 0) Log.Warn("Limpieza con avisos: " + detail);
+                string detail = string.Join(Environment.NewLine, problems.Concat(missing));
+                if (detail.Length > 0) Log.Warn("Limpieza con avisos: " + detail);
                 if (freed == 0 && problems.Count > 0)
                     return new CleanResult { Ok = false, Categories = after.Count, SizesAfter = after, Detail = detail, Message = "No se pudo borrar nada: " + problems[0] };
                 string msg = "Se liberaron " + Ui.FormatBytes(freed) + " en " + after.Count + " categoría(s)."
@@ -127,7 +125,7 @@ namespace DallaTo.Services.SystemTools
         }
 
         /// <summary>Mide (o con delete, borra y devuelve lo borrado) las entradas de la categoría.</summary>
-        private static long Walk(CleanCategoryDef c, bool delete, List<string> problems)
+        private static long Walk(CleanCategoryDef c, bool delete, List<string> problems, List<string> missing = null)
         {
             long total = 0;
             foreach (string raw in c.Paths)
@@ -135,7 +133,7 @@ namespace DallaTo.Services.SystemTools
                 string dir = Environment.ExpandEnvironmentVariables(raw ?? "");
                 if (!Path.IsPathRooted(dir) || !Directory.Exists(dir))
                 {
-                    if (problems != null) problems.Add(c.Name + ": no existe la carpeta " + dir);
+                    if (missing != null) missing.Add(c.Name + ": no existe la carpeta " + dir);
                     continue;
                 }
                 string[] entries;

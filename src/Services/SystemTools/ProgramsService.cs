@@ -70,6 +70,7 @@ namespace DallaTo.Services.SystemTools
 
                 Report(progress, "resolviendo", 0, "Buscando el instalador oficial...");
                 var candidates = await ResolveCandidatesAsync(def, ct).ConfigureAwait(false);
+                ct.ThrowIfCancellationRequested();
                 if (candidates.Count == 0)
                 {
                     PowerShellRunner.OpenUrl(def.PageUrl);
@@ -355,6 +356,7 @@ namespace DallaTo.Services.SystemTools
                 {
                     client.DownloadFileAsync(new Uri(url), destination);
                     var done = await Task.WhenAny(tcs.Task, Task.Delay(600000, ct)).ConfigureAwait(false);
+                    ct.ThrowIfCancellationRequested();
                     if (done != tcs.Task)
                     {
                         try { client.CancelAsync(); } catch { }
