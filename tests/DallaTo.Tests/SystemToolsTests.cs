@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using DallaTo.Core;
 using DallaTo.Services.SystemTools;
@@ -41,7 +42,7 @@ namespace DallaTo.Tests
             File.WriteAllBytes(Path.Combine(thumbs, "thumbcache_1.db"), new byte[40]);
             var defs = new[]
             {
-                new CleanCategoryDef { Id = "t-a", Name = "A", Paths = { a } },
+                new CleanCategoryDef { Id = "t-a", Name = "A", Paths = { a, Path.Combine(TestEnv.Root, "cleaner", "falta") } },
                 new CleanCategoryDef { Id = "t-b", Name = "B", Paths = { b } },
                 new CleanCategoryDef { Id = "t-thumbs", Name = "Miniaturas", Filter = "thumbcache_*.db", Paths = { thumbs } }
             };
@@ -57,6 +58,7 @@ namespace DallaTo.Tests
             Assert.Equal(30, scan["t-b"]);
             Assert.Equal(40, scan["t-thumbs"]);
             Assert.True(r.Ok, r.Message);
+            Assert.DoesNotContain("en uso", r.Message); // una carpeta que falta no es un archivo en uso
             Assert.Equal(210, r.FreedBytes);
             Assert.Equal(0, r.SizesAfter["t-a"]);
             Assert.False(r.SizesAfter.ContainsKey("t-b"));
@@ -81,6 +83,25 @@ namespace DallaTo.Tests
         }
 
         [Fact]
+        public async Task RepairAndScheduleWithoutWindowsToolsFailWithoutThrowing()
+        {
+            string keep = MakeDir("o'neil", 1);
+            var defs = new[] { new CleanCategoryDef { Id = "t-sched", Name = "S", Paths = { keep } }, new CleanCategoryDef { Id = "t-other", Name = "O", Paths = { "/no-elegida" } } };
+
+            ProcessResult r = await WithCategories(defs, () => CleanerService.ApplyScheduleAsync("semanal", new List<string> { "t-sched" }));
+            string script = File.ReadAllText(Path.Combine(CleanerService.SystemToolsDir, "limpieza-programada.ps1"));
+            RepairResult repair = await CleanerService.RunRepairAsync(null, CancellationToken.None);
+            RepairResult cancelled = await CleanerService.RunRepairAsync(null, new CancellationToken(true));
+
+            Assert.False(r.Ok); // no hay schtasks.exe bajo Mono
+            Assert.Contains("-LiteralPath '" + keep.Replace("'", "''") + "'", script);
+            Assert.DoesNotContain("/no-elegida", script);
+            Assert.False((await CleanerService.GetScheduleStatusAsync()).Active);
+            Assert.False(repair.Ok || repair.Cancelled);
+            Assert.True(cancelled.Cancelled);
+        }
+
+        [Fact]
         public async Task FixLookupsAndAFixThatCannotRunFails()
         {
             Assert.Equal("fix-audio", FixService.Get("FIX-AUDIO").Id);
@@ -99,22 +120,46 @@ namespace DallaTo.Tests
         }
 
         [Fact]
-        public void DetectFindsACatalogProgramInTheInstalledList()
+        public async Task InstalledProgramsAreReadFromTheRegistryAndDetected()
         {
-            ProgramDef epic = ProgramsService.Programs.First(p => p.Id == "epic-games");
-            var installed = new List<InstalledProgram>
-            {
-                new InstalledProgram { Name = "" },
-                new InstalledProgram { Name = "EPIC GAMES Launcher Prerequisites", Version = "1.0" },
-                new InstalledProgram { Name = "Epic Games Launcher", Version = "1.3.80" }
-            };
+            const string uninstall = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\";
+            RegistryUtil.SetValue(uninstall + "DallaToEpic", "DisplayName", "string", "Epic Games Launcher");
+            RegistryUtil.SetValue(uninstall + "DallaToEpic", "DisplayVersion", "string", "1.3.80");
+            RegistryUtil.SetValue(uninstall + "DallaToEpic", "UninstallString", "string", "C:\\epic\\desinstalar.exe");
+            // Un componente del sistema no cuenta, aunque se llame igual y vaya primero.
+            RegistryUtil.SetValue(uninstall + "DallaToEpicSys", "DisplayName", "string", "Epic Games Anti-Cheat");
+            RegistryUtil.SetValue(uninstall + "DallaToEpicSys", "UninstallString", "string", "x.exe");
+            RegistryUtil.SetValue(uninstall + "DallaToEpicSys", "SystemComponent", "dword", "1");
 
-            ProgramDetection found = ProgramsService.Detect(epic, installed);
-            ProgramDetection absent = ProgramsService.Detect(epic, installed.Take(1).ToList());
+            List<InstalledProgram> installed = await ProgramsService.ListInstalledAsync();
+            ProgramDetection epic = ProgramsService.Detect(ProgramsService.Programs.First(p => p.Id == "epic-games"), installed);
+            ProgramDetection lasso = ProgramsService.Detect(ProgramsService.Programs.First(p => p.Id == "process-lasso"), installed);
 
-            Assert.True(found.Installed);
-            Assert.Equal("1.0", found.Version);
-            Assert.False(absent.Installed);
+            Assert.True(epic.Installed);
+            Assert.Equal("1.3.80", epic.Version);
+            Assert.False(lasso.Installed);
+        }
+
+        [Fact]
+        public async Task LeftoversOfAProgramAreFoundOutsideItsInstallFolderAndDeleted()
+        {
+            string local = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+            string install = Path.Combine(local, "Qwzxlftv");
+            string cache = Path.Combine(local, "Qwzxlftv Cache");
+            Directory.CreateDirectory(install);
+            Directory.CreateDirectory(cache);
+            File.WriteAllBytes(Path.Combine(cache, "c.bin"), new byte[10]);
+            var program = new InstalledProgram { Name = "Qwzxlftv", InstallLocation = install };
+
+            List<LeftoverItemVm> found = await StartupService.ScanLeftoversAsync(program, null, CancellationToken.None);
+            LeftoverItemVm left = found.Single();
+            bool deleted = await StartupService.DeleteLeftoverAsync(left);
+
+            Assert.Equal(cache, left.Path);
+            Assert.Equal(10, left.SizeBytes);
+            Assert.True(deleted);
+            Assert.False(Directory.Exists(cache));
+            Assert.True(Directory.Exists(install));
         }
 
         [Fact]
