@@ -22,10 +22,11 @@ namespace DallaTo.Core
             string file = Path.Combine(Storage.TempDir, "ps_" + Guid.NewGuid().ToString("N") + ".ps1");
             try
             {
-                File.WriteAllText(file, script ?? "", new UTF8Encoding(true));
-                return await RunCommandAsync("powershell.exe",
-                    new List<string> { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File", file },
-                    timeoutMs, ct).ConfigureAwait(false);
+                // The script's output is sent as UTF-8, so accented text arrives intact.
+                File.WriteAllText(file, "[Console]::OutputEncoding = [System.Text.Encoding]::UTF8\r\n" + (script ?? ""), new UTF8Encoding(true));
+                return await RunProcessAsync("powershell.exe",
+                    JoinArgs(new List<string> { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File", file }),
+                    Encoding.UTF8, timeoutMs, ct).ConfigureAwait(false);
             }
             finally
             {
@@ -36,16 +37,26 @@ namespace DallaTo.Core
         /// <summary>Ejecuta una linea de comandos a traves de cmd.exe /c.</summary>
         public static Task<ProcessResult> RunRawAsync(string command, int timeoutMs = 240000, CancellationToken ct = default(CancellationToken))
         {
-            return RunProcessAsync("cmd.exe", "/c " + command, timeoutMs, ct);
+            return RunProcessAsync("cmd.exe", "/c " + command, ConsoleEncoding, timeoutMs, ct);
         }
 
         /// <summary>Ejecuta un programa con sus argumentos (cada uno entrecomillado si hace falta).</summary>
         public static Task<ProcessResult> RunCommandAsync(string file, List<string> args, int timeoutMs = 240000, CancellationToken ct = default(CancellationToken))
         {
-            return RunProcessAsync(file, JoinArgs(args), timeoutMs, ct);
+            return RunProcessAsync(file, JoinArgs(args), ConsoleEncoding, timeoutMs, ct);
         }
 
-        private static async Task<ProcessResult> RunProcessAsync(string file, string arguments, int timeoutMs, CancellationToken ct)
+        /// <summary>Console programs write in the OEM code page (850 on a Spanish Windows).</summary>
+        private static Encoding ConsoleEncoding
+        {
+            get
+            {
+                try { return Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage); }
+                catch { return Encoding.UTF8; }
+            }
+        }
+
+        private static async Task<ProcessResult> RunProcessAsync(string file, string arguments, Encoding encoding, int timeoutMs, CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
             var psi = new ProcessStartInfo(file ?? "", arguments ?? "")
@@ -54,8 +65,8 @@ namespace DallaTo.Core
                 CreateNoWindow = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8,
-                StandardErrorEncoding = Encoding.UTF8
+                StandardOutputEncoding = encoding,
+                StandardErrorEncoding = encoding
             };
             var stdout = new StringBuilder();
             var stderr = new StringBuilder();
