@@ -13,6 +13,7 @@ namespace DallaTo.Tests
     public class GameModeTests
     {
         const string SteamKey = @"HKCU\Software\Valve\Steam";
+        const string BnetKey = @"HKLM\SOFTWARE\Blizzard Entertainment\Hearthstone";
 
         static void Write(string path, string text)
         {
@@ -39,17 +40,22 @@ namespace DallaTo.Tests
                 Write("Biblioteca/steamapps/appmanifest_730.acf", "\"AppState\" { \"name\" \"Otro Juego\" \"installdir\" \"Otro\" }");
                 Write("Biblioteca/steamapps/common/Otro/otro.exe", "x");
                 RegistryUtil.SetValue(SteamKey, "SteamPath", "string", "Steam");
+                // Battle.net: la carpeta sale del registro (entre comillas) y el exe de su lista.
+                Write("Hearthstone/Hearthstone.exe", "x");
+                RegistryUtil.SetValue(BnetKey, "InstallPath", "string", "\"" + Path.Combine(root, "Hearthstone") + "\"");
 
                 LibraryScanResult scan = GameLibraryDetector.Scan();
 
-                Assert.Equal(new[] { "steam-440", "steam-730" }, scan.Games.Select(g => g.Id).ToArray());
-                Assert.Equal("MiJuego.exe", scan.Games[0].ExeName);
-                Assert.Equal("Steam", scan.Games[1].Source);
-                Assert.Equal(new[] { "Steam", "Biblioteca" }, scan.Libraries.Select(l => l.Path).ToArray());
+                Assert.Equal(new[] { "bnet-hearthstone", "steam-440", "steam-730" }, scan.Games.Select(g => g.Id).ToArray());
+                Assert.Equal("Hearthstone.exe", scan.Games[0].ExeName);
+                Assert.Equal("MiJuego.exe", scan.Games[1].ExeName);
+                Assert.Equal("Steam", scan.Games[2].Source);
+                Assert.Equal(new[] { "Steam", "Biblioteca", "Registro de Blizzard" }, scan.Libraries.Select(l => l.Path).ToArray());
             }
             finally
             {
                 RegistryUtil.DeleteValue(SteamKey, "SteamPath");
+                RegistryUtil.DeleteValue(BnetKey, "InstallPath");
                 Environment.CurrentDirectory = cwd;
             }
         }

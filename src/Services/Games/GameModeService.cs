@@ -273,6 +273,8 @@ namespace DallaTo.Services.Games
             try
             {
                 Load();
+                // Una prueba manual dura hasta "Detener sesion": el vigilante no la cierra.
+                if (IsTestSession) return;
                 if (!Enabled)
                 {
                     if (ActiveGame != null) await EndSessionAsync(false);

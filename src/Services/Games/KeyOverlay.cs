@@ -186,7 +186,6 @@ namespace DallaTo.Services.Games
                 if (_topmost == null) _topmost = OverlayWindowHelper.StartTopmostTimer(this);
                 if (_hotkey == null)
                     _hotkey = GlobalHotkey.Attach(this, ModifierKeys.Control | ModifierKeys.Alt, Key.K, delegate { KeyOverlay.Toggle(true); }, "Ctrl + Alt + K (teclas)");
-                _poll.Start();
             }
             catch (Exception ex)
             {
