@@ -65,6 +65,8 @@ namespace DallaTo.Tests
             Assert.StartsWith("Se aplicaron 1", await GameConfigService.ApplyAsync("cs2", new[] { "vsync" }));
             Assert.Contains("\t\"setting.mat_vsync\"\t\t\"0\"\n", File.ReadAllText(cfg));
             await GameConfigService.RestoreAsync("cs2");
+            // HKCU (el HOME de test.runsettings) es compartido entre corridas: no dejar la ruta puesta.
+            RegistryUtil.DeleteValue(@"HKCU\Software\Valve\Steam", "SteamPath");
         }
 
         [Fact]
