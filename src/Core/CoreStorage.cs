@@ -384,6 +384,12 @@ namespace DallaTo.Core
             // becomes (169, 149, 255).
             SetColor("Accent2Color", Ui.ToHex(Lighten(accent, 0.35f)));
             SetColor("AccentDeepColor", Ui.ToHex(accentDeep));
+            // A shared brush in the application resources does not re-read a DynamicResource
+            // colour when it changes, so each theme brush is replaced with one of the new colour.
+            foreach (string name in new[] { "Bg", "BgElevated", "BgSoft", "Card", "CardHover", "Border", "BorderStrong", "Text", "TextSecondary", "TextMuted", "Accent", "Accent2", "AccentDeep" })
+                SetBrush(name + "Brush", name + "Color", 1);
+            SetBrush("TextPrimaryBrush", "TextColor", 1);
+            SetBrush("AccentSoftBrush", "AccentColor", 0.14);
 
             if (save)
             {
@@ -406,6 +412,20 @@ namespace DallaTo.Core
                 // Assigning Color values under these keys replaces the application-level
                 // resources, so anything referencing them dynamically picks up the new theme.
                 Application.Current.Resources[key] = c;
+            }
+            catch (Exception ex)
+            {
+                Log.Warn("Tema: " + key + " " + ex.Message);
+            }
+        }
+
+        private static void SetBrush(string key, string colorKey, double opacity)
+        {
+            try
+            {
+                var brush = new SolidColorBrush((Color)Application.Current.Resources[colorKey]) { Opacity = opacity };
+                brush.Freeze();
+                Application.Current.Resources[key] = brush;
             }
             catch (Exception ex)
             {
