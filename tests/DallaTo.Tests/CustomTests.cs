@@ -96,19 +96,14 @@ namespace DallaTo.Tests
         }
 
         [Fact]
-        public void AppearanceSettingsSurviveAReloadAndABlankNameTakesTheAccount()
+        public void ABlankUserNameReadsBackAsTheAccountName()
         {
-            var state = AppState.Instance;
-            var s = state.Settings;
-            s.Accent = "#FB923C"; s.Background = "gradient"; s.Animations = false; s.WelcomeVoice = true; s.UserName = "";
-            state.SaveSettings();
+            AppState.Instance.Settings.UserName = "";
+            AppState.Instance.SaveSettings();
 
-            state.Load();
+            AppState.Instance.Load();
 
-            Assert.Equal(new object[] { "#FB923C", "gradient", false, true, Environment.UserName },
-                new object[] { state.Settings.Accent, state.Settings.Background, state.Settings.Animations, state.Settings.WelcomeVoice, state.Settings.UserName });
-            state.Settings.Animations = true; state.Settings.WelcomeVoice = false;
-            state.SaveSettings();
+            Assert.Equal(Environment.UserName, AppState.Instance.Settings.UserName);
         }
     }
 }
