@@ -353,6 +353,8 @@ namespace DallaTo.Views.Custom
                 // This must run after ApplyAccent, because UpdateThemeSelection reads the new
                 // accent from settings to colour the selected card's border.
                 UpdateThemeSelection();   // los bordes de tarjeta de tema usan el acento
+                BuildBackgroundCards();   // las vistas previas de fondo y su borde tambien
+                UpdateBackgroundSelection();
                 ToastSuccess("Color de acento aplicado: " + hex.ToUpperInvariant());
             }
             catch (Exception ex)
