@@ -76,6 +76,9 @@ namespace DallaTo.Tests
             var fps = AssistantEngine.Respond("mas fps");
             Assert.Contains("optimizeall", fps.Actions.Select(a => a.PageKey));
             Assert.All(fps.Tweaks, t => Assert.True(t.Risk != "riesgoso" && !AppState.Instance.IsApplied(t.Id)));
+            // Each topic suggests from a catalog category it names, so the catalog must hold it.
+            foreach (var q in new[] { "limpiar disco", "modo juego", "teclado", "nvidia", "privacidad" })
+                Assert.NotEmpty(AssistantEngine.Respond(q).Tweaks);
         }
 
         [Fact]
