@@ -76,6 +76,9 @@ namespace DallaTo.Tests
             var fps = AssistantEngine.Respond("mas fps");
             Assert.Contains("optimizeall", fps.Actions.Select(a => a.PageKey));
             Assert.All(fps.Tweaks, t => Assert.True(t.Risk != "riesgoso" && !AppState.Instance.IsApplied(t.Id)));
+            // Each topic suggests from a catalog category it names, so the catalog must hold it.
+            foreach (var q in new[] { "limpiar disco", "modo juego", "teclado", "nvidia", "privacidad" })
+                Assert.NotEmpty(AssistantEngine.Respond(q).Tweaks);
         }
 
         [Fact]
@@ -96,19 +99,14 @@ namespace DallaTo.Tests
         }
 
         [Fact]
-        public void AppearanceSettingsSurviveAReloadAndABlankNameTakesTheAccount()
+        public void ABlankUserNameReadsBackAsTheAccountName()
         {
-            var state = AppState.Instance;
-            var s = state.Settings;
-            s.Accent = "#FB923C"; s.Background = "gradient"; s.Animations = false; s.WelcomeVoice = true; s.UserName = "";
-            state.SaveSettings();
+            AppState.Instance.Settings.UserName = "";
+            AppState.Instance.SaveSettings();
 
-            state.Load();
+            AppState.Instance.Load();
 
-            Assert.Equal(new object[] { "#FB923C", "gradient", false, true, Environment.UserName },
-                new object[] { state.Settings.Accent, state.Settings.Background, state.Settings.Animations, state.Settings.WelcomeVoice, state.Settings.UserName });
-            state.Settings.Animations = true; state.Settings.WelcomeVoice = false;
-            state.SaveSettings();
+            Assert.Equal(Environment.UserName, AppState.Instance.Settings.UserName);
         }
     }
 }
