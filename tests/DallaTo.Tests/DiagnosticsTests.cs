@@ -156,7 +156,7 @@ namespace DallaTo.Tests
 
             Assert.True(result.Ok, result.Error);
             Assert.True(result.ReadSeconds >= 0);
-            Assert.Empty(Directory.GetFiles(Storage.TempDir, "obroren-diskbench-*"));
+            Assert.Empty(Directory.GetFiles(Storage.TempDir, "*diskbench-*"));
         }
 
         [Fact]

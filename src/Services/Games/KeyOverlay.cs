@@ -59,7 +59,7 @@ namespace DallaTo.Services.Games
             WindowStartupLocation = WindowStartupLocation.Manual;
             Focusable = false;
             IsHitTestVisible = false;
-            Title = "Obroren Teclas";
+            Title = "DallaTo Teclas";
             ApplyConfig(_config);
 
             // ~30 lecturas por segundo alcanzan para ver cada pulsacion; solo corre mientras se ve.
