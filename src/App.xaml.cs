@@ -44,7 +44,8 @@ namespace DallaTo
             {
                 Log.Info("=== DallaTo iniciando ===");
                 // Runs before I18n.Init, so pruning happens before the saved language is applied.
-                AppState.Instance.PruneBackups(30);
+                // The days to keep come from Ajustes.
+                AppState.Instance.PruneBackups(DallaTo.Services.Custom.CustomPrefsService.Current.BackupKeepDays);
                 DallaTo.Core.I18n.Init(AppState.Instance.Settings.Language);
                 DallaTo.Core.ThemeService.Init();
                 // El fondo (degradado/glow) y la voz de bienvenida guardados tambien se aplican al iniciar.

@@ -26,7 +26,6 @@ namespace DallaTo
         }
 
         private readonly Dictionary<string, PageEntry> _pages = new Dictionary<string, PageEntry>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, string> _aliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private PageEntry _current;
 
         public MainWindow()
@@ -84,8 +83,8 @@ namespace DallaTo
             Register("assistant", "Asistente", "bot", "Personal", () => new DallaTo.Views.Custom.AssistantPage());
             Register("customize", "Personalizar", "palette", "Personal", () => new DallaTo.Views.Custom.CustomizePage());
             Register("profile", "Perfil", "user", "Personal", () => new DallaTo.Views.Custom.ProfilePage());
+            Register("settings", "Ajustes", "settings", "Personal", () => new DallaTo.Views.Custom.SettingsPage());
             Register("about", "Acerca de", "info", "Personal", () => new DallaTo.Views.Custom.AboutPage());
-            _aliases["settings"] = "customize";
         }
 
         private void Register(string key, string label, string icon, string group, Func<PageBase> create, Action<PageBase, string> takeArgument = null)
@@ -137,8 +136,6 @@ namespace DallaTo
         public void Navigate(string key, string argument = null)
         {
             if (string.IsNullOrEmpty(key)) return;
-            string target;
-            if (_aliases.TryGetValue(key, out target)) key = target;
             PageEntry entry;
             if (!_pages.TryGetValue(key, out entry))
             {

@@ -99,6 +99,32 @@ namespace DallaTo.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task StartWithWindowsWritesTheRunValueThroughTheLauncher()
+        {
+            // DallaTo.cmd, at the project's root, stands above the test's copy of the program.
+            Assert.True(await StartupService.SetEnabledAsync(true));
+            Assert.True(StartupService.IsEnabled);
+            Assert.Equal("cmd.exe /c \"\"" + StartupService.LauncherPath + "\"\"", StartupService.LegacyRunCommand);
+            Assert.EndsWith("DallaTo.cmd", StartupService.LauncherPath);
+
+            Assert.True(await StartupService.SetEnabledAsync(false));
+            Assert.False(StartupService.IsEnabled);
+            Assert.Null(RegistryUtil.ReadValue(StartupService.RunKey, StartupService.LegacyRunValue));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task UpdateCheckRefusesARepoThatIsNotOwnerSlashRepoAndComparesVersions()
+        {
+            var info = await UpdateService.CheckAsync("solo-un-nombre");
+            Assert.False(info.Ok);
+            Assert.StartsWith("Escribi el repositorio como usuario/repositorio", info.Message);
+
+            Assert.Equal(0, UpdateService.CompareVersions("v2.1", "2.1.0"));
+            Assert.True(UpdateService.CompareVersions("1.10.0", "1.9.9") > 0);
+            Assert.True(UpdateService.CompareVersions("sin version", "1.0.0") < 0);
+        }
+
+        [Fact]
         public void ABlankUserNameReadsBackAsTheAccountName()
         {
             AppState.Instance.Settings.UserName = "";
