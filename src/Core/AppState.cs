@@ -162,8 +162,9 @@ namespace DallaTo.Core
                 foreach (var f in Directory.GetFiles(Storage.BackupsDir, "*.json"))
                 {
                     var fi = new FileInfo(f);
-                    // Age is taken from the file's write time, not CreatedAt; the first error
-                    // stops pruning silently.
+                    // Age is taken from the file's write time, not CreatedAt; the backup of a tweak
+                    // still applied is kept. The first error stops pruning silently.
+                    if (Applied.Any(a => Storage.SafeFileName(a.BackupId) + ".json" == fi.Name)) continue;
                     if ((DateTime.Now - fi.LastWriteTime).TotalDays > keepDays) fi.Delete();
                 }
             }

@@ -161,12 +161,14 @@ namespace DallaTo.Core
             catch (Exception ex) { Log.Warn("Abrir ruta " + path + ": " + ex.Message); }
         }
 
-        /// <summary>Lanza un programa sin esperar a que termine.</summary>
+        /// <summary>
+        /// Lanza un programa sin esperar a que termine; uno dado con ruta completa arranca en su
+        /// carpeta. Si no arranca, la excepcion llega a quien llama.
+        /// </summary>
         public static void RunAndForget(string exe, List<string> args = null)
         {
             if (string.IsNullOrWhiteSpace(exe)) return;
-            try { Process.Start(new ProcessStartInfo(exe, JoinArgs(args)) { UseShellExecute = true }); }
-            catch (Exception ex) { Log.Warn("Ejecutar " + exe + ": " + ex.Message); }
+            Process.Start(new ProcessStartInfo(exe, JoinArgs(args)) { UseShellExecute = true, WorkingDirectory = Path.IsPathRooted(exe) ? Path.GetDirectoryName(exe) : "" });
         }
 
         /// <summary>Reinicia el servicio de audio de Windows para que recargue los dispositivos.</summary>

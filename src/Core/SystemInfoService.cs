@@ -110,13 +110,19 @@ namespace DallaTo.Core
             });
             // Tipo y velocidad del primer modulo. El tipo queda como "Tipo <codigo SMBIOS>", que
             // HardwareFormat.RamTypeName traduce; la velocidad sigue la regla de HardwareProbe.
-            Query("SELECT SMBIOSMemoryType, Speed, ConfiguredClockSpeed FROM Win32_PhysicalMemory", o =>
+            // El total es la suma de Capacity de los modulos: TotalPhysicalMemory descuenta lo
+            // reservado por el firmware y la grafica integrada, y queda solo si la suma es 0.
+            long ramBytes = 0;
+            Query("SELECT SMBIOSMemoryType, Speed, ConfiguredClockSpeed, Capacity FROM Win32_PhysicalMemory", o =>
             {
+                ramBytes += HardwareProbe.ToLong(o["Capacity"]);
+                if (s.RamType != null) return true;
                 s.RamType = "Tipo " + HardwareProbe.ToInt(o["SMBIOSMemoryType"]);
                 int speed = HardwareProbe.ToInt(o["ConfiguredClockSpeed"]);
                 s.RamSpeed = speed > 0 ? speed : HardwareProbe.ToInt(o["Speed"]);
-                return false;
+                return true;
             });
+            if (ramBytes > 0) s.RamTotalGb = Math.Round(ramBytes / (1024.0 * 1024 * 1024), 1);
 
             Query("SELECT Manufacturer, Product FROM Win32_BaseBoard", o =>
             {

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using DallaTo.Core;
 using Xunit;
 
@@ -24,6 +26,23 @@ namespace DallaTo.Tests
             Assert.Equal("bk1", state.GetApplied("TEST-RELOAD").BackupId);
             Assert.StartsWith(TestEnv.Root, state.SettingsFile);
             state.MarkReverted("test-reload");
+        }
+
+        [Fact]
+        public void PruningKeepsAnOldBackupOfAnAppliedTweak()
+        {
+            var state = AppState.Instance;
+            var kept = state.SaveBackup(new BackupRecord { TweakId = "test-prune" });
+            var old = state.SaveBackup(new BackupRecord { TweakId = "test-prune-old" });
+            foreach (var b in new[] { kept, old })
+                File.SetLastWriteTime(Path.Combine(Storage.BackupsDir, b.Id + ".json"), DateTime.Now.AddDays(-31));
+            state.MarkApplied(new TweakDef { Id = "test-prune", Name = "Prueba", Category = "Sistema" }, kept.Id);
+
+            state.PruneBackups(30);
+
+            Assert.NotNull(state.LoadBackup(kept.Id));
+            Assert.Null(state.LoadBackup(old.Id));
+            state.MarkReverted("test-prune");
         }
     }
 }

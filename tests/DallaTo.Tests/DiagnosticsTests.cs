@@ -98,6 +98,7 @@ namespace DallaTo.Tests
             Assert.False(result.Ok);
             Assert.NotNull(result.Error);
             Assert.Equal(4, result.Sent);
+            Assert.Equal(100, result.LossPercent);
             Assert.Equal("cloudflare", PingTestService.Get("CLOUDFLARE").Id);
             Assert.Equal(PingTestService.Servers[0], PingTestService.Get("desconocido"));
         }
@@ -152,10 +153,11 @@ namespace DallaTo.Tests
         [Fact]
         public void DiskBenchmarkMeasuresAndDeletesItsFile()
         {
-            var result = BenchmarkService.RunDiskBenchmarkAsync(48).Result;
+            // 1 MB se lee en menos de 5 ms: la velocidad sale del tiempo medido, no del redondeado.
+            var result = BenchmarkService.RunDiskBenchmarkAsync(1).Result;
 
             Assert.True(result.Ok, result.Error);
-            Assert.True(result.ReadSeconds >= 0);
+            Assert.True(result.ReadMbps > 0);
             Assert.Empty(Directory.GetFiles(Storage.TempDir, "*diskbench-*"));
         }
 

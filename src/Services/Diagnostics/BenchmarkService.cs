@@ -61,10 +61,10 @@ namespace DallaTo.Services.Diagnostics
                         fs.Flush(true);
                     }
                     sw.Stop();
-                    // Seconds are rounded before dividing, so runs under 5 ms read as 0 and report
-                    // 0 MB/s. Example: 48 MB in 0.40 s gives 120 MB/s.
+                    // Speed comes from the measured time; the seconds are rounded only for display.
+                    // Example: 48 MB in 0.40 s gives 120 MB/s.
                     result.WriteSeconds = Math.Round(sw.Elapsed.TotalSeconds, 2);
-                    result.WriteMbps = result.WriteSeconds > 0 ? Math.Round(sizeMb / result.WriteSeconds, 1) : 0;
+                    result.WriteMbps = sw.Elapsed.TotalSeconds > 0 ? Math.Round(sizeMb / sw.Elapsed.TotalSeconds, 1) : 0;
 
                     if (progress != null) progress.Report("Leyendo " + sizeMb + " MB de prueba...");
                     var readBuffer = new byte[1024 * 1024];
@@ -79,7 +79,7 @@ namespace DallaTo.Services.Diagnostics
                     }
                     sw.Stop();
                     result.ReadSeconds = Math.Round(sw.Elapsed.TotalSeconds, 2);
-                    result.ReadMbps = result.ReadSeconds > 0 ? Math.Round((total / 1048576.0) / result.ReadSeconds, 1) : 0;
+                    result.ReadMbps = sw.Elapsed.TotalSeconds > 0 ? Math.Round((total / 1048576.0) / sw.Elapsed.TotalSeconds, 1) : 0;
                 }
                 catch (Exception ex)
                 {

@@ -29,7 +29,6 @@ namespace DallaTo.Services.Diagnostics
         private double _lastSample;
 
         public event Action<MouseRateSample> Sample;
-        public event Action<string> Failed;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct RAWINPUTDEVICE
@@ -57,11 +56,7 @@ namespace DallaTo.Services.Diagnostics
                 _window.AddHook(WndProc);
             }
             if (!Register(RIDEV_INPUTSINK, _window.Handle))
-            {
-                var failed = Failed;
-                if (failed != null) failed("No se pudo leer la entrada del mouse (Raw Input, error " + Marshal.GetLastWin32Error() + ").");
-                return;
-            }
+                throw new InvalidOperationException("No se pudo leer la entrada del mouse (Raw Input, error " + Marshal.GetLastWin32Error() + ").");
             _running = true;
         }
 

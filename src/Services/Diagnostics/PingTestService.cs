@@ -128,6 +128,8 @@ namespace DallaTo.Services.Diagnostics
             catch (Exception ex)
             {
                 result.Error = ex.Message;
+                // Nothing came back, so every packet counts as lost.
+                result.LossPercent = 100;
                 Log.Warn("Ping " + (server?.Host ?? "?") + ": " + ex.Message);
             }
             return result;

@@ -61,7 +61,6 @@ namespace DallaTo.Views.Diagnostics.Tests
                 {
                     _meter = new MouseRateMeter();
                     _meter.Sample += OnSample;
-                    _meter.Failed += msg => { StatusText.Text = msg; };
                 }
                 // The best sample is cleared before the meter restarts, so a rate from an earlier
                 // run cannot be saved again.
