@@ -29,20 +29,25 @@ namespace DallaTo.Tests
         }
 
         [Fact]
-        public void PruningKeepsAnOldBackupOfAnAppliedTweak()
+        public void PruningKeepsBackupsYoungerThanTheSettingAndThoseOfAppliedTweaks()
         {
             var state = AppState.Instance;
+            Services.Custom.CustomPrefsService.Current.BackupKeepDays = 10;
             var kept = state.SaveBackup(new BackupRecord { TweakId = "test-prune" });
             var old = state.SaveBackup(new BackupRecord { TweakId = "test-prune-old" });
-            foreach (var b in new[] { kept, old })
-                File.SetLastWriteTime(Path.Combine(Storage.BackupsDir, b.Id + ".json"), DateTime.Now.AddDays(-31));
+            var young = state.SaveBackup(new BackupRecord { TweakId = "test-prune-young" });
+            foreach (var b in new[] { kept, old, young })
+                File.SetLastWriteTime(Path.Combine(Storage.BackupsDir, b.Id + ".json"), DateTime.Now.AddDays(b == young ? -5 : -12));
             state.MarkApplied(new TweakDef { Id = "test-prune", Name = "Prueba", Category = "Sistema" }, kept.Id);
 
-            state.PruneBackups(30);
+            // App prunes at start with the days kept in Ajustes.
+            state.PruneBackups(Services.Custom.CustomPrefsService.Current.BackupKeepDays);
 
             Assert.NotNull(state.LoadBackup(kept.Id));
+            Assert.NotNull(state.LoadBackup(young.Id));
             Assert.Null(state.LoadBackup(old.Id));
             state.MarkReverted("test-prune");
+            Services.Custom.CustomPrefsService.Reset();
         }
     }
 }
