@@ -170,13 +170,14 @@ namespace DallaTo
 
         private void OnEngineNavigate(string key) { Ui.RunOnUi(() => Navigate(key)); }
 
-        /// <summary>Nombre del usuario (de la configuracion) en el bloque inferior de la barra lateral.</summary>
+        /// <summary>Nombre del usuario (de la configuracion) y color del avatar en el bloque inferior de la barra lateral.</summary>
         public void RefreshUserBlock()
         {
             string name = AppState.Instance.Settings.UserName;
             if (string.IsNullOrWhiteSpace(name)) name = Environment.UserName;
             UserNameText.Text = name;
             UserInitial.Text = name.Substring(0, 1).ToUpperInvariant();
+            UserAvatar.Background = new SolidColorBrush(Ui.ColorFromHex(Services.Custom.CustomPrefsService.Current.AvatarColor, Color.FromRgb(124, 92, 255)));
         }
 
         private void UserBlock_Click(object sender, MouseButtonEventArgs e) { Navigate("profile"); }

@@ -69,6 +69,12 @@ namespace DallaTo.Tests
 
             Assert.Same(detected, svc.AddFromDetection(new DetectedGame { Id = "steam-999", Name = "Mi Juego", ExeName = "mijuego.exe" }));
             Assert.Same(manual, svc.AddManual("/otra/carpeta/OTRO.exe", "Otro"));
+            // Dos juegos detectados sin exe no son el mismo perfil.
+            var alfa = svc.AddFromDetection(new DetectedGame { Id = "epic-alfa", Name = "Alfa", Path = "/juegos/Alfa" });
+            var beta = svc.AddFromDetection(new DetectedGame { Id = "epic-beta", Name = "Beta", Path = "/juegos/Beta" });
+            Assert.Equal("epic-beta", beta.GameId);
+            svc.RemoveProfile(alfa.GameId);
+            svc.RemoveProfile(beta.GameId);
             Assert.Equal("otro", manual.Name);
             Assert.StartsWith("manual-", manual.GameId);
 

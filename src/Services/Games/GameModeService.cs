@@ -141,7 +141,7 @@ namespace DallaTo.Services.Games
         {
             Load();
             var existing = Data.Games.FirstOrDefault(g =>
-                string.Equals(g.ExeName, game.ExeName, StringComparison.OrdinalIgnoreCase) ||
+                (!string.IsNullOrEmpty(game.ExeName) && string.Equals(g.ExeName, game.ExeName, StringComparison.OrdinalIgnoreCase)) ||
                 (string.Equals(g.Name, game.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(g.Path, game.Path, StringComparison.OrdinalIgnoreCase)));
             if (existing != null) return existing;
 
@@ -277,9 +277,9 @@ namespace DallaTo.Services.Games
                 if (IsTestSession) return;
                 if (!Enabled)
                 {
+                    // EndSessionAsync raises Changed itself; an idle tick raises nothing.
                     if (ActiveGame != null) await EndSessionAsync(false);
-                    _running.Clear();
-                    RaiseChanged();
+                    if (_running.Count > 0) { _running.Clear(); RaiseChanged(); }
                     return;
                 }
                 var runningNow = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

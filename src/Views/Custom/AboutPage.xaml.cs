@@ -37,6 +37,9 @@ namespace DallaTo.Views.Custom
                 // of the current settings rather than an older value.
                 AppearanceService.EnsureApplied();
                 Root.Margin = AppearanceService.PageMargin;
+                // Rebuilt on every visit so their brushes come from the current theme.
+                BuildChangelog();
+                BuildCredits();
                 RefreshData();
             }
             catch (Exception ex)

@@ -242,6 +242,7 @@ namespace DallaTo.Views.Games
             // because the rows are new objects on every refresh and the old SelectedItem reference
             // would no longer match any of them.
             var selected = _rows.FirstOrDefault(r => string.Equals(r.Profile.GameId, _selectedGameId, StringComparison.OrdinalIgnoreCase));
+            GamesList.ItemsSource = null;
             GamesList.ItemsSource = _rows;
             GamesEmpty.Visibility = _rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             GamesCountText.Text = _rows.Count + (_rows.Count == 1 ? " juego" : " juegos");
