@@ -53,16 +53,6 @@ namespace DallaTo.Core
             }
         }
 
-        public void Stop()
-        {
-            lock (_gate)
-            {
-                if (_timer == null) return;
-                _timer.Dispose();
-                _timer = null;
-            }
-        }
-
         private void Sample()
         {
             // Un muestreo lento (contadores de GPU) no se pisa con el siguiente.
