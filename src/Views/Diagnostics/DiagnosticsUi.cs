@@ -13,11 +13,7 @@ namespace DallaTo.Views.Diagnostics
     internal static class DiagnosticsUi
     {
         /// <summary>Estilo del tema; null si no existe, y el elemento queda con su aspecto por defecto.</summary>
-        public static Style Res(string key)
-        {
-            try { return Application.Current != null ? Application.Current.TryFindResource(key) as Style : null; }
-            catch { return null; }
-        }
+        public static Style Res(string key) { return Custom.CustomUi.FindStyle(key); }
 
         public static Brush Br(string key, Color fallback)
         {
@@ -47,13 +43,7 @@ namespace DallaTo.Views.Diagnostics
             }
         }
 
-        public static TextBlock Text(string text, string styleKey = "Body")
-        {
-            var tb = new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap };
-            var style = Res(styleKey);
-            if (style != null) tb.Style = style;
-            return tb;
-        }
+        public static TextBlock Text(string text, string styleKey = "Body") { return Custom.CustomUi.Text(text, styleKey); }
 
         /// <summary>Icono de trazo (ver <see cref="IconHelper"/>); un nombre desconocido dibuja "circle".</summary>
         public static Path Icon(string name, Brush stroke, double size = 16)
@@ -171,16 +161,7 @@ namespace DallaTo.Views.Diagnostics
         }
 
         /// <summary>Linea de 1 px; con estilo "Divider" en el tema se usa el suyo.</summary>
-        public static Border Divider()
-        {
-            var border = new Border { Style = Res("Divider") };
-            if (border.Style == null)
-            {
-                border.Height = 1;
-                border.Background = Br("BorderBrush", Color.FromArgb(40, 255, 255, 255));
-            }
-            return border;
-        }
+        public static Border Divider() { return Custom.CustomUi.Divider(); }
 
         /// <summary>Fila etiqueta (izquierda, apagada) / valor (derecha); mono usa la fuente monoespaciada.</summary>
         public static Grid DataRow(string label, string value, string valueStyle = "Body", bool mono = false)
