@@ -106,6 +106,7 @@ namespace DallaTo.Tests
             Assert.True(StartupService.IsEnabled);
             Assert.Equal("cmd.exe /c \"\"" + StartupService.LauncherPath + "\"\"", StartupService.LegacyRunCommand);
             Assert.EndsWith("DallaTo.cmd", StartupService.LauncherPath);
+            Assert.Equal("Registro HKCU Run con el lanzador DallaTo.cmd.", StartupService.StatusDescription);
 
             Assert.True(await StartupService.SetEnabledAsync(false));
             Assert.False(StartupService.IsEnabled);

@@ -294,9 +294,9 @@ namespace DallaTo.Services.Custom
                     }
                     if (HasLegacyRunValue)
                     {
-                        // An existing Run value that runs the .exe directly is flagged, because
-                        // re-enabling rewrites it to use a launcher.
-                        if ((LegacyRunCommand ?? "").IndexOf(".exe", StringComparison.OrdinalIgnoreCase) >= 0)
+                        // An existing Run value that does not go through DallaTo.cmd (one that runs
+                        // the .exe directly) is flagged, because re-enabling rewrites it to use a launcher.
+                        if ((LegacyRunCommand ?? "").IndexOf("DallaTo.cmd", StringComparison.OrdinalIgnoreCase) < 0)
                         {
                             return "Aviso: el arranque actual apunta al .exe y Smart App Control "
                                 + "puede bloquearlo. Desactiva y activa de nuevo para usar el lanzador.";
