@@ -78,23 +78,12 @@ namespace DallaTo.Views.Diagnostics
             };
         }
 
+        /// <summary>La etiqueta de CustomUi, con el texto centrado.</summary>
         public static Border Badge(string text, Brush foreground, Brush background)
         {
-            return new Border
-            {
-                CornerRadius = new CornerRadius(6),
-                Padding = new Thickness(8, 3, 8, 3),
-                Background = background,
-                VerticalAlignment = VerticalAlignment.Center,
-                Child = new TextBlock
-                {
-                    Text = text ?? "",
-                    FontSize = 10.5,
-                    FontWeight = FontWeights.Bold,
-                    Foreground = foreground,
-                    HorizontalAlignment = HorizontalAlignment.Center
-                }
-            };
+            var badge = Custom.CustomUi.Badge(text, foreground, background);
+            ((TextBlock)badge.Child).HorizontalAlignment = HorizontalAlignment.Center;
+            return badge;
         }
 
         /// <summary>Etiqueta redondeada con icono, para la fila de datos bajo el nombre del equipo.</summary>
