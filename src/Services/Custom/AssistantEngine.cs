@@ -75,7 +75,7 @@ namespace DallaTo.Services.Custom
                 .Action("Optimizar grafica", "monitor-cog", "gpu");
 
             // Red / ping
-            if (HasAny(q, "ping", "latencia", "red", "wifi", "wi-fi", "internet", "paquetes", "dns", "lag"))
+            if (HasAny(q, "ping", "latencia", "wifi", "wi-fi", "internet", "paquetes", "dns", "lag") || StartsWord(q, "red"))
                 return new AssistantReply
                 {
                     Text = "Un ping alto casi siempre se arregla en red y DNS. Empeza por estos ajustes seguros:\nDesactiva tambien la telemetria de red y revisa el driver del adaptador."
@@ -272,6 +272,14 @@ namespace DallaTo.Services.Custom
         /// Same behaviour as Has, kept as a separate name for the topic checks.
         /// </summary>
         private static bool HasAny(string query, params string[] words) => Has(query, words);
+
+        /// <summary>True si la palabra aparece al comienzo de una palabra del texto.</summary>
+        private static bool StartsWord(string query, string word)
+        {
+            for (int i = query.IndexOf(word, StringComparison.Ordinal); i >= 0; i = query.IndexOf(word, i + 1, StringComparison.Ordinal))
+                if (i == 0 || !char.IsLetter(query[i - 1])) return true;
+            return false;
+        }
 
         // ---------------------------------------------------------- busqueda en catalogo
 
