@@ -106,7 +106,8 @@ namespace DallaTo.Services.Games
 
         /// <summary>
         /// Half-width the mark needs from the centre, used to size the overlay window. With size
-        /// 10, gap 3 and thickness 2 it is 3+10+2+4 = 19. Diagonal shapes get 6 extra instead of 4.
+        /// 10, gap 3 and thickness 2 it is 3+10+2+4 = 19. Long and sniper arms count 1.6 times the
+        /// size, and diagonal shapes get 6 extra instead of 4.
         /// </summary>
         public static double Reach(CrosshairConfig config)
         {
@@ -119,6 +120,10 @@ namespace DallaTo.Services.Games
             double gap = Math.Max(0.0, config.Gap);
             double thickness = Math.Max(1.0, config.Thickness);
             double reach = gap + size + thickness + 4.0;
+            if (shape == CrosshairShape.CrossLong || shape == CrosshairShape.Sniper)
+            {
+                reach = gap + size * 1.6 + thickness + 4.0;
+            }
             if (shape == CrosshairShape.Diamond || shape == CrosshairShape.XShape || shape == CrosshairShape.XThick)
             {
                 reach = gap + size + thickness + 6.0;
