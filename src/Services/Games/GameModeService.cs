@@ -25,7 +25,7 @@ namespace DallaTo.Services.Games
 
         const string DataFile = "gamemode.json";
         DispatcherTimer _timer;
-        bool _busy, _loaded, _started;
+        bool _busy, _loaded, _started, _ending;
 
         // estado de la sesión activa
         readonly List<TweakDef> _appliedTweaks = new List<TweakDef>();   // tweaks que ESTA app aplicó
@@ -412,7 +412,8 @@ namespace DallaTo.Services.Games
         /// <summary>Termina la sesión: revierte los tweaks que aplicó la app y reabre lo cerrado.</summary>
         public async Task EndSessionAsync(bool userVisible)
         {
-            if (ActiveGame == null) return;
+            if (ActiveGame == null || _ending) return;
+            _ending = true;
             GameProfileConfig profile = ActiveGame;
             DateTime start = ActiveSince ?? DateTime.Now;
             int applied = _appliedTweaks.Count;
@@ -456,6 +457,7 @@ namespace DallaTo.Services.Games
             ActiveGame = null;
             ActiveSince = null;
             IsTestSession = false;
+            _ending = false;
             SaveData();
 
             if (userVisible) Ui.Toast("Modo Juego: " + profile.Name + " cerrado. " + minutes + " min de sesion, " + applied + " ajustes revertidos.", "info");
@@ -542,10 +544,11 @@ namespace DallaTo.Services.Games
             try
             {
                 Log.Info("Modo Juego: cerrando app con sesion activa, revirtiendo " + _appliedTweaks.Count + " ajustes.");
-                Task.Run(async () =>
+                bool done = Task.Run(async () =>
                 {
                     for (int i = _appliedTweaks.Count - 1; i >= 0; i--) await TweakEngine.RevertAsync(_appliedTweaks[i]).ConfigureAwait(false);
                 }).Wait(4000);
+                if (!done) return;
                 _appliedTweaks.Clear();
                 Data.PendingGameId = null;
                 Data.PendingTweaks = new List<string>();
