@@ -303,7 +303,9 @@ namespace DallaTo.Services.Games
         {
             foreach (IntPtr d in dcs)
             {
-                try { if (d != IntPtr.Zero) DeleteDC(d); } catch { }
+                // The screen DC from GetDC is released; ReleaseDC returns 0 for DCs from CreateDC,
+                // which are deleted instead.
+                try { if (d != IntPtr.Zero && ReleaseDC(IntPtr.Zero, d) == 0) DeleteDC(d); } catch { }
             }
         }
 
