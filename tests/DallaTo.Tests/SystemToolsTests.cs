@@ -149,6 +149,13 @@ namespace DallaTo.Tests
             Directory.CreateDirectory(install);
             Directory.CreateDirectory(cache);
             File.WriteAllBytes(Path.Combine(cache, "c.bin"), new byte[10]);
+            // Un programa vivo cuyo desinstalador va sin comillas en una carpeta con espacios no es un resto.
+            string helper = Path.Combine(TestEnv.Root, "Otro Sitio", "quitar.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(helper));
+            File.WriteAllText(helper, "x");
+            const string helperKey = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\DallaToQwzHelper";
+            RegistryUtil.SetValue(helperKey, "DisplayName", "string", "Qwzxlftv Helper");
+            RegistryUtil.SetValue(helperKey, "UninstallString", "string", helper + " /S");
             var program = new InstalledProgram { Name = "Qwzxlftv", InstallLocation = install };
 
             List<LeftoverItemVm> found = await StartupService.ScanLeftoversAsync(program, null, CancellationToken.None);

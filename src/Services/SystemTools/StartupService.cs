@@ -456,7 +456,7 @@ $items | ConvertTo-Json -Compress
                     }
                     else
                     {
-                        int space = trimmed.IndexOf(' ');
+                        int space = UnquotedPathEnd(trimmed);
                         if (space < 0)
                         {
                             fileName = trimmed;
@@ -697,7 +697,8 @@ $items | ConvertTo-Json -Compress
 
         /// <summary>
         /// This returns null, meaning "cannot judge", for msiexec commands and for a quote that is
-        /// never closed. Unquoted paths that contain spaces are cut at the first space.
+        /// never closed. Unquoted paths that contain spaces are cut at the first space where the
+        /// part before it names an existing file, or at the first space when none does.
         /// </summary>
         private static string ExtractExecutablePath(string command)
         {
@@ -712,9 +713,20 @@ $items | ConvertTo-Json -Compress
             // Msiexec commands never point at a file of the program, so they must not be treated
             // as missing executables.
             if (trimmed.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0) return null;
-            int space = trimmed.IndexOf(' ');
+            int space = UnquotedPathEnd(trimmed);
             if (space >= 0) return trimmed.Substring(0, space);
             return trimmed;
+        }
+
+        private static int UnquotedPathEnd(string trimmed)
+        {
+            int space = trimmed.IndexOf(' ');
+            for (int i = space; i >= 0; i = trimmed.IndexOf(' ', i + 1))
+            {
+                if (File.Exists(trimmed.Substring(0, i))) return i;
+            }
+            if (space >= 0 && File.Exists(trimmed)) return -1;
+            return space;
         }
 
         public static Task<bool> DeleteLeftoverAsync(LeftoverItemVm item)
