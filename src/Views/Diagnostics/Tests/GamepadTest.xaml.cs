@@ -160,8 +160,10 @@ namespace DallaTo.Views.Diagnostics.Tests
             {
                 // Drift is the vector length of the normalized stick, e.g. x 0.03, y 0.04 gives
                 // 0.05, shown as 5.0 %.
-                double dl = Math.Sqrt(lx * lx + ly * ly);
-                double dr = Math.Sqrt(rx * rx + ry * ry);
+                double clx = RawAxis(gp.sThumbLX), cly = RawAxis(gp.sThumbLY);
+                double crx = RawAxis(gp.sThumbRX), cry = RawAxis(gp.sThumbRY);
+                double dl = Math.Sqrt(clx * clx + cly * cly);
+                double dr = Math.Sqrt(crx * crx + cry * cry);
                 if (dl > _maxDriftLeft) _maxDriftLeft = dl;
                 if (dr > _maxDriftRight) _maxDriftRight = dr;
                 // The start is stored as UTC ticks, so it is rebuilt as a UTC DateTime before
@@ -198,10 +200,15 @@ namespace DallaTo.Views.Diagnostics.Tests
             double n = value / 32767.0;
             if (n > 1) n = 1;
             if (n < -1) n = -1;
-            // Readings under 6 % of full travel become zero, so drift smaller than that always
-            // measures 0.0 %.
+            // Readings under 6 % of full travel become zero for the on-screen knobs; drift is
+            // measured from RawAxis instead.
             if (Math.Abs(n) < 0.06) n = 0;
             return n;
+        }
+
+        private static double RawAxis(short value)
+        {
+            return Math.Max(-1.0, Math.Min(1.0, value / 32767.0));
         }
 
         private static void SetKnob(Canvas canvas, FrameworkElement knob, double x, double y)
