@@ -40,6 +40,7 @@ namespace DallaTo.Views.Diagnostics.Tests
         public KeyboardTest()
         {
             InitializeComponent();
+            IsKeyboardFocusWithinChanged += HandleFocusWithinChanged;
         }
 
         protected override void OnTestLoaded()
@@ -158,9 +159,16 @@ namespace DallaTo.Views.Diagnostics.Tests
         {
             Key key = e.Key == Key.System ? e.SystemKey : e.Key;
             SetActive(key, false);
-            // A key whose KeyUp never arrives, for example because focus left the window, stays in
-            // _pressed and inflates later counts until Reset.
+            // A key whose KeyUp never arrives, for example because focus left the window, is
+            // released by HandleFocusWithinChanged when focus leaves the test.
             _pressed.Remove(key);
+        }
+
+        private void HandleFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if ((bool)e.NewValue) return;
+            foreach (Key key in _pressed) SetActive(key, false);
+            _pressed.Clear();
         }
 
         private void SetActive(Key key, bool active)
