@@ -26,8 +26,8 @@ namespace DallaTo.Views.Diagnostics.Tests
         private double _lastLevel;
         private bool _capturing;
         /// <summary>
-        /// Set to false in StopAll. Level callbacks already queued to the UI thread then return
-        /// without touching the torn-down view.
+        /// Set to false in StopAll and back to true when a capture starts. Level callbacks already
+        /// queued to the UI thread then return without touching the torn-down view.
         /// </summary>
         private bool _alive = true;
 
@@ -80,6 +80,7 @@ namespace DallaTo.Views.Diagnostics.Tests
             // Guards against a second start from auto-start and the button, which would create a
             // second set of timers.
             if (_capturing) return;
+            _alive = true;
             // The service is recreated here because StopAll sets it to null.
             if (_service == null)
             {
