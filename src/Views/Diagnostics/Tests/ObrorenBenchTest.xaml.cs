@@ -78,9 +78,10 @@ namespace DallaTo.Views.Diagnostics.Tests
                 MemoryValue.Text = _result.MemoryMbps.ToString("0");
                 TotalValue.Text = _result.TotalPoints.ToString("0");
 
-                // Ratio of multi-core time to single-core time, e.g. 400 ms multi over 1600 ms
-                // single gives 0.3x; zero single time yields 0 and hides the line.
-                double speedup = _result.SingleMs > 0 ? _result.MultiMs / _result.SingleMs : 0;
+                // Every thread of the multi-core phase runs the single-core count, so the scaling
+                // is threads times single time over multi time, e.g. 8 threads, 1600 ms single and
+                // 2000 ms multi give 6.4x; zero multi time yields 0 and hides the line.
+                double speedup = _result.MultiMs > 0 ? _result.Threads * _result.SingleMs / _result.MultiMs : 0;
                 string speedupText = speedup > 0
                     ? "Escalado multinucleo: " + speedup.ToString("0.0") + "x con " + _result.Threads + " hilos."
                     : "";
