@@ -119,7 +119,7 @@ namespace DallaTo.Views.Games
 
             Content = root;
 
-            Loaded += delegate { UpdateRecord(); Focus(); };
+            Loaded += delegate { UpdateRecord(); Focus(); if (_running && !_timer.IsEnabled) _timer.Start(); };
             // Stops the timer when the control leaves the tree so ticks do not keep firing while
             // hidden.
             Unloaded += delegate { if (_timer.IsEnabled) _timer.Stop(); };
