@@ -158,7 +158,7 @@ namespace DallaTo.Views.Games
             _vx = Math.Cos(angle);
             _vy = Math.Sin(angle);
             _statusText.Text = "Corriendo  -  referencia " + _selectedRate + " Hz";
-            _timer.Interval = TimeSpan.FromMilliseconds(1000.0 / 240.0);
+            _timer.Interval = TimeSpan.FromMilliseconds(1000.0 / _selectedRate);
             _timer.Start();
         }
 
