@@ -295,8 +295,9 @@ namespace DallaTo.Views.SysTools
             var item = check.Tag as StartupItemVm;
             if (item == null) return;
             // Only one toggle runs at a time. A second click while one is pending puts the
-            // checkbox back to the model value instead of starting another service call.
-            if (_toggling) { check.IsChecked = item.Enabled; return; }
+            // model and the checkbox back to their previous value instead of starting another
+            // service call.
+            if (_toggling) { item.Enabled = !item.Enabled; check.IsChecked = item.Enabled; return; }
 
             // The two-way binding has already written the new check state into item.Enabled before
             // Click fires, so Enabled holds the state the user asked for, not the old one.
