@@ -199,7 +199,8 @@ namespace DallaTo.Views.Tweaks
             // Key is captured first, then _selected is cleared so the rebuilt list picks the
             // profile by key; ShowProfile sets it again.
             _selected = null;
-            _profiles = OptimizeProfileService.Build();
+            try { _profiles = OptimizeProfileService.Build(); }
+            catch (Exception ex) { Log.Error("Optimizar todo: calculando perfiles", ex); _profiles = new List<OptimizeProfile>(); }
             ProfileList.ItemsSource = null;
             ProfileList.ItemsSource = _profiles;
             int idx = _profiles.FindIndex(p => string.Equals(p.Key, keep, StringComparison.OrdinalIgnoreCase));
