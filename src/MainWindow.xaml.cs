@@ -53,33 +53,33 @@ namespace DallaTo
         /// <summary>Cada clave con la que el codigo navega, en el orden de la barra lateral.</summary>
         private void RegisterPages()
         {
-            // tweaks (#3)
+            // tweaks
             Register("optimizeall", "Optimizar todo", "zap", "Optimizar", () => new Views.Tweaks.OptimizeAllPage());
             Register("tweaks", "Optimizaciones", "sliders-horizontal", "Optimizar", () => new Views.Tweaks.TweaksPage(),
                 (page, query) => ((Views.Tweaks.TweaksPage)page).ApplyExternalSearch(query));
             Register("backups", "Backups y deshacer", "rotate-ccw", "Optimizar", () => new Views.Tweaks.BackupPage());
 
-            // gpu (#6)
+            // gpu
             Register("gpu", "Grafica (GPU)", "monitor-cog", "Optimizar", () => new DallaTo.Views.Tweaks.GpuPage());
 
-            // system tools (#5)
+            // system tools
             Register("startup", "Inicio y apps", "power", "Sistema", () => new DallaTo.Views.SysTools.StartupPage());
             Register("programs", "Programas", "download", "Sistema", () => new DallaTo.Views.SysTools.ProgramsPage());
             Register("fixes", "Arreglos", "wrench", "Sistema", () => new DallaTo.Views.SysTools.FixesPage());
             Register("cleaner", "Limpieza y reparar", "sparkles", "Sistema", () => new DallaTo.Views.SysTools.CleanerPage());
 
-            // diagnostics (#4)
+            // diagnostics
             Register("diagnose", "Sistema", "stethoscope", "Diagnostico", () => new Views.Diagnostics.SystemPage());
             Register("tests", "Pruebas", "flask-conical", "Diagnostico", () => new Views.Diagnostics.TestsPage(),
                 (page, testId) => Views.Diagnostics.TestsPage.OpenOnNextNavigate(testId));
 
-            // games (#7)
+            // games
             Register("games", "Juegos", "crosshair", "Juegos", () => new DallaTo.Views.Games.GamesPage());
 
-            // game mode (#8)
+            // game mode
             Register("gamemode", "Modo Juego", "gamepad-2", "Juegos", () => new DallaTo.Views.Games.GameModePage());
 
-            // personal (#9)
+            // personal
             Register("assistant", "Asistente", "bot", "Personal", () => new DallaTo.Views.Custom.AssistantPage());
             Register("customize", "Personalizar", "palette", "Personal", () => new DallaTo.Views.Custom.CustomizePage());
             Register("profile", "Perfil", "user", "Personal", () => new DallaTo.Views.Custom.ProfilePage());
