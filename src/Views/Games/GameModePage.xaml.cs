@@ -400,7 +400,7 @@ namespace DallaTo.Views.Games
                 {
                     Text = session.GameName ?? "Juego",
                     FontSize = 12.5,
-                    Foreground = ThemeBrush2("TextBrush", Colors.White),
+                    Foreground = SolidThemeBrush("TextBrush", Colors.White),
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
@@ -410,7 +410,7 @@ namespace DallaTo.Views.Games
                 {
                     Text = FormatDate(session.StartedAt),
                     FontSize = 11,
-                    Foreground = ThemeBrush2("TextMutedBrush", Color.FromRgb(119, 128, 154)),
+                    Foreground = SolidThemeBrush("TextMutedBrush", Color.FromRgb(119, 128, 154)),
                     Margin = new Thickness(10, 0, 14, 0),
                     VerticalAlignment = VerticalAlignment.Center
                 };
@@ -419,7 +419,7 @@ namespace DallaTo.Views.Games
 
                 var pill = new Border
                 {
-                    Background = ThemeBrush2("AccentSoftBrush", Color.FromArgb(36, 124, 92, 255)),
+                    Background = SolidThemeBrush("AccentSoftBrush", Color.FromArgb(36, 124, 92, 255)),
                     CornerRadius = new CornerRadius(6),
                     Padding = new Thickness(8, 3, 8, 3),
                     VerticalAlignment = VerticalAlignment.Center,
@@ -428,7 +428,7 @@ namespace DallaTo.Views.Games
                         Text = session.Minutes + " min",
                         FontSize = 10.5,
                         FontWeight = FontWeights.Bold,
-                        Foreground = ThemeBrush2("AccentBrush", Color.FromRgb(124, 92, 255))
+                        Foreground = SolidThemeBrush("AccentBrush", Color.FromRgb(124, 92, 255))
                     }
                 };
                 Grid.SetColumn(pill, 2);
@@ -713,7 +713,7 @@ namespace DallaTo.Views.Games
             {
                 var b = new Border
                 {
-                    Background = ThemeBrush2("AccentSoftBrush", Color.FromArgb(36, 124, 92, 255)),
+                    Background = SolidThemeBrush("AccentSoftBrush", Color.FromArgb(36, 124, 92, 255)),
                     CornerRadius = new CornerRadius(99),
                     Padding = new Thickness(12, 5, 12, 5),
                     Margin = new Thickness(0, 0, 8, 8),
@@ -721,7 +721,7 @@ namespace DallaTo.Views.Games
                     {
                         Text = lib.Name + "  -  " + lib.Path + (lib.Count > 0 ? "  (" + lib.Count + ")" : ""),
                         FontSize = 11,
-                        Foreground = ThemeBrush2("TextSecondaryBrush", Color.FromRgb(183, 191, 208))
+                        Foreground = SolidThemeBrush("TextSecondaryBrush", Color.FromRgb(183, 191, 208))
                     }
                 };
                 libs.Add(b);
@@ -813,7 +813,7 @@ namespace DallaTo.Views.Games
         /// Always returns a SolidColorBrush: the fallback color is used if the theme key is
         /// missing, resolves to another brush type, or throws.
         /// </summary>
-        private static SolidColorBrush ThemeBrush2(string key, Color fallback)
+        private static SolidColorBrush SolidThemeBrush(string key, Color fallback)
         {
             try
             {
@@ -829,10 +829,10 @@ namespace DallaTo.Views.Games
         {
             switch (source)
             {
-                case "Steam": return ThemeBrush2("Accent2Brush", Color.FromRgb(34, 211, 238));
-                case "Epic": return ThemeBrush2("AccentBrush", Color.FromRgb(124, 92, 255));
-                case "Battle.net": return ThemeBrush2("WarningBrush", Color.FromRgb(251, 191, 36));
-                default: return ThemeBrush2("TextSecondaryBrush", Color.FromRgb(183, 191, 208));
+                case "Steam": return SolidThemeBrush("Accent2Brush", Color.FromRgb(34, 211, 238));
+                case "Epic": return SolidThemeBrush("AccentBrush", Color.FromRgb(124, 92, 255));
+                case "Battle.net": return SolidThemeBrush("WarningBrush", Color.FromRgb(251, 191, 36));
+                default: return SolidThemeBrush("TextSecondaryBrush", Color.FromRgb(183, 191, 208));
             }
         }
 
