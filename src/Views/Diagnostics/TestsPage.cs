@@ -179,32 +179,32 @@ public class TestsPage : PageBase, IComponentConnector
 		{
 			Width = GridLength.Auto
 		});
-		Border element = DiagnosticsUi.IconTile(DiagnosticsCatalog.GroupIcon(group), DiagnosticsUi.Br("AccentBrush", Color.FromRgb(124, 92, byte.MaxValue)), new SolidColorBrush(Color.FromArgb(24, byte.MaxValue, byte.MaxValue, byte.MaxValue)), 32.0, 9.0);
-		element.Margin = new Thickness(0.0, 0.0, 10.0, 0.0);
-		Grid.SetColumn(element, 0);
-		grid.Children.Add(element);
-		TextBlock textBlock = new TextBlock
+		Border icon = DiagnosticsUi.IconTile(DiagnosticsCatalog.GroupIcon(group), DiagnosticsUi.Br("AccentBrush", Color.FromRgb(124, 92, byte.MaxValue)), new SolidColorBrush(Color.FromArgb(24, byte.MaxValue, byte.MaxValue, byte.MaxValue)), 32.0, 9.0);
+		icon.Margin = new Thickness(0.0, 0.0, 10.0, 0.0);
+		Grid.SetColumn(icon, 0);
+		grid.Children.Add(icon);
+		TextBlock title = new TextBlock
 		{
 			Text = DiagnosticsCatalog.GroupTitle(group),
 			Style = DiagnosticsUi.Res("H3"),
 			VerticalAlignment = VerticalAlignment.Center
 		};
-		Grid.SetColumn(textBlock, 1);
-		grid.Children.Add(textBlock);
-		TextBlock textBlock2 = new TextBlock
+		Grid.SetColumn(title, 1);
+		grid.Children.Add(title);
+		TextBlock countText = new TextBlock
 		{
 			Text = count + ((count == 1) ? " prueba" : " pruebas"),
 			Style = DiagnosticsUi.Res("Muted"),
 			VerticalAlignment = VerticalAlignment.Center
 		};
-		Grid.SetColumn(textBlock2, 2);
-		grid.Children.Add(textBlock2);
+		Grid.SetColumn(countText, 2);
+		grid.Children.Add(countText);
 		return grid;
 	}
 
 	private UIElement BuildTestCard(TestDef def)
 	{
-		TestRecord testRecord = TestRecordsService.Best(def.Id);
+		TestRecord best = TestRecordsService.Best(def.Id);
 		Border border = new Border
 		{
 			Style = DiagnosticsUi.Res("CardClickable"),
@@ -228,27 +228,27 @@ public class TestsPage : PageBase, IComponentConnector
 		{
 			Height = GridLength.Auto
 		});
-		Grid grid2 = new Grid();
-		grid2.ColumnDefinitions.Add(new ColumnDefinition
+		Grid header = new Grid();
+		header.ColumnDefinitions.Add(new ColumnDefinition
 		{
 			Width = GridLength.Auto
 		});
-		grid2.ColumnDefinitions.Add(new ColumnDefinition
+		header.ColumnDefinitions.Add(new ColumnDefinition
 		{
 			Width = new GridLength(1.0, GridUnitType.Star)
 		});
-		Border element = DiagnosticsUi.IconTile(def.Icon, DiagnosticsUi.Br("Accent2Brush", Color.FromRgb(34, 211, 238)), new SolidColorBrush(Color.FromArgb(26, 34, 211, 238)), 38.0, 11.0);
-		Grid.SetColumn(element, 0);
-		grid2.Children.Add(element);
-		UIElement uIElement;
-		if (testRecord != null)
+		Border icon = DiagnosticsUi.IconTile(def.Icon, DiagnosticsUi.Br("Accent2Brush", Color.FromRgb(34, 211, 238)), new SolidColorBrush(Color.FromArgb(26, 34, 211, 238)), 38.0, 11.0);
+		Grid.SetColumn(icon, 0);
+		header.Children.Add(icon);
+		UIElement badge;
+		if (best != null)
 		{
-			uIElement = DiagnosticsUi.Badge("Mejor: " + testRecord.ValueText, DiagnosticsUi.Br("SuccessBrush", Color.FromRgb(52, 211, 153)), DiagnosticsUi.Br("SuccessSoftBrush", Color.FromArgb(31, 52, 211, 153)));
-			((Border)(object)uIElement).HorizontalAlignment = HorizontalAlignment.Right;
+			badge = DiagnosticsUi.Badge("Mejor: " + best.ValueText, DiagnosticsUi.Br("SuccessBrush", Color.FromRgb(52, 211, 153)), DiagnosticsUi.Br("SuccessSoftBrush", Color.FromArgb(31, 52, 211, 153)));
+			((Border)badge).HorizontalAlignment = HorizontalAlignment.Right;
 		}
 		else
 		{
-			uIElement = new TextBlock
+			badge = new TextBlock
 			{
 				Text = "Sin registro",
 				Style = DiagnosticsUi.Res("Caption"),
@@ -256,11 +256,11 @@ public class TestsPage : PageBase, IComponentConnector
 				HorizontalAlignment = HorizontalAlignment.Right
 			};
 		}
-		Grid.SetColumn(uIElement, 1);
-		((FrameworkElement)(object)uIElement).HorizontalAlignment = HorizontalAlignment.Right;
-		grid2.Children.Add(uIElement);
-		Grid.SetRow(grid2, 0);
-		grid.Children.Add(grid2);
+		Grid.SetColumn(badge, 1);
+		((FrameworkElement)badge).HorizontalAlignment = HorizontalAlignment.Right;
+		header.Children.Add(badge);
+		Grid.SetRow(header, 0);
+		grid.Children.Add(header);
 		StackPanel stackPanel = new StackPanel
 		{
 			Margin = new Thickness(0.0, 10.0, 0.0, 0.0)
@@ -283,34 +283,34 @@ public class TestsPage : PageBase, IComponentConnector
 		stackPanel.Children.Add(textBlock);
 		Grid.SetRow(stackPanel, 1);
 		grid.Children.Add(stackPanel);
-		Grid grid3 = new Grid
+		Grid footer = new Grid
 		{
 			Margin = new Thickness(0.0, 8.0, 0.0, 0.0),
 			VerticalAlignment = VerticalAlignment.Bottom
 		};
-		grid3.ColumnDefinitions.Add(new ColumnDefinition
+		footer.ColumnDefinitions.Add(new ColumnDefinition
 		{
 			Width = new GridLength(1.0, GridUnitType.Star)
 		});
-		grid3.ColumnDefinitions.Add(new ColumnDefinition
+		footer.ColumnDefinitions.Add(new ColumnDefinition
 		{
 			Width = GridLength.Auto
 		});
-		string text = (string.IsNullOrEmpty(def.Metric) ? "prueba" : def.Metric);
-		TextBlock textBlock2 = new TextBlock
+		string metric = (string.IsNullOrEmpty(def.Metric) ? "prueba" : def.Metric);
+		TextBlock metricText = new TextBlock
 		{
-			Text = text + "  ·  " + def.DirectionLabel,
+			Text = metric + "  ·  " + def.DirectionLabel,
 			Style = DiagnosticsUi.Res("Caption"),
 			VerticalAlignment = VerticalAlignment.Center
 		};
-		Grid.SetColumn(textBlock2, 0);
-		grid3.Children.Add(textBlock2);
-		StackPanel stackPanel2 = new StackPanel
+		Grid.SetColumn(metricText, 0);
+		footer.Children.Add(metricText);
+		StackPanel openLink = new StackPanel
 		{
 			Orientation = System.Windows.Controls.Orientation.Horizontal,
 			VerticalAlignment = VerticalAlignment.Center
 		};
-		stackPanel2.Children.Add(new TextBlock
+		openLink.Children.Add(new TextBlock
 		{
 			Text = "Abrir",
 			Style = DiagnosticsUi.Res("Body"),
@@ -320,11 +320,11 @@ public class TestsPage : PageBase, IComponentConnector
 		});
 		System.Windows.Shapes.Path path = DiagnosticsUi.Icon("arrow-right", DiagnosticsUi.Br("AccentBrush", Color.FromRgb(124, 92, byte.MaxValue)), 14.0);
 		path.Margin = new Thickness(5.0, 0.0, 0.0, 0.0);
-		stackPanel2.Children.Add(path);
-		Grid.SetColumn(stackPanel2, 1);
-		grid3.Children.Add(stackPanel2);
-		Grid.SetRow(grid3, 2);
-		grid.Children.Add(grid3);
+		openLink.Children.Add(path);
+		Grid.SetColumn(openLink, 1);
+		footer.Children.Add(openLink);
+		Grid.SetRow(footer, 2);
+		grid.Children.Add(footer);
 		border.Child = grid;
 		string id = def.Id;
 		border.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e)
@@ -337,12 +337,12 @@ public class TestsPage : PageBase, IComponentConnector
 
 	private void RefreshStats()
 	{
-		int num = TestRecordsService.CompletedTestCount();
+		int completed = TestRecordsService.CompletedTestCount();
 		int count = DiagnosticsCatalog.Tests.Count;
-		CompletedText.Text = num + " de " + count + " pruebas completadas";
-		int num2 = TestRecordsService.TotalRecords();
-		RecordsText.Text = ((num2 > 0) ? (num2 + ((num2 == 1) ? " resultado guardado" : " resultados guardados") + "  ·  " + TestRecordsService.LastPlayedText()) : "Sin records todavia");
-		double percent = ((count > 0) ? ((double)num * 100.0 / (double)count) : 0.0);
+		CompletedText.Text = completed + " de " + count + " pruebas completadas";
+		int records = TestRecordsService.TotalRecords();
+		RecordsText.Text = ((records > 0) ? (records + ((records == 1) ? " resultado guardado" : " resultados guardados") + "  ·  " + TestRecordsService.LastPlayedText()) : "Sin records todavia");
+		double percent = ((count > 0) ? (completed * 100.0 / count) : 0.0);
 		ProgressHost.Children.Clear();
 		ProgressHost.Children.Add(DiagnosticsUi.Bar(percent, new SolidColorBrush(Color.FromRgb(124, 92, byte.MaxValue))));
 		if (_loaded)
@@ -433,7 +433,7 @@ public class TestsPage : PageBase, IComponentConnector
 
 	private static UIElement BuildMissingTest(TestDef def)
 	{
-		StackPanel element = new StackPanel
+		StackPanel content = new StackPanel
 		{
 			HorizontalAlignment = HorizontalAlignment.Center,
 			Margin = new Thickness(0.0, 30.0, 0.0, 30.0),
@@ -449,16 +449,16 @@ public class TestsPage : PageBase, IComponentConnector
 			HorizontalAlignment = HorizontalAlignment.Center,
 			Margin = new Thickness(0.0, 12.0, 0.0, 0.0)
 		};
-		element.Children.Add(textBlock);
-		TextBlock textBlock2 = new TextBlock
+		content.Children.Add(textBlock);
+		TextBlock hint = new TextBlock
 		{
 			Text = "Esta prueba todavia no esta disponible en esta build.",
 			Style = DiagnosticsUi.Res("Muted"),
 			HorizontalAlignment = HorizontalAlignment.Center,
 			Margin = new Thickness(0.0, 5.0, 0.0, 0.0)
 		};
-		element.Children.Add(textBlock2);
-		return DiagnosticsUi.Card(element, 0.0, 24.0);
+		content.Children.Add(hint);
+		return DiagnosticsUi.Card(content, 0.0, 24.0);
 	}
 
 	private void OnTestCompleted(TestOutcome? outcome)
@@ -468,17 +468,17 @@ public class TestsPage : PageBase, IComponentConnector
 			return;
 		}
 		TestDef testDef = DiagnosticsCatalog.Get(outcome.TestId);
-		string text = ((testDef != null) ? testDef.Name : outcome.TestName);
+		string name = ((testDef != null) ? testDef.Name : outcome.TestName);
 		ResultHost.Visibility = Visibility.Visible;
 		ResultHost.Background = (outcome.IsBest ? Ui.ThemeBrush("SuccessSoftBrush", Color.FromArgb(31, 52, 211, 153)) : Ui.ThemeBrush("AccentSoftBrush", Color.FromArgb(36, 124, 92, byte.MaxValue)));
-		ResultText.Text = "Resultado de " + text + ":  " + outcome.ValueText + (outcome.IsBest ? "   ·   Nuevo record personal!" : "   ·   Guardado en tu historial.");
+		ResultText.Text = "Resultado de " + name + ":  " + outcome.ValueText + (outcome.IsBest ? "   ·   Nuevo record personal!" : "   ·   Guardado en tu historial.");
 		if (outcome.IsBest)
 		{
-			ToastSuccess("Nuevo record en " + text + ": " + outcome.ValueText);
+			ToastSuccess("Nuevo record en " + name + ": " + outcome.ValueText);
 		}
 		else
 		{
-			Toast("Resultado guardado: " + text + " · " + outcome.ValueText, "success");
+			Toast("Resultado guardado: " + name + " · " + outcome.ValueText, "success");
 		}
 		try
 		{
