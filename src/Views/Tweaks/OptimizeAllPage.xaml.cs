@@ -179,7 +179,7 @@ namespace DallaTo.Views.Tweaks
             }
             finally
             {
-                // _running must be cleared before RefreshProfilesAfterRun, because ShowProfile
+                // _running must be cleared before LoadProfiles, because ShowProfile
                 // returns early while a run is active and the page would keep its old pending
                 // count.
                 _running = false;
@@ -189,23 +189,8 @@ namespace DallaTo.Views.Tweaks
                 ProfileList.IsEnabled = true;
                 AskRestoreCheck.IsEnabled = true;
                 RunStatus.Text = "Listo.";
-                RefreshProfilesAfterRun();
+                LoadProfiles();
             }
-        }
-
-        private void RefreshProfilesAfterRun()
-        {
-            string keep = _selected != null ? _selected.Key : "competitivo";
-            // Key is captured first, then _selected is cleared so the rebuilt list picks the
-            // profile by key; ShowProfile sets it again.
-            _selected = null;
-            try { _profiles = OptimizeProfileService.Build(); }
-            catch (Exception ex) { Log.Error("Optimizar todo: calculando perfiles", ex); _profiles = new List<OptimizeProfile>(); }
-            ProfileList.ItemsSource = null;
-            ProfileList.ItemsSource = _profiles;
-            int idx = _profiles.FindIndex(p => string.Equals(p.Key, keep, StringComparison.OrdinalIgnoreCase));
-            ProfileList.SelectedIndex = idx < 0 ? 0 : idx;
-            if (_profiles.Count > 0) ShowProfile(_profiles[ProfileList.SelectedIndex]);
         }
 
         private void OnTweakChanged(TweakDef tweak, bool applied)
