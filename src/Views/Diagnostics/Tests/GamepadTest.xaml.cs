@@ -196,10 +196,7 @@ namespace DallaTo.Views.Diagnostics.Tests
 
         private static double Normalize(short value)
         {
-            // Dividing by 32767 lets -32768 come out slightly below -1, hence the clamp.
-            double n = value / 32767.0;
-            if (n > 1) n = 1;
-            if (n < -1) n = -1;
+            double n = RawAxis(value);
             // Readings under 6 % of full travel become zero for the on-screen knobs; drift is
             // measured from RawAxis instead.
             if (Math.Abs(n) < 0.06) n = 0;
@@ -208,6 +205,7 @@ namespace DallaTo.Views.Diagnostics.Tests
 
         private static double RawAxis(short value)
         {
+            // Dividing by 32767 lets -32768 come out slightly below -1, hence the clamp.
             return Math.Max(-1.0, Math.Min(1.0, value / 32767.0));
         }
 
