@@ -71,6 +71,7 @@ namespace DallaTo.Tests
                 Assert.True(GpuService.HasBackup("amd"));
                 Assert.Contains("2 cambios", GpuService.BackupDescription("amd"));
                 Assert.True(GpuService.GetOptions("amd").Single(o => o.Id == "amd_tfq").Applied.Value);
+                Assert.True(GpuService.SaveState("amd").Ok);
 
                 GpuApplyResult restored = await GpuService.RestoreAsync("amd");
 

@@ -264,19 +264,22 @@ namespace DallaTo.Services.Tweaks
                     if (boards.Count == 0)
                         return GpuApplyResult.Fail("No se encontró una placa AMD Radeon en esta PC.", null);
 
-                    // AMD SaveState always replaces any previous AMD backup with a fresh snapshot
-                    // of every defined value on every board.
-                    var backup = new GpuVendorBackup
-                    {
-                        CreatedAt = DateTime.Now.ToString("o"),
-                        GpuName = boards[0].Name
-                    };
+                    // AMD SaveState keeps the values any previous AMD backup already holds and
+                    // adds a snapshot of every other defined value on every board, refreshing only
+                    // the name and time.
+                    GpuVendorBackup backup;
+                    if (!file.Vendors.TryGetValue(v, out backup) || backup == null)
+                        backup = new GpuVendorBackup();
+                    backup.CreatedAt = DateTime.Now.ToString("o");
+                    backup.GpuName = boards[0].Name;
+                    var saved = new HashSet<string>(backup.Values.Select(b => b.Path + "\u0001" + b.Name), StringComparer.OrdinalIgnoreCase);
                     foreach (Board board in boards)
                     {
                         foreach (AmdDef def in AmdDefs)
                         {
                             foreach (AmdValue val in def.Values)
                             {
+                                if (saved.Contains(BoardValuePath(board, val) + "\u0001" + val.Name)) continue;
                                 // A null snapshot is not stored, so values that could not be
                                 // captured are absent from the backup.
                                 BackupValue snap = RegistryUtil.Snapshot(BoardValuePath(board, val), val.Name);
@@ -538,6 +541,8 @@ namespace DallaTo.Services.Tweaks
             // lets a value be snapshotted only once, however many times Apply runs.
             var saved = new HashSet<string>(backup.Values.Select(b => b.Path + "\u0001" + b.Name), StringComparer.OrdinalIgnoreCase);
             int changed = 0;
+            var changedOptions = new HashSet<string>();
+            var written = new List<KeyValuePair<string, AmdValue>>();
             var errors = new List<string>();
 
             foreach (Board board in boards)
@@ -569,7 +574,12 @@ namespace DallaTo.Services.Tweaks
                             : RegistryUtil.SetValue(path, val.Name, "DWord", val.Dword.ToString(CultureInfo.InvariantCulture));
 
                         if (!ok) errors.Add(def.Name);
-                        else changed++;
+                        else
+                        {
+                            changed++;
+                            changedOptions.Add(def.Id);
+                            written.Add(new KeyValuePair<string, AmdValue>(path, val));
+                        }
                     }
                 }
             }
@@ -579,32 +589,30 @@ namespace DallaTo.Services.Tweaks
             file.Vendors["amd"] = backup;
             SaveBackup(file);
 
-            // Every value is read back after writing. A write reported as successful that did not
-            // stick turns the whole result into a failure.
+            // Every value written is read back. A write reported as successful that did not stick
+            // turns the whole result into a failure.
             bool mismatch = false;
-            foreach (Board board in boards)
-                foreach (AmdDef def in wanted)
-                    foreach (AmdValue val in def.Values)
-                        if (!AmdValueMatches(BoardValuePath(board, val), val))
-                            mismatch = true;
+            foreach (KeyValuePair<string, AmdValue> w in written)
+                if (!AmdValueMatches(w.Key, w.Value))
+                    mismatch = true;
 
             Log.Info("GPU AMD: aplicados " + changed.ToString() + " valores, errores=" + errors.Count.ToString());
 
             if (mismatch)
                 return GpuApplyResult.Fail("Windows no guardó algún cambio. Cerrá AMD Software y probá de nuevo.", null);
             // This is only a failure when nothing at all was written. A partial success still
-            // returns Ok with the count of values that changed.
+            // returns Ok with the count of options that changed.
             if (errors.Count > 0 && changed == 0)
                 return GpuApplyResult.Fail("No se pudo escribir en el registro de la placa. Abrí DallaTo como administrador.", null);
 
             return new GpuApplyResult
             {
                 Ok = true,
-                Changed = changed,
+                Changed = changedOptions.Count,
                 RequiresRestart = changed > 0,
                 Message = changed == 0
                     ? "Ya estaba todo así: no hubo nada que cambiar."
-                    : "Listo: cambiamos " + changed.ToString() + " opciones. El driver de la placa las lee al arrancar: reiniciá la PC y vas a verlas en AMD Software."
+                    : "Listo: cambiamos " + changedOptions.Count.ToString() + " opciones. El driver de la placa las lee al arrancar: reiniciá la PC y vas a verlas en AMD Software."
             };
         }
 

@@ -174,6 +174,7 @@ namespace DallaTo.Views.Tweaks
             // is open are not counted, which is another reason the percentage is capped.
             _revertTotal = count;
             RunPanel.Visibility = Visibility.Visible;
+            RunProgress.IsIndeterminate = false;
             RunProgress.Value = 0;
             RunStatus.Text = "Revirtiendo 0 de " + count + " tweaks…";
             UndoAllButton.IsEnabled = false;
@@ -253,8 +254,7 @@ namespace DallaTo.Views.Tweaks
             if (_running) return;
             _running = true;
             RunPanel.Visibility = Visibility.Visible;
-            // Restore point creation reports no steps, so the bar runs indeterminate. In the catch
-            // path it stays indeterminate and the status text is left as it was.
+            // Restore point creation reports no steps, so the bar runs indeterminate.
             RunProgress.IsIndeterminate = true;
             RunStatus.Text = "Creando punto de restauración de Windows… puede tardar unos segundos.";
             UndoAllButton.IsEnabled = false;
@@ -279,6 +279,9 @@ namespace DallaTo.Views.Tweaks
             catch (Exception ex)
             {
                 Log.Error("Backups: punto de restauracion", ex);
+                RunStatus.Text = "Error al crear el punto de restauración: " + ex.Message;
+                RunProgress.IsIndeterminate = false;
+                RunProgress.Value = 0;
                 ToastError("No se pudo crear el punto de restauración.");
             }
             finally { _running = false; RefreshAll(); }

@@ -18,6 +18,7 @@ namespace DallaTo.Views.Tweaks
         private readonly DispatcherTimer _searchTimer;
         private List<CategoryVm> _categories;
         private bool _built;
+        private int? _shownCount;
 
         public TweaksPage()
         {
@@ -35,6 +36,7 @@ namespace DallaTo.Views.Tweaks
         public override void OnNavigatedTo()
         {
             EnsureLoaded();
+            foreach (TweakItem item in _items) item.IsApplied = AppState.Instance.IsApplied(item.Def.Id);
             UpdateCounters();
             RefreshList();
         }
@@ -60,7 +62,7 @@ namespace DallaTo.Views.Tweaks
         private void EnsureLoaded()
         {
             // The page is built once per instance. Later navigations reuse the items and
-            // categories and only refresh the list and counters.
+            // categories and only re-read the applied states and refresh the list and counters.
             if (_built) return;
             _built = true;
 
@@ -245,9 +247,10 @@ namespace DallaTo.Views.Tweaks
         {
             if (CounterText == null) return;
             int total = Catalog.Instance.TotalCount;
-            int active = AppState.Instance.AppliedCount;
+            int active = _items.Count(i => i.IsApplied && !i.Def.ActionOnly);
             // The "X de Y" form appears only when a filtered count differs from the total. Calls
-            // without an argument always show just the total.
+            // without an argument keep the count last passed by RefreshList.
+            if (filtered.HasValue) _shownCount = filtered; else filtered = _shownCount;
             if (filtered.HasValue && filtered.Value != total)
                 CounterText.Text = filtered.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) + " de " +
                                    total.ToString() + " ajustes";
