@@ -102,16 +102,18 @@ namespace DallaTo.Services.Diagnostics
                 try
                 {
                     if (progress != null) progress.Report("Midiendo un nucleo...");
-                    result.SingleMs = Math.Round(MeasureSingleCore(1200000), 0);
-                    // Points are thousands of iterations per second. Example: 1,200,000 in 40 ms
-                    // gives 30000.
-                    result.SinglePoints = result.SingleMs > 0 ? Math.Round((1200000.0 / (result.SingleMs / 1000.0)) / 1000.0, 0) : 0;
+                    double singleMs = MeasureSingleCore(1200000);
+                    result.SingleMs = Math.Round(singleMs, 0);
+                    // Points are thousands of iterations per second of the measured time; the ms
+                    // are rounded only for display. Example: 1,200,000 in 40 ms gives 30000.
+                    result.SinglePoints = singleMs > 0 ? Math.Round((1200000.0 / (singleMs / 1000.0)) / 1000.0, 0) : 0;
 
                     if (progress != null) progress.Report("Midiendo todos los nucleos (" + result.Threads + ")...");
-                    result.MultiMs = Math.Round(MeasureMultiCore(1200000), 0);
+                    double multiMs = MeasureMultiCore(1200000);
+                    result.MultiMs = Math.Round(multiMs, 0);
                     // Each thread ran the full iteration count, so the total work is scaled by the
                     // thread count.
-                    result.MultiPoints = result.MultiMs > 0 ? Math.Round((1200000.0 * result.Threads / (result.MultiMs / 1000.0)) / 1000.0, 0) : 0;
+                    result.MultiPoints = multiMs > 0 ? Math.Round((1200000.0 * result.Threads / (multiMs / 1000.0)) / 1000.0, 0) : 0;
 
                     if (progress != null) progress.Report("Midiendo memoria...");
                     result.MemoryMbps = MemoryBandwidth();

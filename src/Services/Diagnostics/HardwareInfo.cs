@@ -24,19 +24,20 @@ namespace DallaTo.Services.Diagnostics
             if (!int.TryParse(t.Substring(5).Trim(), out code)) return t;
             switch (code)
             {
-                case 20: return "DDR";
-                case 21: return "DDR2";
-                case 22: return "DDR2 FB-DIMM";
+                case 18: return "DDR";
+                case 19: return "DDR2";
+                case 20: return "DDR2 FB-DIMM";
                 case 24: return "DDR3";
                 case 26: return "DDR4";
                 case 27: return "LPDDR";
                 case 28: return "LPDDR2";
                 case 29: return "LPDDR3";
                 case 30: return "LPDDR4";
+                case 32: return "HBM";
+                case 33: return "HBM2";
                 case 34: return "DDR5";
                 case 35: return "LPDDR5";
-                case 36: return "HBM";
-                case 37: return "HBM2";
+                case 36: return "HBM3";
                 default: return t;
             }
         }

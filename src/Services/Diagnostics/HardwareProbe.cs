@@ -53,7 +53,7 @@ namespace DallaTo.Services.Diagnostics
                     // TickCount is a signed int that turns negative after about 24.9 days. Casting
                     // to uint stretches the usable range to about 49.7 days before it wraps to
                     // zero. Example: 5,400,000 ms / 3,600,000 = 1.5 hours.
-                    extra.UptimeHours = Math.Round((uint)Environment.TickCount / 3600000.0, 1);
+                    extra.UptimeHours = (uint)Environment.TickCount / 3600000.0;
                 }
                 catch { }
             }
@@ -71,6 +71,7 @@ namespace DallaTo.Services.Diagnostics
                 var product = Convert.ToString(RegistryUtil.ReadValue(@"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName"));
                 var display = Convert.ToString(RegistryUtil.ReadValue(@"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DisplayVersion"));
                 var ubr = RegistryUtil.ReadValue(@"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "UBR");
+                var currentBuild = Convert.ToString(RegistryUtil.ReadValue(@"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber"));
 
                 // Stays 0 when UBR is missing or can't be converted, which drops the ".UBR" suffix
                 // below.
@@ -84,9 +85,12 @@ namespace DallaTo.Services.Diagnostics
                 }
                 catch { }
 
-                var version = Environment.OSVersion.Version;
+                // Without a supportedOS manifest OSVersion reports build 9200 on Windows 10 and 11,
+                // so it is only the fallback for a missing or unreadable CurrentBuildNumber.
+                int build;
+                if (!int.TryParse(currentBuild, out build)) build = Environment.OSVersion.Version.Build;
 
-                extra.WindowsBuild = version.Build;
+                extra.WindowsBuild = build;
                 // With no ProductName the edition falls back to "Windows"; otherwise a leading
                 // "Microsoft " prefix is removed.
                 extra.WindowsEdition = string.IsNullOrWhiteSpace(product) ? "Windows" : product.Replace("Microsoft ", "");
@@ -94,9 +98,9 @@ namespace DallaTo.Services.Diagnostics
                 // DisplayVersion "23H2" and UBR 3007 give "Windows 11 23H2 (build 22631.3007)". A
                 // UBR of 0, or one that is missing or unreadable, is left out.
                 extra.WindowsVersion = "Windows "
-                    + (version.Build >= 22000 ? "11" : "10")
+                    + (build >= 22000 ? "11" : "10")
                     + (string.IsNullOrEmpty(display) ? "" : " " + display)
-                    + " (build " + version.Build + (ubrValue > 0 ? "." + ubrValue : "") + ")";
+                    + " (build " + build + (ubrValue > 0 ? "." + ubrValue : "") + ")";
             }
             catch (Exception ex)
             {

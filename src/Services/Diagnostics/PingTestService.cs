@@ -89,8 +89,8 @@ namespace DallaTo.Services.Diagnostics
                     }
                 }
 
-                // The TCP fallback runs only when every ICMP reply was lost, and it is one sample,
-                // so loss reads as if one of count arrived: with count 8 that is 88% loss.
+                // The TCP fallback runs only when every ICMP reply was lost, and it is one sample:
+                // when it answers, the loss is that of its one probe, 0%.
                 if (received == 0)
                 {
                     // Respaldo: el servidor responde TCP pero ICMP esta bloqueado (HTTPS).
@@ -108,7 +108,7 @@ namespace DallaTo.Services.Diagnostics
                 result.Received = received;
                 // With count 8 and 6 received: (2 × 100) / 8 = 25%. A count of zero or less
                 // reports 100% loss instead of dividing by zero.
-                result.LossPercent = count > 0 ? (int)Math.Round(((count - received) * 100.0) / count) : 100;
+                result.LossPercent = result.TcpFallback ? 0 : count > 0 ? (int)Math.Round(((count - received) * 100.0) / count) : 100;
                 if (rounds.Count > 0)
                 {
                     result.MinMs = Math.Round(rounds.Min(), 0);
@@ -188,9 +188,8 @@ namespace DallaTo.Services.Diagnostics
                 if (rtts.Count > 0)
                 {
                     result.MinMs = rtts.Min(); result.MaxMs = rtts.Max(); result.AvgMs = Math.Round(rtts.Average(), 0);
-                    // Here the deviation is taken from the rounded average, so it can differ
-                    // slightly from ProbeAsync for the same samples.
-                    result.JitterMs = Math.Round(Math.Sqrt(rtts.Sum(v => (v - result.AvgMs) * (v - result.AvgMs)) / rtts.Count), 1);
+                    double avg = rtts.Average();
+                    result.JitterMs = Math.Round(Math.Sqrt(rtts.Sum(v => (v - avg) * (v - avg)) / rtts.Count), 1);
                 }
                 else result.Error = "El router no responde a ping.";
             }

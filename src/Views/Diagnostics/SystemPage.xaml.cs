@@ -16,6 +16,7 @@ namespace DallaTo.Views.Diagnostics
     {
         private SystemSnapshot _snap;
         private HardwareExtra _hw;
+        private DateTime _dataReadAt;
         private bool _loaded;
         private bool _busy;
         private bool _liveHooked;
@@ -140,10 +141,9 @@ namespace DallaTo.Views.Diagnostics
                 var diskPct = stats.DiskPercent;
                 // The disk bar is rebuilt only when the reading moves more than 1.5 points from
                 // the last drawn value. This avoids replacing the bar element on every tick.
-                // Because _lastDiskPct starts at -1, the first reading draws the bar only if it is
-                // above 0.5. For example, going from 40.0 to 41.2 keeps the old bar, and going to
-                // 41.6 redraws it.
-                if (Math.Abs(diskPct - _lastDiskPct) > 1.5)
+                // For example, going from 40.0 to 41.2 keeps the old bar, and going to 41.6 redraws
+                // it.
+                if (_lastDiskPct < 0 || Math.Abs(diskPct - _lastDiskPct) > 1.5)
                 {
                     _lastDiskPct = diskPct;
                     DiskBarHost.Children.Clear();
@@ -151,10 +151,8 @@ namespace DallaTo.Views.Diagnostics
                         diskPct, new SolidColorBrush(Color.FromRgb(34, 211, 238))));
                 }
 
-                // Uptime text comes from the probe taken at refresh time. It does not advance
-                // between refreshes.
                 if (_hw != null && _hw.UptimeHours > 0)
-                    UptimeText.Text = "Encendido hace " + FormatUptime(_hw.UptimeHours);
+                    UptimeText.Text = "Encendido hace " + FormatUptime(_hw.UptimeHours + (DateTime.Now - _dataReadAt).TotalHours);
             }
             catch (Exception ex)
             {
@@ -206,6 +204,7 @@ namespace DallaTo.Views.Diagnostics
                 // navigation reuses this data.
                 _snap = snap ?? new SystemSnapshot();
                 _hw = hw ?? new HardwareExtra();
+                _dataReadAt = DateTime.Now;
                 _loaded = true;
                 Populate();
                 UpdateLive(LiveMonitor.Instance.Current);
@@ -254,7 +253,7 @@ namespace DallaTo.Views.Diagnostics
                 new SolidColorBrush(Color.FromArgb(22, 255, 255, 255)),
                 "monitor"));
             if (_hw != null && _hw.UptimeHours > 0)
-                PcBadges.Children.Add(DiagnosticsUi.Pill("Encendido hace " + FormatUptime(_hw.UptimeHours),
+                PcBadges.Children.Add(DiagnosticsUi.Pill("Encendido hace " + FormatUptime(_hw.UptimeHours + (DateTime.Now - _dataReadAt).TotalHours),
                     DiagnosticsUi.Br("SuccessBrush", Color.FromRgb(52, 211, 153)),
                     DiagnosticsUi.Br("SuccessSoftBrush", Color.FromArgb(31, 52, 211, 153)),
                     "clock"));
@@ -269,10 +268,8 @@ namespace DallaTo.Views.Diagnostics
             LeftHost.Children.Add(BuildDisplayCard());
             RightHost.Children.Add(BuildSystemCard());
 
-            // The time shown is when the cards were last built, which may come from cached data on
-            // re-navigation.
             UpdatedText.Text = "Datos leidos del hardware con WMI y registro · actualizado " +
-                               DateTime.Now.ToString("HH:mm:ss");
+                               _dataReadAt.ToString("HH:mm:ss");
         }
 
         private Border CardShell(string icon, Brush accent, string title, string subtitle,
@@ -525,7 +522,7 @@ namespace DallaTo.Views.Diagnostics
             stack.Children.Add(DiagnosticsUi.DataRow("Resolucion", string.IsNullOrEmpty(_snap.Resolution) ? "N/D" : _snap.Resolution));
             // The upgrade hint names the current rate only when it is known and under 100 Hz, for
             // example 60 Hz. Otherwise a generic hint is shown.
-            var note = DiagnosticsUi.Text(hz > 0 && hz < 100
+            var note = DiagnosticsUi.Text(hz > 1 && hz < 100
                 ? "Si tu monitor soporta mas de " + hz.ToString() + " Hz, activalo en Configuracion de pantalla avanzada."
                 : "Revisa que la frecuencia este en el maximo soportado por el monitor.", "Muted");
             note.Margin = new Thickness(0, 8, 0, 0);
@@ -614,9 +611,9 @@ namespace DallaTo.Views.Diagnostics
                 sb.AppendLine("[Pantallas]");
                 foreach (var mi in _hw.Monitors)
                     sb.AppendLine("  - " + mi.Name + " " + mi.Width.ToString() + "x" + mi.Height.ToString() + " @ " + mi.RefreshRate.ToString() + " Hz" + (mi.Primary ? " (principal)" : ""));
-                // Uptime is written as the raw hour count in the current culture's number format,
-                // not through FormatUptime.
-                sb.AppendLine("[Uptime] " + _hw.UptimeHours.ToString() + " horas");
+                // Uptime is written as the hour count with one decimal in the current culture's
+                // number format, not through FormatUptime.
+                sb.AppendLine("[Uptime] " + _hw.UptimeHours.ToString("0.0") + " horas");
             }
             return sb.ToString();
         }

@@ -96,7 +96,7 @@ public class TestsPage : PageBase, IComponentConnector
 
 	public override void OnNavigatedTo()
 	{
-		string value = ParseArgument("--test") ?? Environment.GetEnvironmentVariable("OBROREN_TEST") ?? _pendingTest;
+		string value = _pendingTest ?? (_loaded ? null : ParseArgument("--test")) ?? Environment.GetEnvironmentVariable("OBROREN_TEST");
 		_pendingTest = null;
 		_autoStart = Array.Exists(Environment.GetCommandLineArgs(), (string a) => string.Equals(a, "--auto", StringComparison.OrdinalIgnoreCase)) || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBROREN_TEST_AUTO"));
 		if (!_loaded)
@@ -104,7 +104,6 @@ public class TestsPage : PageBase, IComponentConnector
 			BuildHub();
 			_loaded = true;
 		}
-		RefreshStats();
 		if (!string.IsNullOrEmpty(value))
 		{
 			OpenTest(value);
@@ -113,6 +112,7 @@ public class TestsPage : PageBase, IComponentConnector
 		{
 			ShowHub();
 		}
+		RefreshStats();
 	}
 
 	public override void OnNavigatedFrom()

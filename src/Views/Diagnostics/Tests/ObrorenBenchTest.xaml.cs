@@ -79,9 +79,10 @@ namespace DallaTo.Views.Diagnostics.Tests
                 TotalValue.Text = _result.TotalPoints.ToString("0");
 
                 // Every thread of the multi-core phase runs the single-core count, so the scaling
-                // is threads times single time over multi time, e.g. 8 threads, 1600 ms single and
-                // 2000 ms multi give 6.4x; zero multi time yields 0 and hides the line.
-                double speedup = _result.MultiMs > 0 ? _result.Threads * _result.SingleMs / _result.MultiMs : 0;
+                // is multi points over single points, that is threads times single time over multi
+                // time, e.g. 8 threads, 1600 ms single and 2000 ms multi give 6.4x; zero single
+                // points yield 0 and hide the line.
+                double speedup = _result.SinglePoints > 0 ? _result.MultiPoints / _result.SinglePoints : 0;
                 string speedupText = speedup > 0
                     ? "Escalado multinucleo: " + speedup.ToString("0.0") + "x con " + _result.Threads + " hilos."
                     : "";
