@@ -162,7 +162,7 @@ namespace DallaTo.Views.Diagnostics
 
         /// <summary>
         /// Uptime of 24 hours or more is shown as whole days plus whole leftover hours. For
-        /// example, 50.5 h gives "2 d 2 h". Shorter uptimes are shown as hours plus rounded
+        /// example, 50.5 h gives "2 d 2 h". Shorter uptimes are shown as hours plus whole
         /// minutes, so 3.75 h gives "3 h 45 min".
         /// </summary>
         private static string FormatUptime(double hours)
@@ -171,7 +171,7 @@ namespace DallaTo.Views.Diagnostics
                 return Math.Floor(hours / 24).ToString() + " d " +
                        ((int)(hours % 24)).ToString() + " h";
             var h = (int)Math.Floor(hours);
-            var m = (int)Math.Round((hours - h) * 60);
+            var m = (int)Math.Floor((hours - h) * 60);
             return h.ToString() + " h " + m.ToString() + " min";
         }
 
