@@ -310,10 +310,6 @@ namespace DallaTo.Services.Games
                     // Diagonal arms end at 0.7 of the reach on each axis, about the same distance
                     // from the centre as the straight arms.
                     double off = d * 0.7;
-                    // XThick already has thickness times 1.6 from above, and this pen multiplies
-                    // by 1.6 again.
-                    Pen xPen = shape == CrosshairShape.XThick ? new Pen(colorPen.Brush, thickness * 1.6) : colorPen;
-                    Pen xOut = shape == CrosshairShape.XThick ? new Pen(outlinePen.Brush, thickness * 1.6 + 2.4) : outlinePen;
                     Action<Pen> xAct = delegate(Pen pen)
                     {
                         dc.DrawLine(pen, new Point(-off, -off), new Point(-gap * 0.5, -gap * 0.5));
@@ -321,8 +317,8 @@ namespace DallaTo.Services.Games
                         dc.DrawLine(pen, new Point(off, -off), new Point(gap * 0.5, -gap * 0.5));
                         dc.DrawLine(pen, new Point(-gap * 0.5, gap * 0.5), new Point(-off, off));
                     };
-                    if (config.Outline) xAct(xOut);
-                    xAct(xPen);
+                    if (config.Outline) xAct(outlinePen);
+                    xAct(colorPen);
                     break;
                 case CrosshairShape.Square:
                     double sq = gap + size;
@@ -502,9 +498,6 @@ namespace DallaTo.Services.Games
             // the window on whole units.
             Left = Math.Round((screenW - diameter) / 2.0 + _config.OffsetX);
             Top = Math.Round((screenH - diameter) / 2.0 + _config.OffsetY);
-            // Window opacity is kept at 0.05 or more so the overlay never fully disappears while
-            // shown. Brush alpha also uses Opacity, so the two multiply.
-            Opacity = Math.Max(0.05, Math.Min(1.0, _config.Opacity));
             _view.InvalidateVisual();
         }
 

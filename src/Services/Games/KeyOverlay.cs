@@ -138,6 +138,8 @@ namespace DallaTo.Services.Games
         private void Poll()
         {
             DateTime now = DateTime.UtcNow;
+            int top = 0;
+            foreach (var n in _counts.Values) top = Math.Max(top, n);
             foreach (var name in _keys.Keys)
             {
                 bool down = (GetAsyncKeyState(Vk[name]) & 0x8000) != 0;
@@ -151,6 +153,7 @@ namespace DallaTo.Services.Games
                     _counts.TryGetValue(name, out c);
                     _counts[name] = c + 1;
                     _presses.Enqueue(now);
+                    if (c + 1 > top) { top = c + 1; foreach (var other in _keys.Keys) Paint(other); }
                 }
                 Paint(name);
             }

@@ -209,10 +209,10 @@ namespace DallaTo.Services.Games
         public static void Toggle()
         {
             Load();
-            // While a filter is active, the hotkey and Toggle move to the next preset instead of
-            // switching off. When inactive, index 0 is promoted to 1 so something visible is
-            // applied.
-            if (_active) Next(); else Apply(_index <= 0 ? 1 : _index, true);
+            // While a filter is active, Toggle switches it off and keeps _index, so the next
+            // Toggle applies the same preset again. When inactive, index 0 is promoted to 1 so
+            // something visible is applied.
+            if (_active) Reset(); else Apply(_index <= 0 ? 1 : _index, true);
         }
 
         // --- Personalizado: aplica un preset armado por el usuario.
@@ -361,11 +361,13 @@ namespace DallaTo.Services.Games
             var dcs = OpenDisplayDcs(out names);
             try
             {
-                // Saved ramps are matched to reopened DCs by position, not by name. The loop stops
-                // at the shorter of the two lists.
-                for (int i = 0; i < dcs.Count && i < _ramps.Count; i++)
+                // Saved ramps are matched to reopened DCs by device name. A device without a saved
+                // ramp is left as it is.
+                for (int i = 0; i < dcs.Count; i++)
                 {
-                    try { SetDeviceGammaRamp(dcs[i], _ramps[i].Original); } catch { /* best-effort */ }
+                    MonitorRamp saved = _ramps.Find(r => r.Device == names[i]);
+                    if (saved == null) continue;
+                    try { SetDeviceGammaRamp(dcs[i], saved.Original); } catch { /* best-effort */ }
                 }
             }
             finally { CloseDisplayDcs(dcs); }
@@ -450,9 +452,10 @@ namespace DallaTo.Services.Games
                 // Orange is the fallback when the hex cannot be read, whereas BuildRamp falls back
                 // to White, which means no channel scaling.
                 _tint.SetTint(Ui.ColorFromHex(preset.Tint, Colors.Orange), preset.TintOpacity);
-                // Needed after HideTint, which hides the window but keeps _tint. Note that the
-                // topmost timer is not restarted on this path.
+                // Needed after HideTint, which hides the window but keeps _tint and drops the
+                // topmost timer, so the timer is started again here.
                 if (!_tint.IsVisible) _tint.Show();
+                if (_topmostTimer == null) _topmostTimer = OverlayWindowHelper.StartTopmostTimer(_tint);
             }
             catch (Exception ex)
             {
@@ -464,8 +467,8 @@ namespace DallaTo.Services.Games
         {
             try
             {
-                // The timer is stopped and dropped here. It is only recreated together with a new
-                // window.
+                // The timer is stopped and dropped here. ApplyTint starts a new one when it shows
+                // the window again.
                 if (_topmostTimer != null) { _topmostTimer.Stop(); _topmostTimer = null; }
                 if (_tint != null) _tint.Hide();
             }
