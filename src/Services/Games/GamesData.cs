@@ -98,7 +98,7 @@ namespace DallaTo.Services.Games
             new Cs2Command { Group = "Mira", Cmd = "cl_crosshairthickness 1", Description = "Grosor de las lineas de la mira." },
             new Cs2Command { Group = "Mira", Cmd = "cl_crosshairgap -2", Description = "Separacion entre las lineas de la mira (acepta negativos)." },
             new Cs2Command { Group = "Mira", Cmd = "cl_crosshairdot 1", Description = "Muestra un punto en el centro de la mira." },
-            new Cs2Command { Group = "Mira", Cmd = "cl_crosshaircolor 5", Description = "Color de la mira: 0 verde, 1 amarillo, 2 azul, 3 celeste, 4 rojo, 5 personalizado." },
+            new Cs2Command { Group = "Mira", Cmd = "cl_crosshaircolor 5", Description = "Color de la mira: 0 rojo, 1 verde, 2 amarillo, 3 azul, 4 celeste, 5 personalizado." },
             new Cs2Command { Group = "Mira", Cmd = "cl_crosshaircolor_r 0; cl_crosshaircolor_g 255; cl_crosshaircolor_b 255", Description = "Mira celeste personalizada (0-255 por canal)." },
             new Cs2Command { Group = "Mira", Cmd = "cl_crosshair_drawoutline 1", Description = "Contorno negro en la mira para verla sobre fondos claros." },
             new Cs2Command { Group = "Mira", Cmd = "cl_crosshairstyle 4", Description = "Estilo de mira clasica estatica (0 por defecto, 2 clasica dinamica, 3 dinamica)." },

@@ -43,6 +43,7 @@ namespace DallaTo.Views.Games
         private readonly DispatcherTimer _timer;
         private readonly DispatcherTimer _fxTimer;
         private readonly Random _rng = new Random();
+        private readonly System.Diagnostics.Stopwatch _tickClock = new System.Diagnostics.Stopwatch();
 
         private AimMode _mode = AimMode.Gridshot;
         private int _difficulty = 1; // 0 facil, 1 normal, 2 dificil, 3 insano
@@ -91,10 +92,10 @@ namespace DallaTo.Views.Games
                     // Clicking the chip that is already selected does nothing, so a running round
                     // is not stopped by accident.
                     if (_mode == modeKey) return;
-                    _mode = modeKey;
                     // Changing mode stops the current round without showing a result. The round is
                     // saved only if it lasted at least 3 seconds.
                     StopRound(false);
+                    _mode = modeKey;
                     UpdateModeLabels();
                     ResetStats();
                 });
@@ -110,9 +111,9 @@ namespace DallaTo.Views.Games
                 // _difficulty a valid index into the label arrays.
                 _difficulty = Math.Max(0, Array.IndexOf(new[] { "Facil", "Normal", "Dificil", "Insano" }, value));
                 // A round already running is aborted so its score is never mixed across
-                // difficulties. When idle, only _difficulty changes, and the description label is
-                // not refreshed.
-                if (_running) { StopRound(false); ResetStats(); UpdateModeLabels(); }
+                // difficulties.
+                if (_running) { StopRound(false); ResetStats(); }
+                UpdateModeLabels();
             }, 118);
             controls.Children.Add(difficultyCombo);
             _startButton = GamesUi.Button("Iniciar", "PrimaryButton", (s, e) => { if (_running) StopRound(true); else StartRound(); });
@@ -213,6 +214,7 @@ namespace DallaTo.Views.Games
             ResetStats();
             _running = true;
             _startedAt = DateTime.Now;
+            _tickClock.Restart();
             _elapsed = 0;
             _hint.Visibility = Visibility.Collapsed;
             _aimDot.Visibility = Visibility.Visible;
@@ -379,9 +381,9 @@ namespace DallaTo.Views.Games
 
         private void SpawnTrackingTarget()
         {
-            // This always evaluates to 32.5, so the tracking radius does not depend on difficulty.
-            // Only the speed does: 160, 215, 270 or 325 px/s.
-            var radius = Math.Max(28, 32.5);
+            // The radius is 1.25 times TargetRadius(), so it shrinks with difficulty like the
+            // other modes, and the speed rises: 160, 215, 270 or 325 px/s.
+            var radius = TargetRadius() * 1.25;
             var t = SpawnTarget(radius, RandomPoint(radius), "tracking");
             var speed = 160 + _difficulty * 55;
             var angle = _rng.NextDouble() * Math.PI * 2;
@@ -391,9 +393,10 @@ namespace DallaTo.Views.Games
 
         private void SpawnMicroTarget()
         {
-            // The base is 11.7 px, scaled by 1.3, 1.0 or 0.8; hard and insane share 0.8. Targets
-            // spawn near the arena center within at most 240 x 180 px.
-            var radius = Math.Max(8, 13 * 0.9) * (_difficulty == 0 ? 1.3 : _difficulty == 1 ? 1.0 : 0.8);
+            // The base is 11.7 px, scaled by the difficulty factor of TargetRadius() and floored
+            // at 8 px: 15.21, 11.7, 8.89 or 8. Targets spawn near the arena center within at most
+            // 240 x 180 px.
+            var radius = Math.Max(8, 13 * 0.9 * TargetRadius() / BaseRadius);
             var w = _arena.ActualWidth > 20 ? _arena.ActualWidth : 900;
             var h = _arena.ActualHeight > 20 ? _arena.ActualHeight : 340;
             var offsetX = (_rng.NextDouble() - 0.5) * Math.Min(240, w * 0.30);
@@ -457,10 +460,8 @@ namespace DallaTo.Views.Games
                 Canvas.SetLeft(_aimDot, _lastMouse.X - 3);
                 Canvas.SetTop(_aimDot, _lastMouse.Y - 3);
 
-                // The time step is fixed at the timer interval, not measured. If the dispatcher
-                // delivers ticks late, tracking motion and on-target time run slower than the wall
-                // clock, while the round length still follows DateTime.Now.
-                var dt = 16.0 / 1000.0;
+                var dt = _tickClock.Elapsed.TotalSeconds;
+                _tickClock.Restart();
                 if (_mode == AimMode.Tracking) UpdateTracking(dt);
                 if (_mode == AimMode.Reflex && _awaitingReflex && DateTime.Now >= _nextSpawn) SpawnReflexTarget();
 

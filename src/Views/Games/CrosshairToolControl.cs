@@ -69,7 +69,7 @@ namespace DallaTo.Views.Games
             note.Margin = new Thickness(0, 14, 0, 0);
             Content = GamesUi.V(root, note);
             UpdateStatus();
-            Unloaded += (s, e) => { _saveTimer.Stop(); };
+            Unloaded += (s, e) => { if (_saveTimer.IsEnabled) { _saveTimer.Stop(); CrosshairOverlay.Apply(_config.Clone(), _active); } };
         }
 
         /// <summary>Se rearma al elegir un diseno, para que los controles muestren sus medidas.</summary>

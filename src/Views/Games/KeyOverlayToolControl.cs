@@ -90,12 +90,13 @@ namespace DallaTo.Views.Games
 
             Content = grid;
 
-            // Stops a pending debounce when the page leaves the tree, so no apply fires after
-            // unload. A change still waiting in the timer is dropped, not flushed.
             Unloaded += (s, e) =>
             {
-                if (_saveTimer != null)
+                if (_saveTimer != null && _saveTimer.IsEnabled)
+                {
                     _saveTimer.Stop();
+                    SaveAndApply();
+                }
             };
         }
 
@@ -300,9 +301,15 @@ namespace DallaTo.Views.Games
             columnD.Children.Add(GamesUi.SliderRow("Brillo", -20, 20, 6, 1, v => { if (_brightnessValue != null) _brightnessValue.Text = v.ToString("0"); }, out _brightnessSlider, ""));
             // Contrast in hundredths: 60..160 gives 0.60..1.60, and the default 112 gives 1.12.
             // The label shows the divided value.
-            columnD.Children.Add(GamesUi.SliderRow("Contraste", 60, 160, 112, 1, v => { if (_contrastValue != null) _contrastValue.Text = (v / 100.0).ToString("0.00"); }, out _contrastSlider, ""));
+            var contrastRow = GamesUi.SliderRow("Contraste", 60, 160, 112, 1, v => { if (_contrastValue != null) _contrastValue.Text = (v / 100.0).ToString("0.00"); }, out _contrastSlider, "");
+            _contrastValue = (TextBlock)contrastRow.Children[2];
+            _contrastValue.Text = (_contrastSlider.Value / 100.0).ToString("0.00");
+            columnD.Children.Add(contrastRow);
             // Gamma in hundredths: 60..200 gives 0.60..2.00, and the default 118 gives 1.18.
-            columnD.Children.Add(GamesUi.SliderRow("Gamma", 60, 200, 118, 1, v => { if (_gammaValue != null) _gammaValue.Text = (v / 100.0).ToString("0.00"); }, out _gammaSlider, ""));
+            var gammaRow = GamesUi.SliderRow("Gamma", 60, 200, 118, 1, v => { if (_gammaValue != null) _gammaValue.Text = (v / 100.0).ToString("0.00"); }, out _gammaSlider, "");
+            _gammaValue = (TextBlock)gammaRow.Children[2];
+            _gammaValue.Text = (_gammaSlider.Value / 100.0).ToString("0.00");
+            columnD.Children.Add(gammaRow);
             columnD.Children.Add(GamesUi.Divider(10, 10));
             columnD.Children.Add(GamesUi.Text("Capa de color", "Secondary", 12));
             var swatches = new WrapPanel { Margin = new Thickness(0, 5, 0, 6) };

@@ -117,9 +117,9 @@ namespace DallaTo.Views.Games
             };
             output.Children.Add(_resultText);
 
-            // Copies only the number: "%" is stripped and the value is trimmed. Any suffix or " *"
-            // marker added by Format stays in the copied text.
-            var copy = GamesUi.Button("Copiar sensibilidad", "SecondaryButton", delegate { Ui.CopyText(_resultText.Text.Replace("%", "").Trim()); });
+            // Copies only the number: "%" and the " *" marker added by Format are stripped and the
+            // value is trimmed.
+            var copy = GamesUi.Button("Copiar sensibilidad", "SecondaryButton", delegate { Ui.CopyText(_resultText.Text.Replace("%", "").Replace("*", "").Trim()); });
             copy.HorizontalAlignment = HorizontalAlignment.Left;
             copy.Margin = new Thickness(0, 10, 0, 0);
             output.Children.Add(copy);

@@ -119,7 +119,7 @@ namespace DallaTo.Views.Games
 
             Content = root;
 
-            Loaded += delegate { UpdateRecord(); Focus(); if (_running && !_timer.IsEnabled) _timer.Start(); };
+            Loaded += delegate { UpdateRecord(); Focus(); if (_running && _typed > 0 && !_timer.IsEnabled) _timer.Start(); };
             // Stops the timer when the control leaves the tree so ticks do not keep firing while
             // hidden.
             Unloaded += delegate { if (_timer.IsEnabled) _timer.Stop(); };
@@ -195,12 +195,10 @@ namespace DallaTo.Views.Games
             BuildRuns();
             _target = GamesData.TypingTexts[_textIndex];
             _running = true;
-            // Time counts from pressing Empezar, not from the first keystroke.
             _startedAt = DateTime.Now;
             _startButton.Content = "Terminar";
             _resultText.Text = "Escribiendo... el cronometro corre.";
             Keyboard.Focus(this);
-            _timer.Start();
         }
 
         /// <summary>
@@ -249,6 +247,7 @@ namespace DallaTo.Views.Games
             if (string.IsNullOrEmpty(text)) return;
             // Input is consumed while running so it goes to the test and nowhere else.
             e.Handled = true;
+            if (_typed == 0) { _startedAt = DateTime.Now; _timer.Start(); }
             foreach (char ch in text)
             {
                 // Ends the test when the text is finished even if the composition still holds

@@ -124,7 +124,7 @@ namespace DallaTo.Views.Games
             root.Children.Add(host);
 
             Content = root;
-            Unloaded += (sender, e) => { if (_saveTimer != null) _saveTimer.Stop(); };
+            Unloaded += (sender, e) => { if (_saveTimer != null && _saveTimer.IsEnabled) { _saveTimer.Stop(); SaveAndApply(); } };
         }
 
         private void RefreshPreview()
