@@ -51,6 +51,7 @@ namespace DallaTo.Tests
                 Assert.Equal("MiJuego.exe", scan.Games[1].ExeName);
                 Assert.Equal("Steam", scan.Games[2].Source);
                 Assert.Equal(new[] { "Steam", "Biblioteca", "Registro de Blizzard" }, scan.Libraries.Select(l => l.Path).ToArray());
+                Assert.Equal(new[] { 1, 1, 1 }, scan.Libraries.Select(l => l.Count).ToArray());
             }
             finally
             {

@@ -41,10 +41,11 @@ namespace DallaTo.Services.Games
                 .ToList();
 
             // Counts are recomputed after deduplication, so a library's count can be lower than
-            // what its scanner recorded, and every library of one kind gets the same total for
-            // that kind, not a per-folder count.
+            // what its scanner recorded; a Steam library counts only the games under its own
+            // steamapps folder.
             foreach (var lib in result.Libraries)
-                lib.Count = result.Games.Count(g => string.Equals(g.Source, lib.Kind, StringComparison.OrdinalIgnoreCase));
+                lib.Count = result.Games.Count(g => string.Equals(g.Source, lib.Kind, StringComparison.OrdinalIgnoreCase)
+                    && (lib.Kind != "Steam" || g.Path.StartsWith(Path.Combine(lib.Path, "steamapps") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)));
 
             Log.Info("Games: bibliotecas detectadas, " + result.Games.Count + " juegos.");
             return result;
@@ -172,13 +173,14 @@ namespace DallaTo.Services.Games
         {
             string commonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             string epicManifests = Path.Combine(commonData, @"Epic\EpicGamesLauncher\Data\Manifests");
-            // Without the manifests folder, the older LauncherInstalled.dat is read instead; games
-            // found that way never get a library entry added.
+            // Without the manifests folder, the older LauncherInstalled.dat is read instead.
             if (!Directory.Exists(epicManifests))
             {
                 string dat = Path.Combine(commonData, @"Epic\UnrealEngineLauncher\LauncherInstalled.dat");
                 if (File.Exists(dat))
                     ScanEpicInstalledDat(dat, result);
+                if (result.Games.Any(g => g.Source == "Epic"))
+                    result.Libraries.Add(new DetectedLibrary { Name = "Epic Games", Kind = "Epic", Path = dat });
                 return;
             }
             string[] items;
