@@ -488,8 +488,7 @@ namespace DallaTo.Services.Games
             {
                 if (!ActiveSince.HasValue) return "";
                 TimeSpan ts = DateTime.Now - ActiveSince.Value;
-                // ts.Hours wraps at 24, so a 25-hour session shows as 01:00:00.
-                return ts.Hours.ToString("00") + ":" + ts.Minutes.ToString("00") + ":" + ts.Seconds.ToString("00");
+                return ((int)ts.TotalHours).ToString("00") + ":" + ts.Minutes.ToString("00") + ":" + ts.Seconds.ToString("00");
             }
         }
 

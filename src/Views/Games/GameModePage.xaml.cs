@@ -537,6 +537,7 @@ namespace DallaTo.Views.Games
             _service.RemoveProfile(profile.GameId);
             _selectedGameId = null;
             RefreshAll();
+            RefreshLibrary();
             Toast("Perfil de " + profile.Name + " eliminado.", "info");
         }
 
