@@ -119,6 +119,7 @@ namespace DallaTo.Tests
             var info = await UpdateService.CheckAsync("solo-un-nombre");
             Assert.False(info.Ok);
             Assert.StartsWith("Escribi el repositorio como usuario/repositorio", info.Message);
+            Assert.Equal("owner/repo", UpdateService.NormalizeRepo("github.com/owner/repo"));
 
             Assert.Equal(0, UpdateService.CompareVersions("v2.1", "2.1.0"));
             Assert.True(UpdateService.CompareVersions("1.10.0", "1.9.9") > 0);

@@ -138,10 +138,9 @@ namespace DallaTo.Services.Custom
             string r = (repo ?? "").Trim();
             if (r.Length == 0) return null;
 
-            // Only the https prefix without "www" is removed; other URL forms keep their host as
-            // the first segment and fail or pick the wrong owner.
-            if (r.StartsWith("https://github.com/", StringComparison.OrdinalIgnoreCase))
-                r = r.Substring("https://github.com/".Length);
+            int host = r.IndexOf("github.com/", StringComparison.OrdinalIgnoreCase);
+            if (host >= 0)
+                r = r.Substring(host + "github.com/".Length);
             r = r.Trim('/');
             if (r.EndsWith(".git", StringComparison.OrdinalIgnoreCase))
                 r = r.Substring(0, r.Length - 4);
