@@ -70,6 +70,8 @@ namespace DallaTo.Tests
             Assert.Equal(new[] { "restorepoint", "backups", "tweaks" }, keys("Quiero crear un PUNTO DE RESTAURACIÓN"));
             Assert.Equal(new[] { "customize", "profile" }, keys("cambiar el tema"));
             Assert.Equal(new[] { "settings", "about" }, keys("idioma"));
+            Assert.Equal(new[] { "backups", "restorepoint" }, keys("backup del sistema"));
+            Assert.DoesNotContain("fixes", keys("reducir el uso de ram"));
             Assert.Contains("restorepoint", keys(""));
             Assert.Empty(keys("gracias, hola"));
             Assert.Equal(new[] { "tweaks", "diagnose", "settings" }, keys("zzqx wvvy"));

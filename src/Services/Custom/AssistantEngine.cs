@@ -52,8 +52,8 @@ namespace DallaTo.Services.Custom
                 .Action("Ver tweaks aplicados", "sliders-horizontal", "tweaks");
 
             // Topic checks are ordered: a query with both "restauracion" and "deshacer" gets the
-            // restore-point reply. Put more specific topics before broader ones, since "red" or
-            // "lag" match inside many other words.
+            // restore-point reply. Put more specific topics before broader ones, since "lag"
+            // matches inside many other words.
             if (HasAny(q, "deshacer", "revertir", "volver atras", "volver atrás", "deshacer todo", "revertir todo", "arrepentir"))
                 return new AssistantReply
                 {
@@ -75,7 +75,7 @@ namespace DallaTo.Services.Custom
                 .Action("Optimizar grafica", "monitor-cog", "gpu");
 
             // Red / ping
-            if (HasAny(q, "ping", "latencia", "wifi", "wi-fi", "internet", "paquetes", "dns", "lag") || StartsWord(q, "red"))
+            if (HasAny(q, "ping", "latencia", "wifi", "wi-fi", "internet", "paquetes", "dns", "lag") || System.Text.RegularExpressions.Regex.IsMatch(q, @"\bred(es)?\b"))
                 return new AssistantReply
                 {
                     Text = "Un ping alto casi siempre se arregla en red y DNS. Empeza por estos ajustes seguros:\nDesactiva tambien la telemetria de red y revisa el driver del adaptador."
@@ -108,7 +108,7 @@ namespace DallaTo.Services.Custom
                 .Action("Ver catalogo de tweaks", "sliders-horizontal", "tweaks");
 
             // Diagnóstico / lentitud
-            if (HasAny(q, "lento", "lenta", "va mal", "trabado", "tarda", "rendimiento bajo", "pc vieja", "se tilda"))
+            if (HasAny(q, "lento", "lenta", "va mal", "trabado", "rendimiento bajo", "pc vieja", "se tilda") || (HasAny(q, "tarda") && !HasAny(q, "tarda en arrancar")))
                 return new AssistantReply
                 {
                     Text = "Cuando la PC va lenta lo primero es medir: CPU, RAM, disco y temperatura. Despues aplicar ajustes seguros.\nHace un chequeo completo y te digo que esta frenando el equipo."
@@ -119,7 +119,7 @@ namespace DallaTo.Services.Custom
                 .Suggest(RecommendedTweaks(3), 3);
 
             // Periféricos
-            if (HasAny(q, "teclado", "mouse", "raton", "ratón", "sensibilidad", "dpi", "mando", "gamepad", "usb", "audio", "microfono", "micrófono"))
+            if (HasAny(q, "teclado", "mouse", "raton", "ratón", "sensibilidad", "dpi", "gamepad", "usb", "audio", "microfono", "micrófono") || StartsWord(q, "mando"))
                 return new AssistantReply
                 {
                     Text = "En Pruebas hay tests reales de teclado, mouse (Hz y CPS), mandos con drift, puertos USB y audio.\nPara mouse y teclado tambien hay tweaks de perifericos que reducen latencia."
@@ -135,7 +135,7 @@ namespace DallaTo.Services.Custom
                     .Action("Abrir Pruebas", "flask-conical", "tests");
 
             // Personalización visual
-            if (HasAny(q, "tema", "color", "apariencia", "fondo", "oscuro", "claro", "oled", "personalizar la app"))
+            if (HasAny(q, "color", "apariencia", "fondo", "oscuro", "claro", "oled", "personalizar la app") || StartsWord(q, "tema"))
                 return new AssistantReply
                 {
                     Text = "En Personalizar podes cambiar tema (Oscuro, OLED, Medianoche, Carmesi, Claro), color de acento, fondo y densidad.\nTodo se aplica en vivo y queda guardado."
@@ -144,7 +144,7 @@ namespace DallaTo.Services.Custom
                 .Action("Ver mi perfil", "user", "profile");
 
             // Perfil / niveles / compartir
-            if (HasAny(q, "perfil", "nivel", "logros", "experiencia", "puntos", "xp", "compartir configuracion", "compartir configuración"))
+            if (HasAny(q, "perfil", "nivel", "logros", "experiencia", "puntos", "compartir configuracion", "compartir configuración") || StartsWord(q, "xp"))
                 return new AssistantReply
                 {
                     Text = "El perfil es local: subis de nivel aplicando tweaks y usando la app. Tambien podes exportar tu configuracion como archivo o codigo para compartirla."
@@ -204,7 +204,7 @@ namespace DallaTo.Services.Custom
                     Text = "Cada tweak aplicado guarda un backup exacto del registro. En Backups podes revertir uno o deshacer todo."
                 }
                 .Action("Abrir Backups", "history", "backups")
-                .Action("Crear punto de restauracion", "rotate-ccw", "backups");
+                .Special("Crear punto de restauracion", "history", "restorepoint");
 
             // Búsqueda libre: palabras largas de la consulta contra nombre/categoría/subcategoría/descripción.
             var tokens = q.Split(new[] { ' ', ',', '.', ';', ':', '!', '?', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries)
