@@ -200,14 +200,18 @@ namespace DallaTo.Tests
             const string approved = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
             StartupItemVm item = RunEntry("DallaToPruebaToggle");
 
+            item.Enabled = false;
             ProcessResult off = await StartupService.SetEnabledAsync(item, false);
             byte[] offBytes = (byte[])RegistryUtil.ReadValue(approved, "DallaToPruebaToggle");
+            StartupBackup offBackup = Directory.GetFiles(StartupService.BackupDir, "*.json")
+                .Select(f => Storage.ReadJson<StartupBackup>(f)).Single(b => b.Name == "DallaToPruebaToggle");
             ProcessResult on = await StartupService.SetEnabledAsync(item, true);
             byte[] onBytes = (byte[])RegistryUtil.ReadValue(approved, "DallaToPruebaToggle");
 
             Assert.True(off.Ok, off.Output);
             Assert.Equal(12, offBytes.Length);
             Assert.Equal(3, offBytes[0]);
+            Assert.True(offBackup.WasEnabled);
             Assert.True(on.Ok, on.Output);
             Assert.Equal(2, onBytes[0]);
             RegistryUtil.DeleteValue(approved, "DallaToPruebaToggle");

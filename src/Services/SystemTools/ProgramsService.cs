@@ -120,7 +120,7 @@ namespace DallaTo.Services.SystemTools
             }
             catch (OperationCanceledException)
             {
-                return ProgramActionResult.Fail("Descarga cancelada.");
+                throw;
             }
             catch (Exception ex)
             {
@@ -442,7 +442,7 @@ namespace DallaTo.Services.SystemTools
                     Note = "Instalación silenciosa en español.",
                     PageUrl = "https://www.videolan.org/vlc/download-windows.html",
                     LinkPattern = @"(?:https?:)?//[^""'\s<>]+vlc-[0-9.]+-win(?:64|32)\.exe",
-                    SilentArgs = "/L=1033 /S", DownloadFileName = "vlc-setup.exe", DetectNames = new List<string> { "VLC media player" }
+                    SilentArgs = "/L=1034 /S", DownloadFileName = "vlc-setup.exe", DetectNames = new List<string> { "VLC media player" }
                 },
                 new ProgramDef
                 {

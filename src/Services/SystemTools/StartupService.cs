@@ -98,7 +98,7 @@ foreach ($ak in $approvedKeys) {
     if ($props) {
       $props.PSObject.Properties | Where-Object { $_.Name -notmatch '^PS' } | ForEach-Object {
         $bytes = $_.Value
-        if ($bytes -is [byte[]] -and $bytes.Length -gt 0) { $approved[($ak.Tag + '|' + $_.Name)] = ($bytes[0] -ne 3) }
+        if ($bytes -is [byte[]] -and $bytes.Length -gt 0) { $approved[($ak.Tag + '|' + $_.Name)] = (($bytes[0] -band 1) -eq 0) }
       }
     }
   }
@@ -109,7 +109,13 @@ function Stem($cmd) {
   if ($t.StartsWith([string][char]34)) {
     $fin = $t.IndexOf([char]34, 1)
     if ($fin -gt 0) { $ruta = $t.Substring(1, $fin - 1) } else { $ruta = $t.Substring(1) }
-  } else { $ruta = ($t -split ' ')[0] }
+  } else {
+    $ruta = $null
+    for ($i = $t.IndexOf(' '); $i -ge 0; $i = $t.IndexOf(' ', $i + 1)) {
+      if ([System.IO.File]::Exists($t.Substring(0, $i))) { $ruta = $t.Substring(0, $i); break }
+    }
+    if (-not $ruta) { if ([System.IO.File]::Exists($t)) { $ruta = $t } else { $ruta = ($t -split ' ')[0] } }
+  }
   try { return [System.IO.Path]::GetFileNameWithoutExtension($ruta) } catch { return $null }
 }
 $running = @{}
@@ -145,13 +151,9 @@ $items | ConvertTo-Json -Compress
 
         public static async Task<List<StartupItemVm>> ListStartupAsync(CancellationToken ct = default(CancellationToken))
         {
-            List<StartupItemVm> result = new List<StartupItemVm>();
             ProcessResult run = await PowerShellRunner.RunScriptAsync(ListStartupScript, 120000, ct).ConfigureAwait(false);
             if (!run.Ok)
-            {
-                Log.Warn("No se pudo listar el inicio del sistema: " + run.Output);
-                return result;
-            }
+                throw new InvalidOperationException("No se pudo listar el inicio del sistema: " + run.Output);
 
             return ParseStartupJson(run.StdOut);
         }
@@ -212,7 +214,7 @@ $items | ConvertTo-Json -Compress
                 // The backup is taken before anything is changed, so its WasEnabled and
                 // ApprovedBase64 values record the prior state. SaveBackupAsync swallows its own
                 // errors, so a failed backup does not stop the change.
-                await SaveBackupAsync(item).ConfigureAwait(false);
+                await SaveBackupAsync(item, !enabled).ConfigureAwait(false);
                 if (item.Kind == "task")
                 {
                     string name = PsQuote(item.Dto.ValueName);
@@ -251,7 +253,7 @@ $items | ConvertTo-Json -Compress
             {
                 // Removal also takes a backup first. For startup-folder items the file is copied
                 // into the backup folder before it is deleted below.
-                await SaveBackupAsync(item).ConfigureAwait(false);
+                await SaveBackupAsync(item, item.Enabled).ConfigureAwait(false);
 
                 if (item.Kind == "reg-value")
                 {
@@ -327,10 +329,10 @@ $items | ConvertTo-Json -Compress
                     // Reuse the existing blob when it holds at least 12 bytes, so that the bytes
                     // after the first keep their current values. Otherwise start from 12 zero
                     // bytes. Only byte 0 carries the state this code reads and writes. The listing
-                    // script treats any first byte other than 3 as enabled.
+                    // script reads its low bit: clear means enabled, set means disabled.
                     byte[] data = current != null && current.Length >= 12 ? (byte[])current.Clone() : new byte[12];
                     // 0x02 marks the entry as enabled and 0x03 as disabled. This must stay in step
-                    // with the `$bytes[0] -ne 3` test in ListStartupScript, or the state shown
+                    // with the `$bytes[0] -band 1` test in ListStartupScript, or the state shown
                     // after a toggle will not match the state that was written.
                     data[0] = enabled ? (byte)0x02 : (byte)0x03;
                     key.SetValue(valueName, data, RegistryValueKind.Binary);
@@ -344,7 +346,7 @@ $items | ConvertTo-Json -Compress
             }
         }
 
-        private static async Task SaveBackupAsync(StartupItemVm item)
+        private static async Task SaveBackupAsync(StartupItemVm item, bool wasEnabled)
         {
             try
             {
@@ -362,7 +364,7 @@ $items | ConvertTo-Json -Compress
                     Location = item.Location,
                     ValueName = item.Dto.ValueName,
                     Command = item.Command,
-                    WasEnabled = item.Enabled,
+                    WasEnabled = wasEnabled,
                     ApprovedBase64 = ReadApprovedBase64(item)
                 };
                 if (item.Kind == "startup-folder" && File.Exists(item.Command))

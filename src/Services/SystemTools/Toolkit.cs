@@ -232,11 +232,11 @@ namespace DallaTo.Services.SystemTools
         {
             get
             {
-                // The thresholds test the unrounded value. At 89.6 the text reads "90%" but the
-                // bar is still the warning colour. At 75 and above it is warning, at 90 and above
-                // danger.
-                if (PercentUsed >= 90) return Ui.ThemeBrush("DangerBrush", Color.FromRgb(0xF8, 0x71, 0x71));
-                if (PercentUsed >= 75) return Ui.ThemeBrush("WarningBrush", Color.FromRgb(0xFB, 0xBF, 0x24));
+                // The thresholds test the percent rounded as PercentText shows it. At 75 and above
+                // it is warning, at 90 and above danger.
+                double shownPercent = Math.Round(PercentUsed, MidpointRounding.AwayFromZero);
+                if (shownPercent >= 90) return Ui.ThemeBrush("DangerBrush", Color.FromRgb(0xF8, 0x71, 0x71));
+                if (shownPercent >= 75) return Ui.ThemeBrush("WarningBrush", Color.FromRgb(0xFB, 0xBF, 0x24));
                 return Ui.ThemeBrush("SuccessBrush", Color.FromRgb(0x34, 0xD3, 0x99));
             }
         }

@@ -160,14 +160,15 @@ namespace DallaTo.Views.SysTools
                 if (q.Length == 0 || program.SearchText.IndexOf(q, StringComparison.Ordinal) >= 0)
                     filtered.Add(program);
 
+            var previousSelection = _selectedProgram;
             ProgramsList.ItemsSource = filtered;
             if (ProgramsCount != null) ProgramsCount.Text = filtered.Count + " de " + _programs.Count;
 
             // Si el programa seleccionado sigue en la lista filtrada, lo re-seleccionamos.
-            if (_selectedProgram != null)
+            if (previousSelection != null)
             {
                 var again = filtered.FirstOrDefault(p =>
-                    string.Equals(p.Name, _selectedProgram.Name, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(p.Name, previousSelection.Name, StringComparison.OrdinalIgnoreCase));
                 // If the selected program was filtered out, nothing changes here. The ListBox
                 // drops the selection, and SelectionChanged then clears the detail view through
                 // ShowProgram(null).
@@ -540,7 +541,6 @@ namespace DallaTo.Views.SysTools
                 LeftoversStatus.Text = _leftovers.Count == 0
                     ? "No se encontraron restos de " + program.Name + " en las carpetas ni en el registro."
                     : "Revisá la lista antes de borrar: si el programa sigue instalado, algunas carpetas pueden ser sus datos (escenas, configuraciones, partidas). Los elementos tildados se borran de verdad (con confirmación).";
-                UpdateLeftoversFooter();
             }
             catch (Exception ex)
             {
@@ -552,6 +552,7 @@ namespace DallaTo.Views.SysTools
             {
                 _scanningLeftovers = false;
                 ScanLeftoversButton.IsEnabled = true;
+                UpdateLeftoversFooter();
             }
         }
 
@@ -574,7 +575,9 @@ namespace DallaTo.Views.SysTools
             int selected = _leftovers.Count(l => l.Selected);
             // Deleting is blocked while a scan is running, even when items are selected.
             DeleteLeftoversButton.IsEnabled = selected > 0 && !_scanningLeftovers;
-            if (LeftoversCount != null && _leftovers.Count > 0)
+            // A count already shown follows the list down to "0 restos"; before a scan has
+            // finished (or after a failed one) it stays blank.
+            if (LeftoversCount != null && (_leftovers.Count > 0 || LeftoversCount.Text.Length > 0))
                 LeftoversCount.Text = _leftovers.Count + " restos";
             if (LeftoversSelectAll != null)
                 LeftoversSelectAll.IsChecked = _leftovers.Count > 0 && _leftovers.All(l => l.Selected);
