@@ -67,13 +67,10 @@ namespace DallaTo.Views.Diagnostics.Tests
                         {
                             foreach (ManagementObject mo in s.Get())
                             {
-                                string name = Convert.ToString(mo["Name"]);
-                                // The duplicate check compares the untrimmed name against trimmed
-                                // stored names, so a name differing only by surrounding spaces can
-                                // still be added twice.
+                                string name = Convert.ToString(mo["Name"]).Trim();
                                 if (!string.IsNullOrWhiteSpace(name) && !list.Contains(name, StringComparer.OrdinalIgnoreCase))
                                 {
-                                    list.Add(name.Trim());
+                                    list.Add(name);
                                 }
                             }
                         }

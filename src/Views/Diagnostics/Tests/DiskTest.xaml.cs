@@ -26,6 +26,7 @@ namespace DallaTo.Views.Diagnostics.Tests
         /// </summary>
         private bool _alive = true;
         private string _diskType = "Desconocido";
+        private Task _diskTypeDetection;
 
         public DiskTest()
         {
@@ -36,10 +37,9 @@ namespace DallaTo.Views.Diagnostics.Tests
         {
             ShowInstructions(InstructionsHost);
             SetProgress(0);
-            // Runs without being awaited, alongside a possible auto-started benchmark, so
-            // _diskType may still be "Desconocido" when the benchmark finishes, and the comparison
-            // then uses the non-SSD references.
-            _ = DetectDiskAsync();
+            // Runs alongside a possible auto-started benchmark, which awaits it before its verdict
+            // so the comparison uses the references of the detected disk type.
+            _diskTypeDetection = DetectDiskAsync();
             if (AutoStart) _ = StartBenchmark();
         }
 
@@ -97,6 +97,7 @@ namespace DallaTo.Views.Diagnostics.Tests
                 });
                 // 48 is the temporary file size in MB, matching the status text above.
                 _result = await BenchmarkService.RunDiskBenchmarkAsync(48, progress);
+                await _diskTypeDetection;
                 if (!_alive) return;
 
                 SetProgress(100);

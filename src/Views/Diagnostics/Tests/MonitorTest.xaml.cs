@@ -133,12 +133,11 @@ namespace DallaTo.Views.Diagnostics.Tests
                         case System.Windows.Input.Key.D3: case System.Windows.Input.Key.NumPad3: chosen = 2; break;
                         case System.Windows.Input.Key.D4: case System.Windows.Input.Key.NumPad4: chosen = 3; break;
                         case System.Windows.Input.Key.D5: case System.Windows.Input.Key.NumPad5: chosen = 4; break;
-                        // Space advances from the last colour the cycle reached. A digit key sets
-                        // the background but leaves idx unchanged, so after pressing 3 the next
-                        // Space shows colour idx+1, not green.
+                        // Space advances from the colour shown; a digit key also moves idx to
+                        // the colour it shows.
                         case System.Windows.Input.Key.Space: idx = (idx + 1) % colors.Length; chosen = idx; break;
                     }
-                    if (chosen >= 0) w.Background = new SolidColorBrush(colors[chosen]);
+                    if (chosen >= 0) { idx = chosen; w.Background = new SolidColorBrush(colors[chosen]); }
                 };
                 w.MouseLeftButtonDown += (s, ev) =>
                 {

@@ -132,12 +132,11 @@ namespace DallaTo.Views.Diagnostics.Tests
             double hz = Math.Round(_best.Rate);
             string verdict;
             string detail;
-            // Thresholds sit below the nominal polling steps: 950 Hz counts as 1000 Hz and 480 Hz
-            // as 500 Hz. 200 to 449 Hz is reported as 250/125 Hz even though 125 Hz falls in the
-            // band below.
+            // Thresholds sit below the nominal polling steps: 950 Hz counts as 1000 Hz, 480 Hz as
+            // 500 Hz and 120 Hz as 125 Hz, so 110 to 449 Hz is reported as 250/125 Hz.
             if (hz >= 900) { verdict = "Polling de 1000 Hz"; detail = "Excelente: latencia de entrada minima (1 ms)."; }
             else if (hz >= 450) { verdict = "Polling de 500 Hz"; detail = "Muy bueno: 2 ms entre eventos, ideal para shooters."; }
-            else if (hz >= 200) { verdict = "Polling de 250/125 Hz"; detail = "Suficiente para uso general. Para competitivo, un mouse de 500/1000 Hz se nota."; }
+            else if (hz >= 110) { verdict = "Polling de 250/125 Hz"; detail = "Suficiente para uso general. Para competitivo, un mouse de 500/1000 Hz se nota."; }
             else if (hz >= 80) { verdict = "Polling bajo"; detail = "Parece un mouse de oficina o con bateria baja. Considera un mouse gamer."; }
             else { verdict = "Valor atipico"; detail = "Revisa que el mouse este en un puerto USB directo y sin economizador de energia."; }
 

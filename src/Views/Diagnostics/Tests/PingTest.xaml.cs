@@ -111,19 +111,21 @@ namespace DallaTo.Views.Diagnostics.Tests
             try
             {
                 int index = 0;
+                bool metricsFilled = false;
                 foreach (var server in PingTestService.Servers)
                 {
                     index++;
                     StatusText.Text = "Probando " + index + " de " + PingTestService.Servers.Count + ": " + server.Name + "...";
-                    // Progress is set before each probe, e.g. with 4 servers it shows 25, 50, 75,
-                    // 100 as servers 1 to 4 start.
-                    SetProgress(index * 100.0 / PingTestService.Servers.Count);
+                    // Progress is set before each probe to the share of servers finished, e.g.
+                    // with 4 servers it shows 0, 25, 50, 75 as servers 1 to 4 start, and 100 at
+                    // the end.
+                    SetProgress((index - 1) * 100.0 / PingTestService.Servers.Count);
                     var result = await PingTestService.ProbeAsync(server, 4);
                     if (!_alive) return;
                     AddResult(result);
-                    // The big metrics show only the first server, and only when it responded: once
-                    // a row exists the count is above 1, so later successes never reach this.
-                    if (result.Ok && _results.Count == 1) UpdateMetrics(result);
+                    // The big metrics show the first server that responded in this run; later
+                    // successes leave them as they are.
+                    if (result.Ok && !metricsFilled) { UpdateMetrics(result); metricsFilled = true; }
                 }
                 StatusText.Text = "Listo: " + _results.Count + " servidores medidos.";
                 SetProgress(100);
