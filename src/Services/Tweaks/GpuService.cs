@@ -279,10 +279,11 @@ namespace DallaTo.Services.Tweaks
                         {
                             foreach (AmdValue val in def.Values)
                             {
-                                if (saved.Contains(BoardValuePath(board, val) + "\u0001" + val.Name)) continue;
+                                string path = BoardValuePath(board, val);
+                                if (saved.Contains(path + "\u0001" + val.Name)) continue;
                                 // A null snapshot is not stored, so values that could not be
                                 // captured are absent from the backup.
-                                BackupValue snap = RegistryUtil.Snapshot(BoardValuePath(board, val), val.Name);
+                                BackupValue snap = RegistryUtil.Snapshot(path, val.Name);
                                 if (snap != null) backup.Values.Add(snap);
                             }
                         }

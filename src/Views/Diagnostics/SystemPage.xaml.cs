@@ -152,12 +152,18 @@ namespace DallaTo.Views.Diagnostics
                 }
 
                 if (_hw != null && _hw.UptimeHours > 0)
-                    UptimeText.Text = "Encendido hace " + FormatUptime(_hw.UptimeHours + (DateTime.Now - _dataReadAt).TotalHours);
+                    UptimeText.Text = "Encendido hace " + FormatUptime(UptimeHoursNow);
             }
             catch (Exception ex)
             {
                 Log.Warn("SystemPage UpdateLive: " + ex.Message);
             }
+        }
+
+        /// <summary>The uptime read at refresh time, advanced by the time elapsed since then.</summary>
+        private double UptimeHoursNow
+        {
+            get { return _hw.UptimeHours + (DateTime.Now - _dataReadAt).TotalHours; }
         }
 
         /// <summary>
@@ -253,7 +259,7 @@ namespace DallaTo.Views.Diagnostics
                 new SolidColorBrush(Color.FromArgb(22, 255, 255, 255)),
                 "monitor"));
             if (_hw != null && _hw.UptimeHours > 0)
-                PcBadges.Children.Add(DiagnosticsUi.Pill("Encendido hace " + FormatUptime(_hw.UptimeHours + (DateTime.Now - _dataReadAt).TotalHours),
+                PcBadges.Children.Add(DiagnosticsUi.Pill("Encendido hace " + FormatUptime(UptimeHoursNow),
                     DiagnosticsUi.Br("SuccessBrush", Color.FromRgb(52, 211, 153)),
                     DiagnosticsUi.Br("SuccessSoftBrush", Color.FromArgb(31, 52, 211, 153)),
                     "clock"));
