@@ -39,6 +39,8 @@ namespace DallaTo.Tests
                 Write("Steam/steamapps/common/Proton/proton.exe", "x");
                 Write("Biblioteca/steamapps/appmanifest_730.acf", "\"AppState\" { \"name\" \"Otro Juego\" \"installdir\" \"Otro\" }");
                 Write("Biblioteca/steamapps/common/Otro/otro.exe", "x");
+                Write("Biblioteca/steamapps/appmanifest_731.acf", "\"AppState\" { \"name\" \"Otro Juego 2\" \"installdir\" \"Otro2\" }");
+                Write("Biblioteca/steamapps/common/Otro2/otro.exe", "x");
                 RegistryUtil.SetValue(SteamKey, "SteamPath", "string", "Steam");
                 // Battle.net: la carpeta sale del registro (entre comillas) y el exe de su lista.
                 Write("Hearthstone/Hearthstone.exe", "x");
@@ -46,12 +48,12 @@ namespace DallaTo.Tests
 
                 LibraryScanResult scan = GameLibraryDetector.Scan();
 
-                Assert.Equal(new[] { "bnet-hearthstone", "steam-440", "steam-730" }, scan.Games.Select(g => g.Id).ToArray());
+                Assert.Equal(new[] { "bnet-hearthstone", "steam-440", "steam-730", "steam-731" }, scan.Games.Select(g => g.Id).ToArray());
                 Assert.Equal("Hearthstone.exe", scan.Games[0].ExeName);
                 Assert.Equal("MiJuego.exe", scan.Games[1].ExeName);
                 Assert.Equal("Steam", scan.Games[2].Source);
                 Assert.Equal(new[] { "Steam", "Biblioteca", "Registro de Blizzard" }, scan.Libraries.Select(l => l.Path).ToArray());
-                Assert.Equal(new[] { 1, 1, 1 }, scan.Libraries.Select(l => l.Count).ToArray());
+                Assert.Equal(new[] { 1, 2, 1 }, scan.Libraries.Select(l => l.Count).ToArray());
             }
             finally
             {

@@ -30,13 +30,14 @@ namespace DallaTo.Services.Games
             try { ScanBattleNet(result); } catch (Exception ex) { Log.Warn("Games: Battle.net " + ex.Message); }
 
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            // Dedup key is the executable name, falling back to the display name, compared
+            // Dedup key is the executable name together with the display name, compared
             // case-insensitively; the first entry in scan order (Steam, then Epic, then
-            // Battle.net) wins, so the same game found by two launchers is kept only once. Entries
-            // with a blank name are dropped before they can claim a key.
+            // Battle.net) wins, so the same game found by two launchers is kept only once, while
+            // two titles that share an executable name are both kept. Entries with a blank name
+            // are dropped before they can claim a key.
             result.Games = result.Games
                 .Where(g => !string.IsNullOrWhiteSpace(g.Name))
-                .Where(g => seen.Add((g.ExeName ?? g.Name).ToLowerInvariant()))
+                .Where(g => seen.Add(((g.ExeName ?? "") + "|" + g.Name).ToLowerInvariant()))
                 .OrderBy(g => g.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
